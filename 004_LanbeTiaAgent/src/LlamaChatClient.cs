@@ -19,7 +19,7 @@ public sealed class LlamaChatClient
 
     /// Streams a turn. onText is called with each content delta (no tool-call text).
     public async Task<AssistantTurn> CompleteAsync(
-        IEnumerable<ChatMessage> messages, JsonArray tools,
+        IEnumerable<ChatMessage> messages, JsonArray? tools,
         Action<string>? onText, CancellationToken ct,
         double temperature = 0.4, int maxTokens = 1024)
     {

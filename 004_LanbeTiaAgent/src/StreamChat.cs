@@ -6,8 +6,8 @@ namespace LanbeTia.Agent;
 public sealed record AssistantTurn(
     string Content,
     List<ToolCall> ToolCalls,
-    string FinishReason,
-    Usage Usage);
+    string? FinishReason,
+    Usage? Usage);
 
 public sealed class StreamAccumulator
 {

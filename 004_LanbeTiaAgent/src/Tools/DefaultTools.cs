@@ -26,7 +26,7 @@ public static class DefaultTools
     }
 
     /// <summary>Web search provider chosen in config. Keyless by default.</summary>
-    public static ISearchProvider Search(HttpClient http, string provider, string url, string key) =>
+    public static ISearchProvider Search(HttpClient http, string? provider, string? url, string? key) =>
         (provider ?? "duckduckgo").ToLowerInvariant() switch
         {
             "searxng" when !string.IsNullOrWhiteSpace(url) => new SearxngProvider(http, url),
