@@ -1,0 +1,25 @@
+// Which on-device model and merge policy the preset assistant uses.
+namespace LanbeTia.PresetAi;
+
+public enum PresetPolicyKind
+{
+    /// <summary>Model fields only fill what the player's words left empty (001's Hybrid, PresetMerge.Hybrid).</summary>
+    Hybrid,
+    /// <summary>Validated model fields may override this turn's parsed ones.</summary>
+    MergeOrModel,
+}
+
+public enum PresetModelKind
+{
+    /// <summary>preset_assistant_v1.onnx, the model 001's PresetAssistant loads.</summary>
+    V1,
+    G14,
+    Beta7,
+}
+
+public static class PresetModelSettings
+{
+    public static PresetModelKind DefaultKind { get; set; } = PresetModelKind.V1;
+    // Fill-only, as 001 does: explicit text always wins over the model.
+    public static PresetPolicyKind DefaultPolicy { get; set; } = PresetPolicyKind.Hybrid;
+}
