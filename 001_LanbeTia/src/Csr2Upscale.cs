@@ -76,7 +76,7 @@ public sealed class Csr2Upscale : IDisposable
     }
     private unsafe void SetParams(in Csr2Params p)
     {
-        var m = _g.Context.Map(_cb, 0, MapMode.WriteDiscard, MapFlags.None);
+        var m = _g.Context.Map(_cb, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         try { *(Csr2Params*)m.DataPointer = p; }
         finally { _g.Context.Unmap(_cb, 0); }
     }

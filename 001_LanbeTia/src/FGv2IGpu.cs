@@ -59,9 +59,8 @@ internal sealed class FgV2IGpu : IDisposable
         // compiled here instead.
         try { _p8 = _dev.CreateComputeShader(cache["FG2_P8Search"]); }
         catch { using var b = Gpu.CompileSource(src, "FG2_P8Search", "cs_5_0", "FgV2.hlsl"); _p8 = _dev.CreateComputeShader(b.AsSpan().ToArray()); }
-        // TryP8 writes a whole FgV2Params into this buffer, so that struct must stay within 128
-        // bytes.
-        _cb = _dev.CreateBuffer(new Vortice.Direct3D11.BufferDescription { ByteWidth = 128, Usage = Vortice.Direct3D11.ResourceUsage.Dynamic, BindFlags = Vortice.Direct3D11.BindFlags.ConstantBuffer, CPUAccessFlags = Vortice.Direct3D11.CpuAccessFlags.Write });
+        // TryP8 writes a whole FgV2Params into this buffer, so it is sized from that struct.
+        _cb = _dev.CreateBuffer(new Vortice.Direct3D11.BufferDescription { ByteWidth = (uint)Marshal.SizeOf<FgV2Params>(), Usage = Vortice.Direct3D11.ResourceUsage.Dynamic, BindFlags = Vortice.Direct3D11.BindFlags.ConstantBuffer, CPUAccessFlags = Vortice.Direct3D11.CpuAccessFlags.Write });
     }
 
     static Vortice.Direct3D11.ID3D11Texture2D Staging(Vortice.Direct3D11.ID3D11Device d, int w, int h, Format f, Vortice.Direct3D11.CpuAccessFlags cpu) =>

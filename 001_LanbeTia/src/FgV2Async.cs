@@ -63,7 +63,7 @@ public sealed class FgV2Async : IDisposable
 
         // The worker FgV2 runs entirely on _dev2 and its immediate context, touched only from the
         // worker thread.
-        _worker = new FgV2(_dev2, _ctx2, null, null, g: null);
+        _worker = new FgV2(_dev2, _ctx2, null, null, gpu: null);
         _thread = new Thread(Loop) { IsBackground = true, Name = "FgV2Async" };
         _thread.Start();
     }
@@ -86,9 +86,9 @@ public sealed class FgV2Async : IDisposable
         using var r1 = main.QueryInterface<IDXGIResource1>();
         // The NT handle only lives long enough to open the texture on the second device. Both
         // devices keep their own references, so the handle is closed right after.
-        var h = r1.CreateSharedHandle(null, SharedResourceFlags.Read | SharedResourceFlags.Write, null);
-        try { var other = _dev2_1.OpenSharedResource1<ID3D11Texture2D>(h); return (main, other); }
-        finally { CloseHandle(h); }
+        var sh = r1.CreateSharedHandle(null, SharedResourceFlags.Read | SharedResourceFlags.Write, null);
+        try { var other = _dev2_1.OpenSharedResource1<ID3D11Texture2D>(sh); return (main, other); }
+        finally { CloseHandle(sh); }
     }
 
     void EnsureShared(int inW, int inH, int outW, int outH, Format fmt)

@@ -828,7 +828,7 @@ namespace LanbeTia
             _g.Dispatch("FX_TestScene", dest.Width, dest.Height, Array.Empty<(int, ID3D11ShaderResourceView)>(), new[] { (3, dest.Uav) });
         }
 
-        public (Tex, Tex) Process(ID3D11ShaderResourceView input, int inW, int inH, int outW, int outH, Backend backend, float jx, float jy, bool frameGen, int multiplier = 2)
+        public (Tex Out, Tex Gen) Process(ID3D11ShaderResourceView input, int inW, int inH, int outW, int outH, Backend backend, float jx, float jy, bool frameGen, int multiplier = 2)
         {
             // A motion-level change resizes only the low-res motion field, e.g. 1920 input at
             // level 2 gives a 480 wide field, and forces full passes for the next two frames.

@@ -52,7 +52,7 @@ public sealed class Gpu : IDisposable
     {
         // One event query is created lazily and reused; End plus Flush pushes all prior work so
         // the poll below can finish.
-        _syncQ ??= Device.CreateQuery(new QueryDescription { Type = QueryType.Event });
+        _syncQ ??= Device.CreateQuery(new QueryDescription { QueryType = QueryType.Event });
         Context.End(_syncQ);
         Context.Flush();
         var sw = Stopwatch.StartNew();
@@ -61,7 +61,7 @@ public sealed class Gpu : IDisposable
     public void ProfileBegin()
     {
         _prof.Clear();
-        _profDisjoint ??= Device.CreateQuery(new QueryDescription { Type = QueryType.TimestampDisjoint });
+        _profDisjoint ??= Device.CreateQuery(new QueryDescription { QueryType = QueryType.TimestampDisjoint });
         Context.Begin(_profDisjoint);
         Profiling = true;
         Mark("start");
@@ -75,7 +75,7 @@ public sealed class Gpu : IDisposable
         // The timestamp pool grows to the largest mark count ever seen and is reused afterwards; a
         // slot is the mark's index in _prof.
         if (_prof.Count >= _profPool.Count)
-            _profPool.Add(Device.CreateQuery(new QueryDescription { Type = QueryType.Timestamp }));
+            _profPool.Add(Device.CreateQuery(new QueryDescription { QueryType = QueryType.Timestamp }));
         Context.End(_profPool[_prof.Count]);
         _prof.Add((label, _prof.Count));
     }
@@ -341,19 +341,19 @@ public sealed class Gpu : IDisposable
         // three-deep query rings for frame, per-stage, present and generation timing
         for (int i = 0; i < 3; i++)
         {
-            _disjointQ[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.TimestampDisjoint });
-            _t0Q[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.Timestamp });
-            _t1Q[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.Timestamp });
+            _disjointQ[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.TimestampDisjoint });
+            _t0Q[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.Timestamp });
+            _t1Q[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.Timestamp });
             // All queries are created up front so the per-frame paths never allocate; stage marks
             // are capped at MaxStages per slot.
-            _stQ[i] = Enumerable.Range(0, MaxStages).Select(_ => dev.CreateQuery(new QueryDescription { Type = QueryType.Timestamp })).ToArray();
+            _stQ[i] = Enumerable.Range(0, MaxStages).Select(_ => dev.CreateQuery(new QueryDescription { QueryType = QueryType.Timestamp })).ToArray();
             _stName[i] = new string[MaxStages];
-            _pDj[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.TimestampDisjoint });
-            _p0[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.Timestamp });
-            _p1[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.Timestamp });
-            _gDj[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.TimestampDisjoint });
-            _g0[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.Timestamp });
-            _g1[i] = dev.CreateQuery(new QueryDescription { Type = QueryType.Timestamp });
+            _pDj[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.TimestampDisjoint });
+            _p0[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.Timestamp });
+            _p1[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.Timestamp });
+            _gDj[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.TimestampDisjoint });
+            _g0[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.Timestamp });
+            _g1[i] = dev.CreateQuery(new QueryDescription { QueryType = QueryType.Timestamp });
         }
 
         // keep at most one frame queued
@@ -524,7 +524,7 @@ public sealed class Gpu : IDisposable
     {
         using var bmp = new SD.Bitmap(path);
         int w = bmp.Width, h = bmp.Height;
-        var gpu = new Tex(Device, w, h, Format.R8G8B8A8_UNorm, shader: true, uav: false);
+        var gpu = new Tex(Device, w, h, Format.R8G8B8A8_UNorm, uav: false);
         // staging upload
         using var staging = Device.CreateTexture2D(new Texture2DDescription
         {
@@ -570,7 +570,7 @@ public sealed class Gpu : IDisposable
         int need = w * h * 4;
         // Extra bytes are ignored; only w * h * 4 bytes are read, row by row.
         if (data.Length < need) throw new InvalidOperationException($"RG16 field is {data.Length} bytes, need {need}");
-        var tex = new Tex(Device, w, h, Format.R16G16_Float, shader: true, uav: false);
+        var tex = new Tex(Device, w, h, Format.R16G16_Float, uav: false);
         using var staging = Device.CreateTexture2D(new Texture2DDescription
         {
             Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,

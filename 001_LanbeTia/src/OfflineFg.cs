@@ -220,7 +220,7 @@ internal static class OfflineFg
                 gpu.Sync();
                 gpu.ProfileBegin();
                 var proc = fg.Process(real.Srv, w, h, w, h, backend, 0f, 0f,
-                                      vsyncGenerate: true, n: n);
+                                      frameGen: true, multiplier: n);
                 var rReal = gpu.ProfileEnd();
                 var real2x = proc.Item1;
                 if (dumpFlowDir != null)
@@ -292,7 +292,7 @@ internal static class OfflineFg
                     {
                         if (dumpFlowDir != null && fg.V2 != null)
                         {
-                            dumpFg ??= new CsrAiFg(gpu, sharedFlux: true);
+                            dumpFg ??= new CsrAiFg(gpu, packOnly: true);
                             dumpFg.PackA(fg.V2, prevReal, real2x);
                             WriteDumpFlow(gpu, fg.V2, dumpFg, dumpFlowDir, prevIdx, start, n,
                                           real2x.Width, real2x.Height);
