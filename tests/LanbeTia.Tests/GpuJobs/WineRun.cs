@@ -1,0 +1,123 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+
+namespace LanbeTia.Tests.GpuJobs;
+
+/// <summary>
+/// Runs the published LanbeTia.exe under Wine through tools/run-wine.sh, as a user on Linux starts
+/// it, and draws the PNG frames its GPU jobs read. The first run publishes into the test output
+/// folder; later runs reuse it.
+/// </summary>
+internal static class WineRun
+{
+    /// <summary>Wine jobs share one published folder and are heavy on the CPU renderer, so they run one at a time.</summary>
+    public const string Collection = "Wine";
+
+    static readonly object _lock = new();
+    static bool _published;
+
+    // The repository this file was compiled from (the test output may live outside it).
+    static string Root([CallerFilePath] string self = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self)!, "..", "..", ".."));
+
+    /// <summary>Runs LanbeTia.exe with the arguments; returns its exit code and console output.</summary>
+    public static (int Code, string Output) Run(params string[] args)
+    {
+        lock (_lock)
+        {
+            var psi = new ProcessStartInfo("bash") { RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add(Path.Combine(Root(), "tools", "run-wine.sh"));
+            foreach (string a in args) psi.ArgumentList.Add(a);
+            psi.Environment["LANBETIA_OUT"] = Path.Combine(AppContext.BaseDirectory, "wine-app");
+            if (_published) psi.Environment["LANBETIA_NO_PUBLISH"] = "1";
+            using var p = Process.Start(psi)!;
+            Task<string> err = p.StandardError.ReadToEndAsync();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            _published = true;
+            return (p.ExitCode, output + err.Result);
+        }
+    }
+
+    /// <summary>A fresh empty folder under the test output.</summary>
+    public static string NewDir(string name)
+    {
+        string d = Path.Combine(AppContext.BaseDirectory, "wine-jobs", name);
+        if (Directory.Exists(d)) Directory.Delete(d, true);
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    /// <summary>
+    /// Frame <paramref name="frame"/> of a textured scene panning (panX, panY) pixels a frame, with a
+    /// fixed HUD box in the top-left corner. RGB8, row-major.
+    /// </summary>
+    public static byte[] Panning(int w, int h, int frame, int panX, int panY)
+    {
+        var rgb = new byte[w * h * 3];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+            {
+                double sx = x + frame * panX, sy = y + frame * panY;
+                bool hud = x >= 6 && x < 46 && y >= 6 && y < 22;
+                bool border = hud && (x is 6 or 45 || y is 6 or 21);
+                // Soft waves under hard-edged blocks of hashed brightness: texture at every scale
+                // that never repeats, so motion has one answer.
+                uint cell = (uint)((int)Math.Floor(sx / 11) * 73856093 ^ (int)Math.Floor(sy / 9) * 19349663);
+                double blocks = (cell * 2654435761u >> 24) / 255.0 * 100 - 50;
+                double v = 110 + 40 * Math.Sin(sx * 0.19 + Math.Sin(sy * 0.07) * 2) + blocks;
+                int i = (y * w + x) * 3;
+                rgb[i] = Clamp(hud ? (border ? 250 : 30 + (x % 8 < 4 ? 160 : 0)) : v + 30 * Math.Sin(sy * 0.23));
+                rgb[i + 1] = Clamp(hud ? (border ? 250 : 40) : v);
+                rgb[i + 2] = Clamp(hud ? (border ? 250 : 60) : 200 - v * 0.6);
+            }
+        return rgb;
+    }
+
+    static byte Clamp(double v) => (byte)Math.Clamp((int)Math.Round(v), 0, 255);
+
+    /// <summary>Writes an 8-bit RGB PNG.</summary>
+    public static void WritePng(string path, int w, int h, byte[] rgb)
+    {
+        var raw = new MemoryStream();
+        using (var z = new ZLibStream(raw, CompressionLevel.Fastest, leaveOpen: true))
+            for (int y = 0; y < h; y++)
+            {
+                z.WriteByte(0);
+                z.Write(rgb, y * w * 3, w * 3);
+            }
+        using var f = File.Create(path);
+        f.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        var hdr = new byte[13];
+        BE(hdr, 0, (uint)w); BE(hdr, 4, (uint)h);
+        hdr[8] = 8; hdr[9] = 2;
+        Chunk(f, "IHDR", hdr);
+        Chunk(f, "IDAT", raw.ToArray());
+        Chunk(f, "IEND", []);
+    }
+
+    static void BE(byte[] b, int o, uint v) { b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v; }
+
+    static void Chunk(Stream s, string type, byte[] data)
+    {
+        var b = new byte[12 + data.Length];
+        BE(b, 0, (uint)data.Length);
+        for (int i = 0; i < 4; i++) b[4 + i] = (byte)type[i];
+        data.CopyTo(b, 8);
+        uint crc = 0xFFFFFFFF;
+        for (int i = 4; i < 8 + data.Length; i++)
+        {
+            crc ^= b[i];
+            for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320 & (0 - (crc & 1)));
+        }
+        BE(b, 8 + data.Length, ~crc);
+        s.Write(b);
+    }
+
+    /// <summary>The value of a key=value line in a summary file.</summary>
+    public static string Summary(string dir, string key) =>
+        File.ReadLines(Path.Combine(dir, "summary.txt")).First(l => l.StartsWith(key + "=", StringComparison.Ordinal))[(key.Length + 1)..];
+}
+
+[CollectionDefinition(WineRun.Collection, DisableParallelization = true)]
+public sealed class WineCollection { }
