@@ -30,8 +30,9 @@ public static class DxgiVramProbe
                 // Skip software adapters such as the Microsoft Basic Render Driver.
                 if (((AdapterFlags)d.Flags & AdapterFlags.Software) != 0) continue;
                 // Adapters are compared by the combined figure from ContextSizer rather than
-                // dedicated memory alone.
-                var effective = ContextSizer.EffectiveVram((long)d.DedicatedVideoMemory, (long)d.SharedSystemMemory);
+                // dedicated memory alone. The sizes go through ulong: a cast straight to long picks
+                // PointerUSize's uint conversion, which overflows above 4 GiB.
+                var effective = ContextSizer.EffectiveVram((long)(ulong)d.DedicatedVideoMemory, (long)(ulong)d.SharedSystemMemory);
                 if (effective > best) { best = effective; bestName = d.Description; }
             }
         }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using LanbeTia.PresetAi;
-using LanbeTia.Agent.Runtime;
 using LanbeTia.Agent.Tools;
 using LanbeTia.Agent.UI;
 
