@@ -15,8 +15,10 @@ public struct FxParams
     public float JitterDeltaX, JitterDeltaY, Sharpness, MaxAccum;
     public int HistoryValid, JitterActive;
     public float InterpT, Sensitivity;
-    // The Pad fields are per-pass knobs: Pad0 oracle static mask, Pad1 no-jitter kernel,
-    // Pad2 pass mode / sign, Pad3 debug and FastInterpN's slot base, Pad5 pan flag, Pad6 count.
+    // The Pad fields are per-pass knobs: Pad0 every tile static (oracle), Pad1 the current
+    // frame's weight without jitter, Pad2 vector picking (HwImport: the seed's sign), Pad3
+    // FastInterpN's vector rule (+8 prepared inputs), Pad5 use PanX/PanY as the camera pan,
+    // Pad6 FastFinal's Lucas-Kanade steps (+4 lite), -1 legacy FastInterp, FastInterpN's count.
     public float LevelScale;
     public int Pad0;
     public float Pad1, Pad2;

@@ -21,13 +21,17 @@ internal static class WineRun
     static string Root([CallerFilePath] string self = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self)!, "..", "..", ".."));
 
     /// <summary>Runs LanbeTia.exe with the arguments; returns its exit code and console output.</summary>
-    public static (int Code, string Output) Run(params string[] args)
+    public static (int Code, string Output) Run(params string[] args) => RunWith([], args);
+
+    /// <summary>The same with extra environment variables (the UFX_ knobs the program reads).</summary>
+    public static (int Code, string Output) RunWith(Dictionary<string, string> env, params string[] args)
     {
         lock (_lock)
         {
             var psi = new ProcessStartInfo("bash") { RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add(Path.Combine(Root(), "tools", "run-wine.sh"));
             foreach (string a in args) psi.ArgumentList.Add(a);
+            foreach (var (k, v) in env) psi.Environment[k] = v;
             psi.Environment["LANBETIA_OUT"] = Path.Combine(AppContext.BaseDirectory, "wine-app");
             if (_published) psi.Environment["LANBETIA_NO_PUBLISH"] = "1";
             using var p = Process.Start(psi)!;

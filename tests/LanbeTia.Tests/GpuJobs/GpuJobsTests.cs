@@ -1,0 +1,100 @@
+using System.Globalization;
+
+namespace LanbeTia.Tests.GpuJobs;
+
+/// <summary>
+/// The three GPU jobs of LanbeTia.exe run as a user runs them: published, under Wine
+/// (tools/run-wine.sh), on the CPU renderer; their printed tables, summary files and scores read
+/// back and compared with the plain baselines (bilinear upscaling, a 50/50 blend).
+/// </summary>
+[Collection(WineRun.Collection)]
+public class GpuJobsTests
+{
+    /// <summary>
+    /// The 1440p/4K vendor tables would take hours on the software renderer, so UFX_SKIP_VENDOR=1
+    /// (README); FSR 1 against bilinear is checked through --offline-upscale below.
+    /// </summary>
+    [Fact]
+    public void Selftest_passes_and_temporal_beats_bilinear_on_every_scene()
+    {
+        var (code, output) = WineRun.RunWith(new() { ["UFX_SKIP_VENDOR"] = "1" }, "--selftest");
+
+        Assert.True(code == 0 && output.Contains("SELFTEST PASS"), output);
+        // The upscale table: one row per scene, the temporal columns, then spatial and bilinear.
+        var lines = output.Split('\n');
+        int head = Array.FindIndex(lines, l => l.TrimStart().StartsWith("scenario") && l.TrimEnd().EndsWith("bilinear"));
+        Assert.True(head > 0, output);
+        var rows = lines.Skip(head + 1).TakeWhile(l => l.Trim().Length > 0).ToList();
+        Assert.Equal(7, rows.Count);
+        foreach (string row in rows)
+        {
+            double[] v = row.TrimEnd()[48..].Split(' ', StringSplitOptions.RemoveEmptyEntries).TakeWhile(t => !t.StartsWith('('))
+                .Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
+            double bilinear = v[^1];
+            for (int c = 0; c < v.Length - 2; c++) Assert.True(v[c] > bilinear, row);
+        }
+    }
+
+    /// <summary>Native frames of a panning scene, halved by 2x2 averaging into the low-resolution input.</summary>
+    static (string Low, string Native) DrawUpscaleInputs(string dir)
+    {
+        string low = Path.Combine(dir, "low"), native = Path.Combine(dir, "native");
+        Directory.CreateDirectory(low); Directory.CreateDirectory(native);
+        const int w = 192, h = 112;
+        for (int f = 0; f < 8; f++)
+        {
+            byte[] hi = WineRun.Panning(w, h, f, 1, 1), lo = new byte[w * h * 3 / 4];
+            for (int i = 0; i < lo.Length; i++)
+            {
+                int x = i / 3 % (w / 2), y = i / 3 / (w / 2), ch = i % 3, o = (2 * y * w + 2 * x) * 3 + ch;
+                lo[i] = (byte)((hi[o] + hi[o + 3] + hi[o + w * 3] + hi[o + w * 3 + 3] + 2) / 4);
+            }
+            WineRun.WritePng(Path.Combine(native, $"f{f}.png"), w, h, hi);
+            WineRun.WritePng(Path.Combine(low, $"f{f}.png"), w / 2, h / 2, lo);
+        }
+        return (low, native);
+    }
+
+    [Fact]
+    public void OfflineUpscale_default_backend_and_fsr1_beat_bilinear()
+    {
+        string dir = WineRun.NewDir("upscale");
+        var (low, native) = DrawUpscaleInputs(dir);
+        double Mean(string name, params string[] extra)
+        {
+            string outDir = Path.Combine(dir, name);
+            var (code, output) = WineRun.Run(["--offline-upscale", low, native, outDir, .. extra]);
+            Assert.True(code == 0, output);
+            Assert.Equal("8", WineRun.Summary(outDir, "frames"));
+            return double.Parse(WineRun.Summary(outDir, "mean_psnr"), CultureInfo.InvariantCulture);
+        }
+
+        double bilinear = Mean("bilinear", "--backend", "bilinear");
+        Assert.True(Mean("default") > bilinear, $"bilinear {bilinear:F2} dB");
+        Assert.True(Mean("fsr1", "--backend", "fsr1") > bilinear, $"bilinear {bilinear:F2} dB");
+    }
+
+    [Fact]
+    public void OfflineFg_classic_in_between_frames_beat_the_blend_of_their_neighbours()
+    {
+        string dir = WineRun.NewDir("fg-classic"), inDir = Path.Combine(dir, "in"), outDir = Path.Combine(dir, "out");
+        Directory.CreateDirectory(inDir);
+        var frames = new byte[13][];
+        for (int i = 0; i < frames.Length; i++)
+            WineRun.WritePng(Path.Combine(inDir, $"f{i:D3}.png"), 128, 96, frames[i] = WineRun.Panning(128, 96, i, 3, 1));
+
+        var (code, output) = WineRun.Run("--offline-fg", inDir, outDir, "--score");
+
+        Assert.True(code == 0, output);
+        Assert.StartsWith("mode=classic", File.ReadAllText(Path.Combine(outDir, "summary.txt")));
+        var rows = File.ReadLines(Path.Combine(outDir, "score.csv")).Skip(1).Select(l => l.Split(',')).ToList();
+        Assert.Equal(6, rows.Count);
+        foreach (string[] r in rows)
+        {
+            int i = int.Parse(r[0], CultureInfo.InvariantCulture);
+            byte[] blend = frames[i - 1].Zip(frames[i + 1], (a, b) => (byte)((a + b + 1) / 2)).ToArray();
+            double got = double.Parse(r[3], CultureInfo.InvariantCulture), baseline = ScoreHelpers.PsnrRgb8(blend, frames[i]);
+            Assert.True(got > baseline, $"frame {i}: {got:F2} dB, blend {baseline:F2} dB");
+        }
+    }
+}
