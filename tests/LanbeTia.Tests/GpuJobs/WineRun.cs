@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
+using System.Text;
 
 namespace LanbeTia.Tests.GpuJobs;
 
@@ -14,11 +15,14 @@ internal static class WineRun
     /// <summary>Wine jobs share one published folder and are heavy on the CPU renderer, so they run one at a time.</summary>
     public const string Collection = "Wine";
 
+    /// <summary>The published folder; its default Wine prefix is wineprefix inside it.</summary>
+    public static readonly string App = Path.Combine(AppContext.BaseDirectory, "wine-app");
+
     static readonly object _lock = new();
     static bool _published;
 
-    // The repository this file was compiled from (the test output may live outside it).
-    static string Root([CallerFilePath] string self = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self)!, "..", "..", ".."));
+    /// <summary>The checkout this file was compiled from (the test output may live outside it).</summary>
+    public static string Root([CallerFilePath] string self = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self)!, "..", "..", ".."));
 
     /// <summary>Runs LanbeTia.exe with the arguments; returns its exit code and console output.</summary>
     public static (int Code, string Output) Run(params string[] args) => RunWith([], args);
@@ -28,19 +32,100 @@ internal static class WineRun
     {
         lock (_lock)
         {
-            var psi = new ProcessStartInfo("bash") { RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(Path.Combine(Root(), "tools", "run-wine.sh"));
-            foreach (string a in args) psi.ArgumentList.Add(a);
-            foreach (var (k, v) in env) psi.Environment[k] = v;
-            psi.Environment["LANBETIA_OUT"] = Path.Combine(AppContext.BaseDirectory, "wine-app");
-            if (_published) psi.Environment["LANBETIA_NO_PUBLISH"] = "1";
-            using var p = Process.Start(psi)!;
+            using var p = Process.Start(Script(env, ["bash", ScriptPath, .. args]))!;
             Task<string> err = p.StandardError.ReadToEndAsync();
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            _published = true;
             return (p.ExitCode, output + err.Result);
         }
+    }
+
+    /// <summary>
+    /// Runs LanbeTia.exe in the Wine prefix and reads its output line by line as it is printed, up
+    /// to the first line <paramref name="last"/> takes; then ends the run (<see cref="End"/>).
+    /// Returns the lines read, and whether that line came before the program exited.
+    /// </summary>
+    public static (bool Reached, string Output) RunUntil(Dictionary<string, string> env, string prefix, Func<string, bool> last, params string[] args)
+    {
+        lock (_lock)
+        {
+            using var run = Start(prefix, env, args);
+            Task<string> err = run.StandardError.ReadToEndAsync();
+            var output = new StringBuilder();
+            try
+            {
+                for (string? line; (line = run.StandardOutput.ReadLine()) is not null;)
+                {
+                    output.AppendLine(line);
+                    if (last(line)) return (true, output.ToString());
+                }
+                return (false, output + err.Result);
+            }
+            finally { End(run, prefix); }
+        }
+    }
+
+    /// <summary>
+    /// Starts LanbeTia.exe in the Wine prefix and returns at once. setsid makes the script a
+    /// session leader, so its id names everything it starts (xvfb-run, Xvfb, wine).
+    /// </summary>
+    public static Process Start(string prefix, Dictionary<string, string> env, params string[] args) =>
+        Process.Start(Script(new(env) { ["WINEPREFIX"] = prefix }, ["setsid", "bash", ScriptPath, .. args]))!;
+
+    /// <summary>Ends a run <see cref="Start"/> began: its process tree by its id, then every Wine
+    /// process of its prefix, waiting until that prefix's wineserver is gone.</summary>
+    public static void End(Process run, string prefix)
+    {
+        Sh([], "kill", "--", $"-{run.Id}");
+        Sh(new() { ["WINEPREFIX"] = prefix }, "wineserver", "-k");
+        Sh(new() { ["WINEPREFIX"] = prefix }, "wineserver", "-w");
+    }
+
+    static string ScriptPath => Path.Combine(Root(), "tools", "run-wine.sh");
+
+    // The command (tools/run-wine.sh and its arguments), publishing into App on the first run only.
+    static ProcessStartInfo Script(Dictionary<string, string> env, string[] cmd)
+    {
+        var psi = Psi(env, cmd);
+        psi.Environment["LANBETIA_OUT"] = App;
+        if (_published) psi.Environment["LANBETIA_NO_PUBLISH"] = "1";
+        _published = true;
+        return psi;
+    }
+
+    /// <summary>Puts DISPLAY and XAUTHORITY of the Xvfb that xvfb-run started in the session into env; false before it is up.</summary>
+    public static bool Display(int session, Dictionary<string, string> env)
+    {
+        foreach (string proc in Directory.GetDirectories("/proc"))
+        {
+            string[] stat, args;
+            try { stat = File.ReadAllText(proc + "/stat").Split(") ")[1].Split(' '); args = File.ReadAllText(proc + "/cmdline").Split('\0'); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { continue; }
+            // After the command's name: state, ppid, pgrp, session.
+            if (stat[3] != session.ToString() || !args[0].EndsWith("Xvfb")) continue;
+            env["DISPLAY"] = args[1];
+            env["XAUTHORITY"] = args[Array.IndexOf(args, "-auth") + 1];
+            return true;
+        }
+        return false;
+    }
+
+    public static ProcessStartInfo Psi(Dictionary<string, string> env, string[] cmd)
+    {
+        var psi = new ProcessStartInfo(cmd[0]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string a in cmd[1..]) psi.ArgumentList.Add(a);
+        foreach (var (k, v) in env) psi.Environment[k] = v;
+        return psi;
+    }
+
+    /// <summary>Runs a command with the environment to its end; returns its standard output.</summary>
+    public static string Sh(Dictionary<string, string> env, params string[] cmd)
+    {
+        using var p = Process.Start(Psi(env, cmd))!;
+        p.StandardError.ReadToEndAsync();
+        string o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return o;
     }
 
     /// <summary>A fresh empty folder under the test output.</summary>
@@ -76,6 +161,18 @@ internal static class WineRun
                 rgb[i + 2] = Clamp(hud ? (border ? 250 : 60) : 200 - v * 0.6);
             }
         return rgb;
+    }
+
+    /// <summary>2×2 box average of an RGB8 frame: what a renderer at half resolution would give.</summary>
+    public static byte[] Half(byte[] s, int w, int h)
+    {
+        var d = new byte[w / 2 * (h / 2) * 3];
+        for (int i = 0; i < d.Length; i++)
+        {
+            int x = i / 3 % (w / 2), y = i / 3 / (w / 2), o = (2 * y * w + 2 * x) * 3 + i % 3;
+            d[i] = (byte)((s[o] + s[o + 3] + s[o + w * 3] + s[o + w * 3 + 3] + 2) / 4);
+        }
+        return d;
     }
 
     static byte Clamp(double v) => (byte)Math.Clamp((int)Math.Round(v), 0, 255);
