@@ -73,7 +73,7 @@ public partial class MainForm
     (bool ok, string message) StartLive(string exe)
     {
         if (AgentIsRunning) return (false, "Already scaling: stop first.");
-        _live?.Stop();
+        StopLive();
         _live = new LiveSession();
         var r = _live.Start(exe, _store.Profiles.GetValueOrDefault(GameProfiles.NormalizeKey(exe)) ?? new(), _store.OutputMode);
         if (r.ok) _statGame.Text = exe; else _live = null;
@@ -84,6 +84,12 @@ public partial class MainForm
     {
         if (_live is null) return (false, "Not running.");
         _live.Stop();
+        // The HUD mask frame generation learned seeds the game's next Start.
+        if (_live.LearnedHudMask is { } mask && _store.Profiles.TryGetValue(GameProfiles.NormalizeKey(_live.Exe), out var p))
+        {
+            p.FgV2HudMask = mask;
+            Save();
+        }
         _live = null;
         return (true, "Stopped");
     }
@@ -212,7 +218,7 @@ public partial class MainForm
 
     PageView BenchPage()
     {
-        var page = new PageView("bench", "CPU benchmark", "Run it, change the CPU boost settings, run it again: the second run is compared with the first.");
+        var page = new PageView("bench", "CPU benchmark", "The second run is compared with the first.");
         var group = page.Group("Scores");
         var result = new Label { AutoSize = true, ForeColor = Theme.Text, Margin = new Padding(0, 12, 0, 0) };
         CpuBench.Scores? before = null;

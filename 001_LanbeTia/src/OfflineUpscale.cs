@@ -84,6 +84,7 @@ internal static class OfflineUpscale
         lock (Gpu.Lock)
         {
             using var gpu = new Gpu();
+            VendorSupport.Probe(gpu);
             gpu.TimingEnabled = true;
             using var pipe = new FramePipeline(gpu) { Fast = preset != 1, SkipUnchanged = false, UseV2 = false };
             Console.WriteLine($"gpu: {gpu.AdapterName} ({gpu.KindName})");

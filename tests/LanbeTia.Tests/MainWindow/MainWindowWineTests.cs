@@ -29,6 +29,8 @@ public class MainWindowWineTests
             for (var until = DateTime.UtcNow.AddMinutes(10); DateTime.UtcNow < until && !run.HasExited && !windows.Contains("\"SolreLix "); Thread.Sleep(2000))
                 windows = Windows(run.Id);
             Assert.True(windows.Contains("\"SolreLix "), $"no main window; exited={run.HasExited}\n{windows}\n{(run.HasExited ? log.Result : "")}");
+            // The assistant's setup script, which the AI assistant button sends a new user to, ships beside the exe.
+            Assert.True(File.Exists(Path.Combine(app, "agent", "scripts", "Setup-SolreLixAgent.ps1")));
         }
         finally
         {
