@@ -67,7 +67,7 @@ public partial class MainForm
 
     string? Selected => _games.SelectedItem as string;
 
-    // The one place the live session (step 9, issue 10) wires in: the Start/Stop buttons and the
+    // The one place the live session wires in: the Start/Stop buttons and the
     // assistant's start_solrelix/stop_solrelix tools all come here. The game's profile is
     // _store.Profiles[GameProfiles.NormalizeKey(exe)], the output mode _store.OutputMode.
     (bool ok, string message) StartLive(string exe)

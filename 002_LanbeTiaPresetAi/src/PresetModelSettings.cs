@@ -3,7 +3,7 @@ namespace LanbeTia.PresetAi;
 
 public enum PresetPolicyKind
 {
-    /// <summary>Model fields only fill what the player's words left empty (001's Hybrid, PresetMerge.Hybrid).</summary>
+    /// <summary>Model fields only fill what the player's words left empty (the program's PresetMerge.Hybrid).</summary>
     Hybrid,
     /// <summary>Validated model fields may override this turn's parsed ones.</summary>
     MergeOrModel,
@@ -11,7 +11,7 @@ public enum PresetPolicyKind
 
 public enum PresetModelKind
 {
-    /// <summary>preset_assistant_v1.onnx, the model 001's PresetAssistant loads.</summary>
+    /// <summary>preset_assistant_v1.onnx, the model the program's PresetAssistant loads.</summary>
     V1,
     G14,
     Beta7,

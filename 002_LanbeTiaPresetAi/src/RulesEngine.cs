@@ -1,5 +1,5 @@
-// The deterministic core: settled features -> slot codes. A port of 001's PresetAssistant Settle/Decide/BaseFps
-// onto this part's KnowledgeBase (bool flags, Series); for the same features both give the same slots.
+// The deterministic core: settled features -> slot codes, by the same Settle/Decide/BaseFps rules as the
+// program's PresetAssistant, over this library's KnowledgeBase (bool flags, Series): the same features give the same slots.
 namespace LanbeTia.PresetAi;
 
 public static class RulesEngine
