@@ -93,19 +93,23 @@ public class ToolTests
     public async Task Launch_app_starts_only_allowed_valid_exes(string name, string? pick, string result, string? line)
     {
         var dir = Directory.CreateTempSubdirectory("agent-launch").FullName;
-        foreach (var f in new[] { "Game.exe", "New.exe", "cmd.exe", "run.bat" }) File.WriteAllText(Path.Combine(dir, f), "");
-        var allow = Path.Combine(dir, "allow.json");
-        File.WriteAllText(allow, JsonSerializer.Serialize(new[] { new AllowedApp("Game", Path.Combine(dir, "Game.exe")) }));
-        var p = new Prompts(pick: pick is null ? null : Path.Combine(dir, pick));
-        var started = new List<string>();
-        var reg = new ToolRegistry(p).Add(new LaunchAppTool(new LaunchAllowlist(allow), p, s => { started.Add(s); return null; }));
+        try
+        {
+            foreach (var f in new[] { "Game.exe", "New.exe", "cmd.exe", "run.bat" }) File.WriteAllText(Path.Combine(dir, f), "");
+            var allow = Path.Combine(dir, "allow.json");
+            File.WriteAllText(allow, JsonSerializer.Serialize(new[] { new AllowedApp("Game", Path.Combine(dir, "Game.exe")) }));
+            var p = new Prompts(pick: pick is null ? null : Path.Combine(dir, pick));
+            var started = new List<string>();
+            var reg = new ToolRegistry(p).Add(new LaunchAppTool(new LaunchAllowlist(allow), p, s => { started.Add(s); return null; }));
 
-        var r = await reg.InvokeAsync(new ToolCall("c", "launch_app", $"{{\"name\":\"{name}\"}}"), default);
+            var r = await reg.InvokeAsync(new ToolCall("c", "launch_app", $"{{\"name\":\"{name}\"}}"), default);
 
-        Assert.StartsWith(result, r.Text);
-        Assert.Equal(r.Ok ? [Path.Combine(dir, name + ".exe")] : [], started);
-        Assert.Equal(line, p.Asked.SingleOrDefault()?.Lines[^1]);
-        // A newly picked program is remembered only once it really ran.
-        Assert.Equal(r.Ok ? 1 : 0, new LaunchAllowlist(allow).Apps.Count(a => a.Path == Path.Combine(dir, name + ".exe")));
+            Assert.StartsWith(result, r.Text);
+            Assert.Equal(r.Ok ? [Path.Combine(dir, name + ".exe")] : [], started);
+            Assert.Equal(line, p.Asked.SingleOrDefault()?.Lines[^1]);
+            // A newly picked program is remembered only once it really ran.
+            Assert.Equal(r.Ok ? 1 : 0, new LaunchAllowlist(allow).Apps.Count(a => a.Path == Path.Combine(dir, name + ".exe")));
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }

@@ -72,7 +72,7 @@ public class GpuFgTests
         double bilinear = 0;
         for (int i = 0; i < n; i++)
         {
-            byte[] half = Box2(native[i], w, h);
+            byte[] half = WineRun.Half(native[i], w, h);
             WineRun.WritePng(Path.Combine(low, $"f{i:D3}.png"), w / 2, h / 2, half);
             bilinear += ScoreHelpers.PsnrRgb8(Bilinear2(half, w / 2, h / 2), native[i]) / n;
         }
@@ -82,20 +82,6 @@ public class GpuFgTests
         Assert.True(code == 0, output);
         double got = double.Parse(WineRun.Summary(outDir, "mean_psnr"), CultureInfo.InvariantCulture);
         Assert.True(got > bilinear, $"{backend}: {got:F2} dB, bilinear {bilinear:F2} dB");
-    }
-
-    // 2×2 box average: the low-res frames a renderer at half resolution would give.
-    static byte[] Box2(byte[] s, int w, int h)
-    {
-        var d = new byte[w / 2 * (h / 2) * 3];
-        for (int y = 0; y < h / 2; y++)
-            for (int x = 0; x < w / 2; x++)
-                for (int c = 0; c < 3; c++)
-                {
-                    int i = (2 * y * w + 2 * x) * 3 + c;
-                    d[(y * (w / 2) + x) * 3 + c] = (byte)((s[i] + s[i + 3] + s[i + w * 3] + s[i + w * 3 + 3] + 2) / 4);
-                }
-        return d;
     }
 
     // Bilinear 2× with pixel centres at +0.5 and clamped edges, as a texture sampler does it.

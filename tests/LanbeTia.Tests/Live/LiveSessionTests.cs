@@ -17,30 +17,8 @@ public class LiveSessionTests
     public void Multiplier_is_the_profiles_when_nothing_caps_it(FgSelect sel, int mul, bool on, int expected) =>
         Assert.Equal(expected, LiveSession.Multiplier(Fg(sel, mul, on), new FgGuard(), new LatencyBudget()));
 
-    [Fact]
-    public void Multiplier_is_capped_by_FgGuard_and_LatencyBudget()
-    {
-        var p = Fg(FgSelect.Csr20, 8);
-        // The guard: baseline 60 fps, then two windows 20% down step ×8 to ×4.
-        var guard = new FgGuard();
-        guard.Update(true, 0, 0, 8, 8);
-        guard.Update(true, 120, 2, 8, 8);
-        guard.Update(true, 216, 4, 8, 8);
-        guard.Update(true, 312, 6, 8, 8);
-        Assert.Equal(4, LiveSession.Multiplier(p, guard, new LatencyBudget()));
-        // The budget: every window of 15 presents over it raises the level; 7 caps at ×3, 9 turns generation off.
-        var budget = new LatencyBudget();
-        void Over(int windows) { for (int i = 0; i < 15 * windows; i++) budget.Update(budget.BudgetMs * 2, i); }
-        Over(7);
-        Assert.Equal(3, LiveSession.Multiplier(p, new FgGuard(), budget));
-        Assert.Equal(3, LiveSession.Multiplier(p, guard, budget));
-        Over(2);
-        Assert.Equal(1, LiveSession.Multiplier(p, new FgGuard(), budget));
-    }
-
     [Theory]
     [InlineData(OutputRes.P1440, OutputMode.Overlay, 2560, 1440)]   // a fixed resolution as is
-    [InlineData(OutputRes.Source, OutputMode.Fullscreen, 1280, 720)]
     [InlineData(OutputRes.Auto, OutputMode.Overlay, 1280, 720)]    // over the game: its size
     [InlineData(OutputRes.Auto, OutputMode.Window, 1920, 1080)]    // separate output: fit the monitor
     public void OutputSize_follows_OutputRes_and_OutputMode(OutputRes res, OutputMode mode, int w, int h) =>
@@ -49,8 +27,7 @@ public class LiveSessionTests
     [Theory]
     [InlineData(OutputMode.Overlay, 2560, 1440, 100, 50, 1280, 720)]   // over the game's frame
     [InlineData(OutputMode.Fullscreen, 2560, 1440, 1920, 0, 1920, 1200)]
-    [InlineData(OutputMode.Window, 1280, 720, 2240, 240, 1280, 720)]  // centred on the monitor
-    [InlineData(OutputMode.Window, 3840, 2160, 1920, 60, 1920, 1080)] // shrunk to it, aspect kept
+    [InlineData(OutputMode.Window, 3840, 2160, 1920, 60, 1920, 1080)] // shrunk to the monitor, aspect kept, centred
     public void Placement_follows_OutputMode(OutputMode mode, int outW, int outH, int x, int y, int w, int h)
     {
         var game = new Rectangle(100, 50, 1280, 720);

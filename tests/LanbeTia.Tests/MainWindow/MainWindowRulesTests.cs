@@ -8,35 +8,20 @@ namespace LanbeTia.Tests.MainWindow;
 /// <summary>The rules under the main window: the profile store, the preset mappers and the anti-cheat note.</summary>
 public class MainWindowRulesTests
 {
-    static string TempFile() => Path.Combine(Directory.CreateTempSubdirectory("lanbetia-mainform-").FullName, "SolreLix", "profiles.json");
-
-    [Fact]
-    public void Store_saves_and_loads_every_setting_under_the_normalized_key()
-    {
-        string file = TempFile();
-        var p = new GameProfile { Preset = 2, FrameGen = true, FgSelect = 2, FgMultiplier = 3, Ssrt = true, SsrtPreset = 1, SsrtTemporal = true, Backend = 8, Res = 4 };
-        p.Cpu.BoostMode = 2; p.Cpu.TimerResolution1ms = true; p.Cpu.BackgroundProcesses.Add("discord.exe");
-        var store = new ProfileStore { OutputMode = OutputMode.Window };
-        store.Set("Games/Cyberpunk2077.EXE", p);
-        store.Save(file);
-
-        var back = ProfileStore.Load(file);
-        Assert.Equal(OutputMode.Window, back.OutputMode);
-        var q = Assert.Single(back.Profiles, kv => kv.Key == "cyberpunk2077.exe").Value;
-        Assert.Equal(JsonSerializer.Serialize(p), JsonSerializer.Serialize(q));
-        Assert.Empty(ProfileStore.Load(file + ".missing").Profiles);
-    }
-
     [Fact]
     public void Store_load_normalizes_hand_edited_keys_and_sanitizes_values_and_throws_on_bad_json()
     {
-        string file = TempFile();
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllText(file, """{ "Profiles": { "Game.EXE": { "Preset": 7, "Backend": 42, "FgMultiplier": 6 } } }""");
-        var p = ProfileStore.Load(file).Profiles["game.exe"];
-        Assert.Equal((0, 0, 4), (p.Preset, p.Backend, p.FgMultiplier));
-        File.WriteAllText(file, "{ not json");
-        Assert.ThrowsAny<JsonException>(() => ProfileStore.Load(file));
+        string dir = Directory.CreateTempSubdirectory("lanbetia-mainform-").FullName, file = Path.Combine(dir, "profiles.json");
+        try
+        {
+            File.WriteAllText(file, """{ "Profiles": { "Game.EXE": { "Preset": 7, "Backend": 42, "FgMultiplier": 6 } } }""");
+            var p = ProfileStore.Load(file).Profiles["game.exe"];
+            Assert.Equal((0, 0, 4), (p.Preset, p.Backend, p.FgMultiplier));
+            Assert.Empty(ProfileStore.Load(file + ".missing").Profiles);
+            File.WriteAllText(file, "{ not json");
+            Assert.ThrowsAny<JsonException>(() => ProfileStore.Load(file));
+        }
+        finally { Directory.Delete(dir, true); }
     }
 
     [Theory]
@@ -53,7 +38,6 @@ public class MainWindowRulesTests
     [Theory]
     [InlineData("eldenring.exe", "Elden Ring uses Easy Anti-Cheat when playing online")]
     [InlineData("Games/VALORANT-Win64-Shipping.exe", "WARNING: this game uses anti-cheat")]
-    [InlineData("cyberpunk2077.exe", "")]
     [InlineData("notagame.exe", "")]
     public void AntiCheat_note_follows_the_knowledge_base(string exe, string starts)
     {

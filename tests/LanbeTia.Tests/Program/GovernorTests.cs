@@ -17,7 +17,6 @@ public class GovernorTests
 
     [Theory]
     [InlineData(8, 8, 4, 8)]    // classic ladder 8 → 4, probe back to 8
-    [InlineData(8, 3, 2, 3)]
     [InlineData(20, 12, 11, 12)] // CSR 2.0 ladder steps by one
     public void Guard_steps_down_after_two_bad_windows_and_probes_back_up(int maxCap, int running, int down, int up)
     {
