@@ -10,38 +10,19 @@ namespace LanbeTia.Tests.GpuFg;
 [Collection(WineRun.Collection)]
 public class GpuFgTests
 {
-    const int Pan = 3, PanY = 1;
-
-    static byte[][] Draw(string dir, int w, int h, int n)
-    {
-        Directory.CreateDirectory(dir);
-        var frames = new byte[n][];
-        for (int i = 0; i < n; i++)
-            WineRun.WritePng(Path.Combine(dir, $"f{i:D3}.png"), w, h, frames[i] = WineRun.Panning(w, h, i, Pan, PanY));
-        return frames;
-    }
-
     [Theory]
     [InlineData("csr2")]
     [InlineData("csrai")]
     public void OfflineFg_GeneratedFramesBeatTheBlendOfTheirNeighbours(string mode)
     {
         string dir = WineRun.NewDir("fg-" + mode), inDir = Path.Combine(dir, "in"), outDir = Path.Combine(dir, "out");
-        byte[][] frames = Draw(inDir, 128, 96, 13);
+        byte[][] frames = WineRun.DrawPanning(inDir, 128, 96, 13);
 
         var (code, output) = WineRun.Run("--offline-fg", inDir, outDir, "--mode", mode, "--score");
 
         Assert.True(code == 0, output);
         Assert.Equal("false", WineRun.Summary(outDir, "csrai_fallback"));
-        var rows = File.ReadLines(Path.Combine(outDir, "score.csv")).Skip(1).Select(l => l.Split(',')).ToList();
-        Assert.Equal(6, rows.Count);
-        foreach (string[] r in rows)
-        {
-            int i = int.Parse(r[0], CultureInfo.InvariantCulture);
-            byte[] blend = frames[i - 1].Zip(frames[i + 1], (a, b) => (byte)((a + b + 1) / 2)).ToArray();
-            double got = double.Parse(r[3], CultureInfo.InvariantCulture), baseline = ScoreHelpers.PsnrRgb8(blend, frames[i]);
-            Assert.True(got > baseline + 1, $"frame {i}: {got:F2} dB, blend {baseline:F2} dB");
-        }
+        WineRun.AssertScoresBeatTheBlend(outDir, frames, 1);
     }
 
     [Fact]
@@ -51,7 +32,7 @@ public class GpuFgTests
         Directory.CreateDirectory(inDir);
         // From frame 7 on, the pan jumps 110 frames ahead: the real pair (6, 8) spans a cut.
         for (int i = 0; i < 13; i++)
-            WineRun.WritePng(Path.Combine(inDir, $"f{i:D3}.png"), 128, 96, WineRun.Panning(128, 96, i < 7 ? i : i + 110, Pan, PanY));
+            WineRun.WritePng(Path.Combine(inDir, $"f{i:D3}.png"), 128, 96, WineRun.Panning(128, 96, i < 7 ? i : i + 110, 3, 1));
 
         var (code, output) = WineRun.Run("--offline-fg", inDir, Path.Combine(dir, "out"), "--mode", "csr2", "--dump-flow", dump);
 
@@ -67,7 +48,7 @@ public class GpuFgTests
     {
         const int w = 192, h = 128, n = 8;
         string dir = WineRun.NewDir("up-" + backend), low = Path.Combine(dir, "low"), outDir = Path.Combine(dir, "out");
-        byte[][] native = Draw(Path.Combine(dir, "native"), w, h, n);
+        byte[][] native = WineRun.DrawPanning(Path.Combine(dir, "native"), w, h, n);
         Directory.CreateDirectory(low);
         double bilinear = 0;
         for (int i = 0; i < n; i++)

@@ -101,23 +101,12 @@ public class GpuJobsTests
     public void OfflineFg_classic_in_between_frames_beat_the_blend_of_their_neighbours()
     {
         string dir = WineRun.NewDir("fg-classic"), inDir = Path.Combine(dir, "in"), outDir = Path.Combine(dir, "out");
-        Directory.CreateDirectory(inDir);
-        var frames = new byte[13][];
-        for (int i = 0; i < frames.Length; i++)
-            WineRun.WritePng(Path.Combine(inDir, $"f{i:D3}.png"), 128, 96, frames[i] = WineRun.Panning(128, 96, i, 3, 1));
+        byte[][] frames = WineRun.DrawPanning(inDir, 128, 96, 13);
 
         var (code, output) = WineRun.Run("--offline-fg", inDir, outDir, "--score");
 
         Assert.True(code == 0, output);
         Assert.StartsWith("mode=classic", File.ReadAllText(Path.Combine(outDir, "summary.txt")));
-        var rows = File.ReadLines(Path.Combine(outDir, "score.csv")).Skip(1).Select(l => l.Split(',')).ToList();
-        Assert.Equal(6, rows.Count);
-        foreach (string[] r in rows)
-        {
-            int i = int.Parse(r[0], CultureInfo.InvariantCulture);
-            byte[] blend = frames[i - 1].Zip(frames[i + 1], (a, b) => (byte)((a + b + 1) / 2)).ToArray();
-            double got = double.Parse(r[3], CultureInfo.InvariantCulture), baseline = ScoreHelpers.PsnrRgb8(blend, frames[i]);
-            Assert.True(got > baseline, $"frame {i}: {got:F2} dB, blend {baseline:F2} dB");
-        }
+        WineRun.AssertScoresBeatTheBlend(outDir, frames, 0);
     }
 }

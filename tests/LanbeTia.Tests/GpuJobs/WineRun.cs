@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -161,6 +162,32 @@ internal static class WineRun
                 rgb[i + 2] = Clamp(hud ? (border ? 250 : 60) : 200 - v * 0.6);
             }
         return rgb;
+    }
+
+    /// <summary>n frames of <see cref="Panning"/> at 3×1 px a frame, written as f000.png… into dir (made here).</summary>
+    public static byte[][] DrawPanning(string dir, int w, int h, int n)
+    {
+        Directory.CreateDirectory(dir);
+        var frames = new byte[n][];
+        for (int i = 0; i < n; i++) WritePng(Path.Combine(dir, $"f{i:D3}.png"), w, h, frames[i] = Panning(w, h, i, 3, 1));
+        return frames;
+    }
+
+    /// <summary>
+    /// --offline-fg --score's score.csv for 13 drawn frames: each of its 6 generated frames scores more than
+    /// margin dB above the 50/50 blend of the two real frames beside it.
+    /// </summary>
+    public static void AssertScoresBeatTheBlend(string outDir, byte[][] frames, double margin)
+    {
+        var rows = File.ReadLines(Path.Combine(outDir, "score.csv")).Skip(1).Select(l => l.Split(',')).ToList();
+        Assert.Equal(6, rows.Count);
+        foreach (string[] r in rows)
+        {
+            int i = int.Parse(r[0], CultureInfo.InvariantCulture);
+            byte[] blend = frames[i - 1].Zip(frames[i + 1], (a, b) => (byte)((a + b + 1) / 2)).ToArray();
+            double got = double.Parse(r[3], CultureInfo.InvariantCulture), baseline = ScoreHelpers.PsnrRgb8(blend, frames[i]);
+            Assert.True(got > baseline + margin, $"frame {i}: {got:F2} dB, blend {baseline:F2} dB");
+        }
     }
 
     /// <summary>2×2 box average of an RGB8 frame: what a renderer at half resolution would give.</summary>
