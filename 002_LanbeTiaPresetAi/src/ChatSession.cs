@@ -54,9 +54,9 @@ public sealed partial class ChatSession
                    "(e.g. \"Elden Ring on a 3060, 50 fps, want 100\").";
 
         // Only a bare reset returns here. ParseIntents returns the single "reset" intent after
-        // clearing the session, so any other message that matches the reset words still continues
-        // with empty sticky state.
-        if (intents.Count == 1 && intents[0] == "reset")
+        // clearing the session, so a message that matches the reset words and also names a game
+        // or GPU continues with empty sticky state.
+        if (intents.Count == 1 && intents[0] == "reset" && FeatureExtractor.Extract(text) is { Game: null, Gpu: null })
             return "OK, starting over. Which game, and what GPU do you have?";
 
         var c = FeatureExtractor.Extract(text);
@@ -138,9 +138,9 @@ public sealed partial class ChatSession
                 else if (k == "gpu" && gpuish) mv = mf.Gpu;
             }
             if (mv == null) continue;
-            // Game and GPU are compared with _f's own Equals, so a null _f.Game or _f.Gpu throws
-            // here once a value arrives. Res, fps and target use static Equals, which accepts
-            // null, and the int values compare by value after boxing.
+            // Game and GPU are nullable structs, whose own Equals gives false for an empty slot
+            // rather than throwing. Res, fps and target use static Equals, which accepts null, and
+            // the int values compare by value after boxing.
             bool diff = k == "game" ? !_f.Game.Equals(mv) : k == "gpu" ? !_f.Gpu.Equals(mv) : k == "res" ? !Equals(_f.Res, mv) : k == "fps" ? !Equals(_f.Fps, mv) : !Equals(_f.Target, mv);
             if (diff)
             {

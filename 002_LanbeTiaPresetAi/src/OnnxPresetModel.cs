@@ -33,7 +33,7 @@ public sealed class OnnxPresetModel : IDisposable
         {
             var path = Path.Combine(modelsDir, name);
             if (!File.Exists(path)) continue;
-            var opts = new SessionOptions { IntraOpNumThreads = 2, InterOpNumThreads = 1 };
+            using var opts = new SessionOptions { IntraOpNumThreads = 2, InterOpNumThreads = 1 };
             try
             {
                 var session = new InferenceSession(path, opts);

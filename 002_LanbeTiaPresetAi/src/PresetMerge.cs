@@ -19,6 +19,8 @@ public static class PresetMerge
     private static T? Snap<T>(string? v, Dictionary<string, T> tab) where T : struct
     {
         if (v is null or "" or "-") return null;
+        // The tables are keyed in lower case.
+        v = v.ToLowerInvariant();
         if (tab.TryGetValue(v, out var hit)) return hit;
         // A fuzzy match needs a similarity of at least 0.85, so loose guesses from the model give
         // null rather than a wrong entry.
@@ -90,10 +92,10 @@ public static class PresetMerge
 
         f.Laptop = mf.Laptop || kw.Laptop;
         // Non-empty model prefs and asks replace the keyword ones entirely; they are not merged.
+        // The model's asks are those ValidFeats kept in f: only the ones the player's words support.
         if (mf.Prefs.Count == 0) { f.Prefs.Clear(); f.Prefs.UnionWith(kw.Prefs); }
         else { f.Prefs.Clear(); f.Prefs.UnionWith(mf.Prefs); }
         if (mf.Asks.Count == 0) { f.Asks.Clear(); f.Asks.UnionWith(kw.Asks); }
-        else { f.Asks.Clear(); f.Asks.UnionWith(mf.Asks); }
         return f;
     }
 

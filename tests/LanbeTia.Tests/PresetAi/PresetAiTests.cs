@@ -118,5 +118,12 @@ public class PresetAiTests
         Assert.Null(vf.Target);                  // at or below the current fps is no goal
         Assert.True(vf.Laptop);
         Assert.Equal(3, mf.Asks.Count);          // the model's own features are left as they were
+        // Model-first keeps only the asks the words support too.
+        Assert.Equal(new[] { "rt" }, PresetMerge.ModelFirst(new SessionFeatures(), mf, "elden ring on my 4070 laptop, ray tracing please").Asks);
+
+        // Names snap whatever their case.
+        var upper = ModelFeatureParser.Mfeats("g=EldenRing.exe;gpu=RTX 4090");
+        Assert.Equal("Elden Ring", upper.Game!.Value.Name);
+        Assert.Equal("RTX 4090", upper.Gpu!.Value.Name);
     }
 }
