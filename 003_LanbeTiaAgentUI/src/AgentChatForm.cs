@@ -13,6 +13,7 @@ public sealed class AgentChatForm : Form
     private readonly Func<Task<AgentLoop>> _start;
     private AgentLoop? _agent;
     private CancellationTokenSource? _cts;
+    private Font? _bold;
 
     private readonly RichTextBox _log = new() { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None, DetectUrls = true };
     private readonly ListView _toolsView = new()
@@ -51,6 +52,8 @@ public sealed class AgentChatForm : Form
 
         _send.Click += async (_, _) => await SendAsync();
         _stop.Click += (_, _) => _cts?.Cancel();
+        // The speaker labels' bold font is made once and released with the window.
+        Disposed += (_, _) => _bold?.Dispose();
         // Clears the transcript and the tool list together with the assistant's state, so what is
         // shown matches the fresh conversation.
         _new.Click += (_, _) =>
@@ -182,7 +185,7 @@ public sealed class AgentChatForm : Form
     {
         if (who is not null)
         {
-            _log.SelectionFont = new Font(_log.Font, FontStyle.Bold);
+            _log.SelectionFont = _bold ??= new Font(_log.Font, FontStyle.Bold);
             _log.AppendText(who + ": ");
             // Resets the selection font so the text appended after the label is not bold.
             _log.SelectionFont = _log.Font;
@@ -193,6 +196,8 @@ public sealed class AgentChatForm : Form
     private void SetBusy(bool b)
     {
         _send.Enabled = !b;
+        // New chat waits for the running turn to end, so the reset never races it.
+        _new.Enabled = !b;
         _stop.Enabled = b && _cts is not null;
     }
 
