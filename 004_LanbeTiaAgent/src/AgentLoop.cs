@@ -91,9 +91,9 @@ public sealed class AgentLoop
             }
             if (Budget.Exhausted) { emit(new AgentNotice("Session token budget reached.")); break; }
         }
-        // step reaches MaxSteps only if no break happened.
+        // step reaches MaxSteps only if no break happened; then MaxSteps steps ran, not step + 1.
         if (step >= MaxSteps) emit(new AgentNotice($"Stopped after {MaxSteps} steps."));
-        emit(new TurnDone(final, step + 1));
+        emit(new TurnDone(final, Math.Min(step + 1, MaxSteps)));
     }
 
     // ----- fold older turns into one note when the window fills -------------

@@ -25,7 +25,7 @@ public sealed record ModelSpec(
     {
         KvCacheType.F16  => 2.0,
         KvCacheType.Q8_0 => 8.5 / 8,
-        _                => 4.5 / 8,   // Q4_0 and Q4_1 are both 4.5 bits/value
+        _                => 4.5 / 8,   // Q4_0
     };
 
     /// <summary>

@@ -17,14 +17,14 @@ public static partial class ToolCallParser
     {
         var calls = new List<ToolCall>();
         int k = 0;
-        // A block that fails to parse, is not an object or has no name is returned unchanged and
-        // stays in the content.
+        // A block that fails to parse, is not an object or has no string name is returned
+        // unchanged and stays in the content.
         var cleaned = Block().Replace(content, m =>
         {
             try
             {
                 if (JsonNode.Parse(m.Groups[1].Value) is not JsonObject o) return m.Value;
-                string? name = o["name"]?.GetValue<string>();
+                string? name = o["name"] is JsonValue nv && nv.TryGetValue<string>(out var n) ? n : null;
                 if (string.IsNullOrEmpty(name)) return m.Value;
                 var argsNode = o["arguments"];
                 // Arguments sent as a JSON string are unwrapped and normalized; an object or other

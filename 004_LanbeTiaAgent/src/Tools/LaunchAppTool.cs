@@ -109,7 +109,7 @@ public sealed class LaunchAppTool(LaunchAllowlist list, IUserPicker picker, Func
 
         // No arguments are passed and the shell is not used; the working directory is the exe's
         // own folder, which a program that loads files relative to itself relies on.
-        var proc = (starter ?? (p => Process.Start(new ProcessStartInfo(p) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(p)! })))(app.Path);
+        using var proc = (starter ?? (p => Process.Start(new ProcessStartInfo(p) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(p)! })))(app.Path);
         // A null process still counts as started, with the pid left out.
         return Task.FromResult(ToolResult.Success(proc == null ? $"Started {app.Name}." : $"Started {app.Name} (pid {proc.Id})."));
     }

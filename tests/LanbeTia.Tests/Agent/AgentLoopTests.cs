@@ -57,6 +57,19 @@ public class AgentLoopTests
     }
 
     [Fact]
+    public async Task Inline_block_whose_name_is_not_a_string_stays_text()
+    {
+        const string block = """<tool_call>{"name":5,"arguments":{}}</tool_call>""";
+        var (loop, _, ev) = Make(_ => FakeNet.Sse(
+            """{"choices":[{"delta":{"content":"<tool_call>{\"name\":5,\"arguments\":{}}</tool_call>"}}]}"""), new(), new());
+
+        await loop.RunTurnAsync("go", ev.Add, default);
+
+        Assert.Empty(ev.OfType<ToolStarted>());
+        Assert.Equal(new TurnDone(block, 1), ev.Last());
+    }
+
+    [Fact]
     public async Task Budget_counts_usage_or_estimates_and_refuses_when_spent()
     {
         var b = new TokenBudget(4096, sessionLimit: 50);
