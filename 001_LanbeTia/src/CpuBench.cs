@@ -53,9 +53,9 @@ public static class CpuBench
     {
         // With no positive baseline the change is reported as 0% rather than dividing by zero.
         var delta = before > 0 ? (after - before) / before * 100.0 : 0.0;
-        // Changes within ±0.05% are shown as "+0%", so a tiny negative delta never prints as
-        // "-0%".
-        var drift = delta > 0.05 ? $"+{delta:0}%" : (delta < -0.05 ? $"{delta:0}%" : "+0%");
+        // Changes within ±0.5% round to zero and are shown as "+0%", so a tiny negative delta
+        // never prints as "-0%".
+        var drift = delta > 0.5 ? $"+{delta:0}%" : (delta < -0.5 ? $"{delta:0}%" : "+0%");
         return $"Before: {before:0} · After: {after:0} ({drift})";
     }
 

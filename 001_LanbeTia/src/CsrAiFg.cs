@@ -47,7 +47,9 @@ public sealed class CsrAiFg : IDisposable
     CsrAiFeat? _b0, _b1;
     CsrAiFeat? _netB;
     CsrAiFeat? _msbS;
-    Tex? _out;
+    // One internal output per step of GenerateMulti (n is at most 20), so frames returned without
+    // caller destinations stay distinct.
+    readonly Tex?[] _out = new Tex?[19];
     int _qw, _qh, _hw, _hh;
 
     /// Net A and MSB features are built once per frame pair and reused for every step.
@@ -84,7 +86,11 @@ public sealed class CsrAiFg : IDisposable
             }
         }
         if (!File.Exists(WeightsPath))
+        {
+            // A throwing constructor is never disposed, so what it made so far is released here.
+            Dispose();
             throw new InvalidOperationException("CSR Flux model files are not installed.");
+        }
         // Weights are loaded only when shaders exist; pack-only mode never touches the model file.
         InitWeights();
     }
@@ -132,6 +138,8 @@ public sealed class CsrAiFg : IDisposable
         var data = all.ToArray();
         // Structured buffer with a 4-byte (float) stride; ByteWidth is rounded up to 16 bytes.
         int wBytes = System.Math.Max(16, (data.Length * 4 + 15) & ~15);
+        // The upload copies the whole buffer, so the array is padded to its size.
+        System.Array.Resize(ref data, wBytes / 4);
         _wBuf = _g.Device.CreateBuffer(new BufferDescription
         {
             ByteWidth = (uint)wBytes,
@@ -208,7 +216,7 @@ public sealed class CsrAiFg : IDisposable
     /// Net A + MSB are shared; only pack B, net B, and compose vary per step.
     /// dests[k] is the optional caller-owned destination for the k-th interpolated frame — when
     /// non-null the result is written there in place; a null or undersized array falls back
-    /// to the internal _out texture.
+    /// to the internal _out texture of that step.
     public Tex[] GenerateMulti(FgV2 v2, Tex prevOutput, Tex currOutput, int n, Tex?[]? dests)
     {
         // n is clamped to 2..20, so at least one and at most 19 frames come out, at t = k/n.
@@ -221,7 +229,7 @@ public sealed class CsrAiFg : IDisposable
             if (dests != null && k < dests.Length && dests[k] is Tex d)
                 results[k] = d;
             else
-                results[k] = EnsureOut(prevOutput.Width, prevOutput.Height);
+                results[k] = EnsureOut(prevOutput.Width, prevOutput.Height, k);
             GenerateInto(v2, prevOutput, currOutput, t, results[k]);
         }
         return results;
@@ -342,12 +350,11 @@ public sealed class CsrAiFg : IDisposable
         _hw = hw; _hh = hh;
     }
 
-    Tex EnsureOut(int w, int h)
+    Tex EnsureOut(int w, int h, int k = 0)
     {
-        if (_out != null && _out.Width == w && _out.Height == h) return _out;
-        _out?.Dispose();
-        _out = new Tex(_g.Device, w, h, Format.R8G8B8A8_UNorm, true, false);
-        return _out;
+        if (_out[k] is Tex o && o.Width == w && o.Height == h) return o;
+        _out[k]?.Dispose();
+        return _out[k] = new Tex(_g.Device, w, h, Format.R8G8B8A8_UNorm, true, false);
     }
 
     unsafe void SetParams(in CsrAiParams p)
@@ -391,7 +398,8 @@ public sealed class CsrAiFg : IDisposable
 
     public void Dispose()
     {
-        _pack?.Dispose(); _a0?.Dispose(); _a1?.Dispose(); _packB?.Dispose(); _b0?.Dispose(); _b1?.Dispose(); _msbS?.Dispose(); _out?.Dispose();
+        _pack?.Dispose(); _a0?.Dispose(); _a1?.Dispose(); _packB?.Dispose(); _b0?.Dispose(); _b1?.Dispose(); _msbS?.Dispose();
+        foreach (var o in _out) o?.Dispose();
         _wSrv?.Dispose(); _wBuf?.Dispose();
         _cb.Dispose();
         foreach (var s in _cs.Values) s.Dispose();

@@ -107,6 +107,8 @@ public sealed class CsrAiUpscale : IDisposable {
         // Rounds the byte size up to a multiple of 16 with at least 16. For example, 10 floats are
         // 40 bytes and give 48, and no floats gives 16.
         int bytes = Math.Max(16, data.Length * 4 + 15 & ~15);
+        // The upload copies the whole buffer, so the array is padded to its size.
+        Array.Resize(ref data, bytes / 4);
         _wBuf = _g.Device.CreateBuffer(new BufferDescription {
             ByteWidth = (uint)bytes, BindFlags = BindFlags.ShaderResource, MiscFlags = ResourceOptionFlags.BufferStructured, StructureByteStride = 4 });
         _g.Context.UpdateSubresource<float>(data, _wBuf);

@@ -29,6 +29,7 @@ sealed class CursorOverlay : IDisposable
 
     const int CursorShowing = 1;
     const int DiNormal = 3;
+    const int DiMask = 1;
     const uint BiRgb = 0u;
 
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetCursorInfo")]
@@ -155,6 +156,17 @@ sealed class CursorOverlay : IDisposable
             // DrawIconEx resolves colour-vs-mask classification itself.
             // DI_NORMAL: image + mask.
             DrawIconEx(hdc, 0, 0, hcursor, w, h, 0, nint.Zero, DiNormal);
+            // A cursor without alpha (monochrome, or colour without an alpha channel such as the
+            // I-beam) leaves every alpha byte 0. Its AND mask, drawn alone (SRCCOPY), is white
+            // where the cursor is transparent; the other pixels, and inverting ones, become opaque.
+            var px = new Span<uint>((void*)bits, w * h);
+            if (px.IndexOfAnyExceptInRange(0u, 0x00FFFFFFu) < 0)
+            {
+                uint[] color = px.ToArray();
+                DrawIconEx(hdc, 0, 0, hcursor, w, h, 0, nint.Zero, DiMask);
+                for (int i = 0; i < color.Length; i++)
+                    px[i] = color[i] | ((px[i] & 0xFFFFFFu) == 0 || color[i] != 0 ? 0xFF000000u : 0u);
+            }
 
             EnsureTex(w, h);
             // WriteDiscard leaves prior contents undefined, so every one of the h rows must be

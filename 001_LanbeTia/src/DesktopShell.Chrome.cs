@@ -167,8 +167,9 @@ public sealed class SettingRow : TableLayoutPanel
         tb.Enter += (_, _) => frame.BackColor = Theme.Text;
         tb.Leave += (_, _) => frame.BackColor = Theme.Rule;
         frame.Controls.Add(tb);
-        // Multiline boxes stay at least four lines tall even when the frame is shorter.
-        frame.Resize += (_, _) => { if (tb.Multiline) tb.Height = Math.Max(tb.Font.Height * 4, frame.ClientSize.Height); };
+        // Multiline boxes stay at least four lines tall: the frame grows when it is shorter, since
+        // the fill-docked box takes the frame's height.
+        frame.Resize += (_, _) => { if (tb.Multiline) frame.Height = Math.Max(tb.Font.Height * 4 + frame.Padding.Vertical, frame.Height); };
         return frame;
     }
 }

@@ -38,9 +38,10 @@ internal sealed class FgV2IGpu : IDisposable
     Vortice.Direct3D11.ID3D11Texture2D? _uploadTv;      // main-device staging the tv rows are written into, then copied to the overlay target
     /// <summary>
     /// _slot is the ring slot the next TryP8 copies into. _issued counts those copies since the
-    /// last resize. _have turns true once a result has reached _uploadTv.
+    /// last resize. _have turns true once a result has reached _uploadTv. _pendingTv is the ring
+    /// slot of a tv readback whose map failed, tried again on the next call; -1 when none.
     /// </summary>
-    int _w, _h, _slot, _issued;
+    int _w, _h, _slot, _issued, _pendingTv = -1;
     bool _have;
 
     public FgV2IGpu()
@@ -51,9 +52,7 @@ internal sealed class FgV2IGpu : IDisposable
         _lin = _dev.CreateSamplerState(Vortice.Direct3D11.SamplerDescription.LinearClamp);
         _pt = _dev.CreateSamplerState(Vortice.Direct3D11.SamplerDescription.PointClamp);
         // A shader file next to the executable takes priority over the embedded resource.
-        string src = File.Exists(Path.Combine(AppContext.BaseDirectory, "Shaders", "FgV2.hlsl"))
-            ? File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Shaders", "FgV2.hlsl"))
-            : new StreamReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("FgV2.hlsl") ?? throw new InvalidOperationException("FgV2.hlsl is missing.")).ReadToEnd();
+        string src = FgV2.LoadSrc();
         var cache = ShaderCache.GetMany(src, [("FG2_P8Search", "cs_5_0")], "FgV2.hlsl");
         // Cached bytecode is tried first; if creating the shader from it throws, the source is
         // compiled here instead.
@@ -92,7 +91,7 @@ internal sealed class FgV2IGpu : IDisposable
         }
         // A resize restarts the ring and forgets the last result, so the output of the old size is
         // never replayed.
-        _slot = 0; _issued = 0; _have = false;
+        _slot = 0; _issued = 0; _have = false; _pendingTv = -1;
     }
 
     public void BindMain(Vortice.Direct3D11.ID3D11Device main, int w, int h)
@@ -150,8 +149,9 @@ internal sealed class FgV2IGpu : IDisposable
         main.CopyResource(_mainHist[s], hist.Texture);
         // s is the slot just filled; the ring then advances.
         _slot = (_slot + 1) % Ring; _issued++;
-        // 2) try map the slot copied TWO frames ago (non-blocking, should return at once)
-        int r = (_slot + 1) % Ring;
+        // 2) try map the slot copied TWO frames ago (non-blocking, should return at once): with
+        // three slots that is the one after s, which the next call fills.
+        int r = _slot;
         // The first Ring - 1 calls never read back. After that, a failed DoNotWait map means the
         // copy into slot r is still running on the GPU.
         if (_issued < Ring || main.Map(_mainPrev[r], 0, Vortice.Direct3D11.MapMode.Read, Vortice.Direct3D11.MapFlags.DoNotWait, out _).Failure)
@@ -197,10 +197,14 @@ internal sealed class FgV2IGpu : IDisposable
             _ctx.CSSetUnorderedAccessView(1, null, 0xFFFFFFFF);
             // tv -> readback staging on the iGPU, then map it without waiting
             _ctx.CopyResource(_rdTv[r]!, _tv.Texture);
-            // If the iGPU has not finished, this fails without waiting and the frame falls back to
-            // the previous output. This dispatch's result is then not used.
-            if (_ctx.Map(_rdTv[r]!, 0, Vortice.Direct3D11.MapMode.Read, Vortice.Direct3D11.MapFlags.DoNotWait, out var ptm).Success)
+            // A readback the iGPU had not finished on an earlier call is mapped first, else this
+            // one. If the iGPU has not finished, the map fails without waiting, the slot is kept for
+            // the next call, and the frame falls back to the previous output.
+            int rd = _pendingTv >= 0 ? _pendingTv : r;
+            _pendingTv = rd;
+            if (_ctx.Map(_rdTv[rd]!, 0, Vortice.Direct3D11.MapMode.Read, Vortice.Direct3D11.MapFlags.DoNotWait, out var ptm).Success)
             {
+                _pendingTv = rd == r ? -1 : r;
                 try
                 {
                     // A plain map here can wait while an earlier copy out of _uploadTv is still in
@@ -215,7 +219,7 @@ internal sealed class FgV2IGpu : IDisposable
                     }
                     finally { main.Unmap(_uploadTv!, 0); }
                 }
-                finally { _ctx.Unmap(_rdTv[r]!, 0); }
+                finally { _ctx.Unmap(_rdTv[rd]!, 0); }
                 // 4) main context: copy into the overlay target
                 main.CopyResource(dest.Texture, _uploadTv!);
                 _have = true;

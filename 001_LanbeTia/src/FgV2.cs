@@ -73,6 +73,7 @@ public sealed class FgV2 : IDisposable
     private Tex _mvHalf;
     private ID3D11Texture2D _hudStage;
     private double _hudLastRead;
+    private bool _hudCopyPending;
     private int _inW;
     private int _inH;
     private int _outW;
@@ -146,7 +147,7 @@ public sealed class FgV2 : IDisposable
     public IFlowEstimator Flow { get { EnsureFlow(); return _flow; } }
 
     // --- shader source -----------------------------------------------------------
-    private static string LoadSrc()
+    internal static string LoadSrc()
     {
         string dep = Path.Combine(AppContext.BaseDirectory, "Shaders", "FgV2.hlsl");
         if (File.Exists(dep))
@@ -491,6 +492,7 @@ public sealed class FgV2 : IDisposable
         // The seed goes into _hud, which was just recreated and cleared, so it has to be uploaded
         // again.
         _hudSeeded = false;                         // re-apply the seed after reallocation
+        _hudCopyPending = false;                    // the new staging texture holds no copy yet
         TrySeedHud();
     }
 
@@ -1105,12 +1107,17 @@ public sealed class FgV2 : IDisposable
         {
             return;
         }
-        FgV2Params p = Base(0f, 0f, 0.5f);
-        SetParams(in p);
-        Dispatch("FG2_HudDownsample", 64, 36, new[] { (7, _hud.Srv) }, new[] { (0, _hudLo.Uav) });
-        _ctx.CopyResource(_hudStage, _hudLo.Texture);
+        // The downsample and copy are issued once; later ticks only map that copy until it is done.
+        if (!_hudCopyPending)
+        {
+            FgV2Params p = Base(0f, 0f, 0.5f);
+            SetParams(in p);
+            Dispatch("FG2_HudDownsample", 64, 36, new[] { (7, _hud.Srv) }, new[] { (0, _hudLo.Uav) });
+            _ctx.CopyResource(_hudStage, _hudLo.Texture);
+            _hudCopyPending = true;
+        }
         // DoNotWait keeps the frame from stalling on the GPU; a failed map leaves _hudLastRead
-        // unchanged, so the next frame tries again.
+        // unchanged, so the next frame maps the same copy again.
         if (_ctx.Map(_hudStage, 0, MapMode.Read, MapFlags.DoNotWait, out MappedSubresource m).Failure)
         {
             return; // GPU not done yet — next tick
@@ -1119,6 +1126,7 @@ public sealed class FgV2 : IDisposable
         {
             HudMaskB64 = Convert.ToBase64String(PackHud(m, 64, 36));
             _hudLastRead = now;
+            _hudCopyPending = false;
         }
         finally
         {

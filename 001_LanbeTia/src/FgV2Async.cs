@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Vortice.Direct3D11;
@@ -29,7 +30,9 @@ public sealed class FgV2Async : IDisposable
     // ---- worker ---------------------------------------------------------------
     readonly FgV2 _worker;
     readonly Thread _thread;
-    readonly AutoResetEvent _work = new AutoResetEvent(false);
+    // One release per submitted frame, so the worker runs every frame and signals every fence value
+    // the host waits for.
+    readonly SemaphoreSlim _work = new SemaphoreSlim(0);
     volatile bool _run = true;
     volatile Exception _fail;
 
@@ -39,7 +42,8 @@ public sealed class FgV2Async : IDisposable
     Format _fmt;
     ID3D11Texture2D _colMain, _colWork, _mvMain, _mvWork, _ocMain, _ocWork, _hudMain, _hudWork, _chgMain, _chgWork;
     ID3D11ShaderResourceView _colSrv;
-    int _pw, _ph; float _jx, _jy;
+    // Each frame's fence value, size and jitter, queued by Process and taken in order by the worker.
+    readonly ConcurrentQueue<(ulong V, int W, int H, float Jx, float Jy)> _frames = new();
 
     public FgV2Async(Gpu g, FgV2 host)
     {
@@ -96,6 +100,9 @@ public sealed class FgV2Async : IDisposable
         // Shared textures are rebuilt only when the sizes or format change, or on the first call
         // when _colMain is still null.
         if (inW == _inW && inH == _inH && outW == _outW && outH == _outH && fmt == _fmt && _colMain != null) return;
+        // The worker may still be on an earlier frame with these textures and its FgV2; it is let
+        // finish every queued frame (or fail) before anything is replaced.
+        SpinWait.SpinUntil(() => Interlocked.Read(ref _vOut) >= _vIn || _fail != null);
         // DisposeShared runs before the fields change, so old textures are never paired with new
         // sizes.
         DisposeShared();
@@ -124,7 +131,8 @@ public sealed class FgV2Async : IDisposable
     public Tex Process(ID3D11ShaderResourceView input, int inW, int inH, int outW, int outH, float jx, float jy)
     {
         if (_fail != null) throw _fail;
-        using var col2D = ((ID3D11View)input).Resource.QueryInterface<ID3D11Texture2D>();
+        using var res = ((ID3D11View)input).Resource;
+        using var col2D = res.QueryInterface<ID3D11Texture2D>();
         EnsureShared(inW, inH, outW, outH, col2D.Description.Format);
 
         // 1) Wait for N-1 FIRST and copy N-1's cached output into the host.
@@ -140,14 +148,14 @@ public sealed class FgV2Async : IDisposable
         // 2) Submit N's prep on the MAIN ctx; tiny Flush makes it visible to the
         //    worker. Frame 0: nothing waited.
         _g.Context.CopyResource(_colMain, col2D);
-        _vIn++; _pw = inW; _ph = inH; _jx = jx; _jy = jy;
+        _vIn++; _frames.Enqueue((_vIn, inW, inH, jx, jy));
         // The fence value equals the frame counter: frame 1 signals 1, frame 2 signals 2. The
-        // worker waits for the same value it reads from _vIn.
+        // worker waits for the same value, queued with the frame.
         _ctx1_4.Signal(_fence1Main, _vIn);
         // Signal only reaches the GPU after a flush. Without it the worker's GPU wait could sit on
         // commands still buffered in the main context.
         _g.Context.Flush();
-        _work.Set();
+        _work.Release();
 
         // Frame N returns frame N-1's motion. On the first call _waitOut is 0, so no copy was
         // queued and null is returned.
@@ -160,25 +168,23 @@ public sealed class FgV2Async : IDisposable
     {
         while (_run)
         {
-            // AutoResetEvent: several Set calls before a wake collapse into one pass, which then
-            // processes only the latest _vIn.
-            _work.WaitOne();
+            // One pass per released frame, in order, with that frame's own size and jitter.
+            _work.Wait();
             if (!_run) break;
             try
             {
-                // _vIn is read once so that the wait and the final signal use the same value, even
-                // if Process bumps it during this pass.
-                ulong v = _vIn;
+                _frames.TryDequeue(out var f);
+                ulong v = f.V;
                 _ctx2_4.Wait(_fence1Worker, v);              // reads wait for N's prep
                 _worker.Motion = _host.Motion;
                 _worker.MvGapN = _host.MvGapN;
-                _worker.Process(_colSrv, _pw, _ph, _jx, _jy);
+                _worker.Process(_colSrv, f.W, f.H, f.Jx, f.Jy);
                 _host.EstimatorName = _worker.EstimatorName;
                 _ctx2.CopyResource(_mvWork, _worker.MotionTex.Texture);
                 _ctx2.CopyResource(_ocWork, _worker.OcclTex.Texture);
                 _ctx2.CopyResource(_hudWork, _worker.HudTex.Texture);
                 _ctx2.CopyResource(_chgWork, _worker.ChgTex.Texture);
-                _vOut = v;
+                Interlocked.Exchange(ref _vOut, v);
                 _ctx2_4.Signal(_fence2Worker, v);            // publishes the 4 copies
                 _ctx2.Flush();
             }
@@ -204,7 +210,7 @@ public sealed class FgV2Async : IDisposable
 
     public void Dispose()
     {
-        _run = false; _work.Set();
+        _run = false; _work.Release();
         // Join is bounded to 2 s. Device resources are released afterwards whether or not the
         // thread has exited.
         _thread.Join(2000);

@@ -1036,7 +1036,13 @@ namespace LanbeTia
                     if (_v2.ClassicCand)
                     {
                         // Classic candidates reuse this frame's fast motion when it was already
-                        // written; otherwise the candidate kernels compute it here.
+                        // written; otherwise the candidate kernels compute it here, after this
+                        // frame's luma pyramid is built by the motion encode.
+                        if (!_motionWrote)
+                        {
+                            if (Fast) EncodeMotionFast(input, jx, jy);
+                            else EncodeMotion(input, jx, jy);
+                        }
                         if (!Fast || !_motionWrote || _mvLo == null) RunClassicCandKernels();
                         _v2.SetClassicMv(_mvLo);
                     }
@@ -1104,6 +1110,9 @@ namespace LanbeTia
                     // After a CSR 2.0 upscale failure its history is dropped so a later retry does
                     // not blend stale frames.
                     _csr2.ResetHistory();
+                    // Motion already encoded this frame is encoded again by the fallback; the luma
+                    // ping goes back so it pairs this frame with the previous one, not with itself.
+                    if (_motionWrote) _ping = 1 - _ping;
                     if (Fast) EncodeTemporalFast(input, jx, jy, output);
                     else EncodeTemporal(input, jx, jy, output);
                     motion = LastMotion;

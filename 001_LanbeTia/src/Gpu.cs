@@ -778,6 +778,8 @@ public sealed class Gpu : IDisposable
         Context.CopyResource(staging, t.Texture);
         var mapped = Context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         var outp = new float[t.Width * t.Height];
+        // Halves per pixel, so each pixel's first channel is read whatever the channel count.
+        int n = t.Format switch { Format.R16G16B16A16_Float => 4, Format.R16G16_Float => 2, _ => 1 };
         try
         {
             for (int y = 0; y < t.Height; y++)
@@ -785,7 +787,7 @@ public sealed class Gpu : IDisposable
                 Half* row = (Half*)(mapped.DataPointer + y * (nint)mapped.RowPitch);
                 // Only the first half of each pixel is read, so the texture's first channel must
                 // be 16-bit float.
-                for (int x = 0; x < t.Width; x++) outp[y * t.Width + x] = (float)row[x];
+                for (int x = 0; x < t.Width; x++) outp[y * t.Width + x] = (float)row[x * n];
             }
         }
         finally { Context.Unmap(staging, 0); }

@@ -143,6 +143,7 @@ public sealed class LatencyBudget
 		_win.Clear();
 		_underSince = -1;
 		_hold = HoldBase;
+		_lastDownAt = -1e9;
 		MedianMs = 0;
 	}
 }

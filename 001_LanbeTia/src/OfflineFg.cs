@@ -189,12 +189,8 @@ internal static class OfflineFg
             var timingCsv = Path.Combine(outDir, "timing.csv");
             using var csv = new StreamWriter(timingCsv, append: false, Encoding.UTF8) { AutoFlush = true };
             csv.WriteLine("index,kind,content_time_s,gpu_ms,filename");
-            StreamWriter? scoreCsv = null;
-            if (score)
-            {
-                scoreCsv = new StreamWriter(Path.Combine(outDir, "score.csv"), append: false, Encoding.UTF8) { AutoFlush = true };
-                scoreCsv.WriteLine("index,k,t,psnr,gpu_ms");
-            }
+            using StreamWriter? scoreCsv = score ? new StreamWriter(Path.Combine(outDir, "score.csv"), append: false, Encoding.UTF8) { AutoFlush = true } : null;
+            scoreCsv?.WriteLine("index,k,t,psnr,gpu_ms");
 
             int realCount = 0, genSeq = 0;
             realMsAll.Clear(); realBreak.Clear();

@@ -97,7 +97,7 @@ internal static class OfflineUpscale
             for (int i = 0; i < lowFiles.Length; i++)
             {
                 string file = Path.GetFileName(lowFiles[i])!;
-                var source = gpu.LoadPng(lowFiles[i]);
+                using var source = gpu.LoadPng(lowFiles[i]);
                 byte[] target = LoadPngRgb8(nativeByName[file]);
                 // Sync comes before ProfileBegin so GPU work queued by LoadPng is not counted in
                 // this frame's time.
@@ -111,7 +111,6 @@ internal static class OfflineUpscale
                 // G17 with the invariant culture keeps full precision and a '.' decimal separator,
                 // so commas only ever separate CSV fields.
                 times.WriteLine(string.Join(',', i.ToString(CultureInfo.InvariantCulture), ms.ToString("G17", CultureInfo.InvariantCulture), psnr.ToString("G17", CultureInfo.InvariantCulture), file));
-                source.Dispose();
             }
         }
         var summary = new StringBuilder();

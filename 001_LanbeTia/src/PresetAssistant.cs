@@ -102,13 +102,12 @@ public static class PresetAssistant
 
     static void EnsureKb()
     {
-        // Double-checked load: the first check skips the lock after the KB is loaded. _games is
-        // assigned before the lookup maps, so a second thread can pass the first check while those
-        // maps are still null.
-        if (_games is not null) return;
+        // Double-checked load: the first check skips the lock after the KB is loaded. It tests
+        // _gpuByName, the last table assigned, so a thread that passes it sees every table set.
+        if (_gpuByName is not null) return;
         lock (KbLock)
         {
-            if (_games is not null) return;
+            if (_gpuByName is not null) return;
             var p = Path.Combine(ModelsDir(), "preset_kb.json");
             using var doc = JsonDocument.Parse(File.ReadAllText(p));
             var games = new List<GameEntry>();

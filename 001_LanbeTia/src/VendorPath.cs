@@ -41,6 +41,8 @@ public sealed class VendorPath : IDisposable
         // Upscale and FrameGen share these inputs. A size change from either path recreates both
         // the upscaler and the frame generator.
         if (_color is not null && inW == _inW && inH == _inH) return;
+        // Queued bridge work may still read the old inputs, upscaler and generator.
+        Bridge.Flush();
         _color?.Dispose(); _mv?.Dispose(); _depth?.Dispose();
         _color = Bridge.Shared(inW, inH, Format.R8G8B8A8_UNorm, true);
         _mv = Bridge.Shared(inW, inH, Format.R16G16_Float, true);
@@ -90,6 +92,7 @@ public sealed class VendorPath : IDisposable
         int outW = output.Width, outH = output.Height;
         if (_out is null || _out.Width != outW || _out.Height != outH)
         {
+            Bridge.Flush(); // the last upscale may still write the old output
             _out?.Dispose();
             _out = Bridge.Shared(outW, outH, Format.R16G16B16A16_Float, true);
             _up?.Dispose(); _up = null; // output change = must recreate.
@@ -98,8 +101,8 @@ public sealed class VendorPath : IDisposable
         int inKey = inW * 65536 + inH, outKey = outW * 65536 + outH;
         if (_up is null || _upKind != b || _upIn != inKey || _upOut != outKey)
         {
-            _up?.Dispose(); _up = null;
             Bridge.Flush(); // any residual work in the old instance before it's destroyed
+            _up?.Dispose(); _up = null;
             _up = Create(b, inW, inH, outW, outH);
             _upKind = b; _upIn = inKey; _upOut = outKey; _upReset = true;
         }
@@ -143,6 +146,7 @@ public sealed class VendorPath : IDisposable
         int outW = current.Width, outH = current.Height;
         if (_fgIn is null || _fgIn.Width != outW || _fgIn.Height != outH)
         {
+            Bridge.Flush(); // queued frame generation may still use the old textures and generator
             _fgIn?.Dispose(); _fgOut?.Dispose();
             _fgIn = Bridge.Shared(outW, outH, Format.R8G8B8A8_UNorm, false);
             _fgOut = Bridge.Shared(outW, outH, Format.R8G8B8A8_UNorm, true);
