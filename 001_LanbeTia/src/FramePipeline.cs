@@ -1035,15 +1035,15 @@ namespace LanbeTia
                     _v2.Ensure(inW, inH, outW, outH);
                     if (_v2.ClassicCand)
                     {
-                        // Classic candidates reuse this frame's fast motion when it was already
-                        // written; otherwise the candidate kernels compute it here, after this
-                        // frame's luma pyramid is built by the motion encode.
+                        // The candidate kernels search this frame's luma pyramid, so motion not yet
+                        // encoded this frame is encoded first. They reuse the fast motion when there
+                        // is any; otherwise they compute it here.
                         if (!_motionWrote)
                         {
                             if (Fast) EncodeMotionFast(input, jx, jy);
                             else EncodeMotion(input, jx, jy);
                         }
-                        if (!Fast || !_motionWrote || _mvLo == null) RunClassicCandKernels();
+                        if (!Fast || _mvLo == null) RunClassicCandKernels();
                         _v2.SetClassicMv(_mvLo);
                     }
                     if (UseV2Async && !_v2AsyncFailed)

@@ -385,7 +385,6 @@ internal static class OfflineFg
                 File.WriteAllText(Path.Combine(dumpFlowDir, "manifest.json"), man.ToString());
             }
             foreach (var t in loaded) t?.Dispose();
-            scoreCsv?.Dispose();
             // Capture before fg disposes — must latch fallback state for the summary.
             csraiFallback = fg.CsrAiFgFailed;
             csraiFailReason = fg.CsrAiFgFailReason ?? "";

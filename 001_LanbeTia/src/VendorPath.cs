@@ -154,7 +154,6 @@ public sealed class VendorPath : IDisposable
         }
         if (_fg is null)
         {
-            Bridge.Flush(); // any residual work in the old instance before it's destroyed
             var f = FfxLib.Load("amd_fidelityfx_dx12.dll", out string e) ?? throw new NotSupportedException(e);
             // The generator takes the internal size for motion and depth and the chain output size
             // for color.

@@ -53,13 +53,13 @@ public sealed partial class ChatSession
             return "Hi! I build SolreLix presets. Tell me your game, GPU, and what fps you get vs. want " +
                    "(e.g. \"Elden Ring on a 3060, 50 fps, want 100\").";
 
+        var c = FeatureExtractor.Extract(text);
         // Only a bare reset returns here. ParseIntents returns the single "reset" intent after
         // clearing the session, so a message that matches the reset words and also names a game
         // or GPU continues with empty sticky state.
-        if (intents.Count == 1 && intents[0] == "reset" && FeatureExtractor.Extract(text) is { Game: null, Gpu: null })
+        if (intents.Count == 1 && intents[0] == "reset" && c is { Game: null, Gpu: null })
             return "OK, starting over. Which game, and what GPU do you have?";
 
-        var c = FeatureExtractor.Extract(text);
         // The model is asked for at most 160 (tokens, by the argument) and runs on every turn that
         // is not a greeting or a bare reset. Its output is dropped below when the message is off
         // topic.
