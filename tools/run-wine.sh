@@ -27,14 +27,14 @@ done
 
 if [[ "${LANBETIA_NO_PUBLISH:-}" != 1 || ! -f "$out/LanbeTia.exe" ]]; then
   # Publish logs go to stderr so stdout carries only the program's own output.
-  dotnet publish "$root/001_LanbeTia/LanbeTia.csproj" -c Release -r "$rid" --self-contained \
+  dotnet publish "$root/LanbeTia/LanbeTia.csproj" -c Release -r "$rid" --self-contained \
     -o "$out" --artifacts-path "$out/build" -nologo -v quiet -clp:ErrorsOnly >&2
 fi
 
 # The restore of LanbeTia.csproj fetched the SDK package through its PackageDownload item.
 pkgs="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
 dll="$pkgs/microsoft.windows.sdk.cpp/10.0.26100.9169/c/Redist/D3D/$arch/d3dcompiler_47.dll"
-[[ -f "$dll" ]] || { echo "run-wine: $dll missing (restore 001_LanbeTia/LanbeTia.csproj first)" >&2; exit 1; }
+[[ -f "$dll" ]] || { echo "run-wine: $dll missing (restore LanbeTia/LanbeTia.csproj first)" >&2; exit 1; }
 cp -f "$dll" "$out/"
 
 export WINEPREFIX="${WINEPREFIX:-$out/wineprefix}"

@@ -1,5 +1,5 @@
 // STAND-IN for the Vortice.Direct3D12 package (no registry serves it): the D3D12CreateDevice entry,
-// enums and structs 001_LanbeTia uses, under the names and argument types its files call. Structs
+// enums and structs LanbeTia uses, under the names and argument types its files call. Structs
 // are laid out as d3d12.h has them so they can be handed to the driver as they are.
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;

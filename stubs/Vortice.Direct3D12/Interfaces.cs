@@ -1,5 +1,5 @@
 // STAND-IN for the Vortice.Direct3D12 package (no registry serves it): the D3D12 COM interfaces
-// 001_LanbeTia calls, as SharpGen ComObjects like the rest of Vortice. Each method calls its own
+// LanbeTia calls, as SharpGen ComObjects like the rest of Vortice. Each method calls its own
 // slot of the native vtable. Slots follow d3d12.h's inheritance: IUnknown 0-2, ID3D12Object 3-6
 // (Get/SetPrivateData, SetPrivateDataInterface, SetName), ID3D12DeviceChild 7 (GetDevice),
 // ID3D12Pageable adds none, ID3D12CommandList 8 (GetType); an interface's own methods follow.

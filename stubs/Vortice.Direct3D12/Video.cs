@@ -1,5 +1,5 @@
 // STAND-IN for the Vortice.Direct3D12 package (no registry serves it): the d3d12video.h motion
-// estimation part 001_LanbeTia calls, under its names (Block8x8, one-argument Create* calls). COM
+// estimation part LanbeTia calls, under its names (Block8x8, one-argument Create* calls). COM
 // interfaces call their native vtable slots; structs are laid out as d3d12video.h has them, except
 // those holding interfaces, which are turned into their native form at the call.
 using System.Runtime.InteropServices;
