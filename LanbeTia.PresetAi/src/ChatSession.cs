@@ -18,7 +18,7 @@ public sealed partial class ChatSession
     private readonly PresetPolicyKind _policy;
     private bool _fgOff;
     private SlotDecision? _last;
-    private SessionFeatures _f = new SessionFeatures();
+    private SessionFeatures _features = new SessionFeatures();
 
     public ChatSession(OnnxPresetModel? model = null, PresetPolicyKind? policy = null)
     {
@@ -28,7 +28,7 @@ public sealed partial class ChatSession
 
     public void Reset()
     {
-        _f = new SessionFeatures();
+        _features = new SessionFeatures();
         _fgOff = false;
         _last = null;
     }
@@ -36,20 +36,17 @@ public sealed partial class ChatSession
     public SlotDecision? LastDecision => _last;
 
     public string? LastExe => _last?.Exe;
-    public SessionFeatures Features => _f;
+    public SessionFeatures Features => _features;
     public bool FgOff => _fgOff;
 
-    private const string OffTopic =
-        "I only help with game presets for SolreLix. Tell me a game and your GPU " +
-        "(e.g. \"Cyberpunk on a 3060, want 120 fps\") and I'll build one.";
+    private const string OffTopic = PresetAssistantTexts.OffTopic;
 
     /// Process one user message and return the assistant's reply.
     public string Turn(string text)
     {
         var intents = ParseIntents(text);
-        var coarse = text.ToLowerInvariant();
 
-        if (Greeting().IsMatch(coarse))
+        if (Greeting().IsMatch(text.ToLowerInvariant()))
             return "Hi! I build SolreLix presets. Tell me your game, GPU, and what fps you get vs. want " +
                    "(e.g. \"Elden Ring on a 3060, 50 fps, want 100\").";
 
@@ -63,7 +60,7 @@ public sealed partial class ChatSession
         // The model is asked for at most 160 (tokens, by the argument) and runs on every turn that
         // is not a greeting or a bare reset. Its output is dropped below when the message is off
         // topic.
-        SessionFeatures? mf = _model != null ? ModelFeatureParser.Mfeats(_model.Generate(text, 160)) : null;
+        SessionFeatures? mf = _model != null ? ModelFeatureParser.Parse(_model.Generate(text, 160)) : null;
         bool hasNum = HasNum().IsMatch(text);
 
         var changed = new List<string>();
@@ -99,7 +96,7 @@ public sealed partial class ChatSession
                 object? mv = k == "game" ? vf.Game : k == "gpu" ? vf.Gpu : k == "res" ? vf.Res : k == "fps" ? vf.Fps : vf.Target;
                 // A model game never overrides the session's game unless the player signals a switch
                 // ("switch", "instead", "what about...").
-                if (k == "game" && vf.Game != null && _f.Game != null && c.Game == null && !SwitchCue().IsMatch(text.ToLowerInvariant()))
+                if (k == "game" && vf.Game != null && _features.Game != null && c.Game == null && !SwitchCue().IsMatch(text.ToLowerInvariant()))
                     mv = null;
                 if ((k == "fps" || k == "target") && !hasNum) mv = null;   // digit-gate: needs a digit in this text
                 if (k == "gpu" && !gpuish) mv = null;                // needs a GPU cue in this text
@@ -120,7 +117,7 @@ public sealed partial class ChatSession
             c.Asks.UnionWith(vf.Asks);
             // Setting mf to null means the fill-only loop below sees no model fields, and the
             // game, fps and gpu gates are not applied twice.
-            mf = null; // Merge() consumed --  don't re-apply the unfiltered mf below.
+            mf = null; // the merge above consumed mf; don't re-apply the unfiltered mf below.
         }
 
         // The player's latest words always win; remaining model fields only fill what the parser missed.
@@ -133,7 +130,7 @@ public sealed partial class ChatSession
             {
                 // A model game only fills an empty session. Switching games without a parser hit
                 // needs the merge policy and a switch cue.
-                if (k == "game" && _f.Game == null) mv = mf.Game;
+                if (k == "game" && _features.Game == null) mv = mf.Game;
                 else if ((k == "fps" || k == "target") && hasNum) mv = k == "fps" ? mf.Fps : mf.Target;
                 else if (k == "gpu" && gpuish) mv = mf.Gpu;
             }
@@ -141,16 +138,16 @@ public sealed partial class ChatSession
             // Game and GPU are nullable structs, whose own Equals gives false for an empty slot
             // rather than throwing. Res, fps and target use static Equals, which accepts null, and
             // the int values compare by value after boxing.
-            bool diff = k == "game" ? !_f.Game.Equals(mv) : k == "gpu" ? !_f.Gpu.Equals(mv) : k == "res" ? !Equals(_f.Res, mv) : k == "fps" ? !Equals(_f.Fps, mv) : !Equals(_f.Target, mv);
+            bool diff = k == "game" ? !_features.Game.Equals(mv) : k == "gpu" ? !_features.Gpu.Equals(mv) : k == "res" ? !Equals(_features.Res, mv) : k == "fps" ? !Equals(_features.Fps, mv) : !Equals(_features.Target, mv);
             if (diff)
             {
                 // The casts depend on which slot k names: game is a GameEntry, gpu a GpuEntry, res
                 // a string, and fps and target are ints.
-                if (k == "game") _f.Game = (GameEntry)mv;
-                else if (k == "gpu") _f.Gpu = (GpuEntry)mv;
-                else if (k == "res") _f.Res = (string)mv;
-                else if (k == "fps") _f.Fps = (int)mv;
-                else if (k == "target") _f.Target = (int)mv;
+                if (k == "game") _features.Game = (GameEntry)mv;
+                else if (k == "gpu") _features.Gpu = (GpuEntry)mv;
+                else if (k == "res") _features.Res = (string)mv;
+                else if (k == "fps") _features.Fps = (int)mv;
+                else if (k == "target") _features.Target = (int)mv;
                 // Only real changes are recorded. Repeating the same value gives no "Noted" entry
                 // and can lead to the "didn't catch a change" reply.
                 changed.Add(k);
@@ -158,34 +155,34 @@ public sealed partial class ChatSession
         }
 
         // Laptop is only ever set to true here. It is cleared only by the desktop intent.
-        if (c.Laptop && !_f.Laptop) { _f.Laptop = true; changed.Add("laptop"); }
+        if (c.Laptop && !_features.Laptop) { _features.Laptop = true; changed.Add("laptop"); }
         // Quality and battery exclude each other. Adding one removes the other so the rules never
         // see both.
-        foreach (var pr in c.Prefs.Except(_f.Prefs).ToList()) { _f.Prefs.Add(pr); changed.Add($"pref:{pr}"); if (pr == "quality") _f.Prefs.Remove("battery"); if (pr == "battery") _f.Prefs.Remove("quality"); }
-        foreach (var ak in c.Asks.Except(_f.Asks).ToList()) { _f.Asks.Add(ak); changed.Add($"ask:{ak}"); }
+        foreach (var pr in c.Prefs.Except(_features.Prefs).ToList()) { _features.Prefs.Add(pr); changed.Add($"pref:{pr}"); if (pr == "quality") _features.Prefs.Remove("battery"); if (pr == "battery") _features.Prefs.Remove("quality"); }
+        foreach (var ak in c.Asks.Except(_features.Asks).ToList()) { _features.Asks.Add(ak); changed.Add($"ask:{ak}"); }
 
         // A target at or below the current fps leaves nothing to plan for: drop whichever side did not move this turn.
-        if (_f.Fps is int curP && _f.Target is int tgtP && tgtP <= curP)
+        if (_features.Fps is int curP && _features.Target is int tgtP && tgtP <= curP)
         {
-            if (changed.Contains("fps") && !changed.Contains("target")) _f.Target = null;        // target didn't move with the new fps
-            else if (changed.Contains("target") && !changed.Contains("fps")) _f.Fps = null;      // fps didn't move with the new target
+            if (changed.Contains("fps") && !changed.Contains("target")) _features.Target = null;        // target didn't move with the new fps
+            else if (changed.Contains("target") && !changed.Contains("fps")) _features.Fps = null;      // fps didn't move with the new target
         }
 
         // Intents count as activity. "Turn frame gen off" changes no slot but still gets a full
         // reply.
         if (changed.Count == 0 && intents.Count == 0)
-            return _f.Game != null
+            return _features.Game != null
                 ? "I didn't catch a change there. You can say things like \"what about 4K\", " +
                   "\"make it quieter\", \"turn frame gen off\" or \"actually I have a 4070\"."
                 : OffTopic;
 
-        if (_f.Game is null)
-            return "Got it. Which game is this for?" + (_f.Gpu is null ? " And what GPU do you have?" : "");
+        if (_features.Game is null)
+            return "Got it. Which game is this for?" + (_features.Gpu is null ? " And what GPU do you have?" : "");
 
         // The default GPU goes only into the clone, so the session still reports no GPU and asks
         // again on later turns.
-        bool assumed = _f.Gpu is null;
-        var eff = _f.Clone();
+        bool assumed = _features.Gpu is null;
+        var eff = _features.Clone();
         if (assumed) eff.Gpu = KnowledgeBase.DefaultGpu;
         var settled = RulesEngine.Settle(eff);
         // Settle returning null is answered with the off-topic text and leaves _last unchanged.
@@ -219,13 +216,13 @@ public sealed partial class ChatSession
         if (FgOffIntent().IsMatch(t)) { _fgOff = true; intents.Add("fg_off"); }
         else if (FgOnIntent().IsMatch(t)) { _fgOff = false; intents.Add("fg_on"); }
 
-        // These edit _f directly, before the message is merged. Because they skip the changed
+        // These edit _features directly, before the message is merged. Because they skip the changed
         // list, their reply labels come from the intent names.
-        if (QuietIntent().IsMatch(t)) { _f.Prefs.Remove("quality"); _f.Prefs.Add("battery"); intents.Add("quiet"); }
-        if (QualityIntent().IsMatch(t)) { _f.Prefs.Remove("battery"); _f.Prefs.Add("quality"); intents.Add("quality"); }
-        if (BlurOffIntent().IsMatch(t)) { _f.Prefs.Remove("blur"); intents.Add("blur_off"); }
-        if (LatOffIntent().IsMatch(t)) { _f.Prefs.Remove("latency"); intents.Add("lat_off"); }
-        if (DesktopIntent().IsMatch(t)) { _f.Laptop = false; _f.Prefs.Remove("battery"); intents.Add("desktop"); }
+        if (QuietIntent().IsMatch(t)) { _features.Prefs.Remove("quality"); _features.Prefs.Add("battery"); intents.Add("quiet"); }
+        if (QualityIntent().IsMatch(t)) { _features.Prefs.Remove("battery"); _features.Prefs.Add("quality"); intents.Add("quality"); }
+        if (BlurOffIntent().IsMatch(t)) { _features.Prefs.Remove("blur"); intents.Add("blur_off"); }
+        if (LatOffIntent().IsMatch(t)) { _features.Prefs.Remove("latency"); intents.Add("lat_off"); }
+        if (DesktopIntent().IsMatch(t)) { _features.Laptop = false; _features.Prefs.Remove("battery"); intents.Add("desktop"); }
 
         return intents;
     }
@@ -338,10 +335,10 @@ public sealed partial class ChatSession
             lead.Add(c switch
             {
                 "game" => $"game {game.Name}",
-                "gpu" => $"GPU {(_f.Gpu ?? KnowledgeBase.DefaultGpu).Name}{(_f.Laptop ? " (laptop)" : "")}",
-                "res" => $"resolution {_f.Res}".Replace("4k", "4K", StringComparison.Ordinal),
-                "fps" => $"you're getting ~{_f.Fps} fps",
-                "target" => $"target {_f.Target} fps",
+                "gpu" => $"GPU {(_features.Gpu ?? KnowledgeBase.DefaultGpu).Name}{(_features.Laptop ? " (laptop)" : "")}",
+                "res" => $"resolution {_features.Res}".Replace("4k", "4K", StringComparison.Ordinal),
+                "fps" => $"you're getting ~{_features.Fps} fps",
+                "target" => $"target {_features.Target} fps",
                 "laptop" => "it's a laptop",
                 _ when c.StartsWith("pref:") => PrefHeard(c["pref:".Length..]),
                 "fg_off" => "frame generation off",

@@ -220,8 +220,8 @@ public static class KnowledgeBase
     /// is neither trimmed nor lowercased here; matching relies on the case-insensitive comparer
     /// alone.
     /// </summary>
-    public static GameEntry? FindGame(string? exeLower)
-        => exeLower != null && GameByExe.TryGetValue(exeLower, out var g) ? g : (GameEntry?)null;
+    public static GameEntry? FindGame(string? exe)
+        => exe != null && GameByExe.TryGetValue(exe, out var g) ? g : null;
 
     public static GameEntry? FindGameByAlias(string alias)
     {

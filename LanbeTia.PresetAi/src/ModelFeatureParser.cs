@@ -29,7 +29,7 @@ public static class ModelFeatureParser
     /// <summary>
     /// Unknown or malformed fields become null or empty sets rather than throwing.
     /// </summary>
-    public static SessionFeatures Mfeats(string modelLine)
+    public static SessionFeatures Parse(string modelLine)
     {
         var d = ParseLine(modelLine);
         var f = new SessionFeatures

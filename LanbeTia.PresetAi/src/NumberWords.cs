@@ -27,7 +27,7 @@ public static class NumberWords
             RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     }
 
-    private static (int? val, int used) Two(string[] toks)
+    private static (int? val, int used) ParseUnderHundred(string[] toks)
     {
         if (toks.Length == 0) return (null, 0);
         var t0 = toks[0];
@@ -50,21 +50,20 @@ public static class NumberWords
         { hundred = 100; i = 2; }
         else
         {
-            var (ones, used) = Two(toks);
+            var (ones, used) = ParseUnderHundred(toks);
             if (ones is null) return (null, 0);
             i = used;
             if (ones < 10 && i < toks.Length && toks[i] == "hundred") { hundred = ones * 100; i++; }
             else if (ones < 10 && used == 1 && i < toks.Length && Tens.ContainsKey(toks[i]))
             {
-                var (rest, u) = Two(toks[i..]);
+                var (rest, u) = ParseUnderHundred(toks[i..]);
                 // rest is never null here, because the next token is a tens word.
-                int? final = ones.Value * 100 + rest;
-                return (final, i + u);
+                return (ones.Value * 100 + rest, i + u);
             }
             else return (ones, i);
         }
         if (i < toks.Length && toks[i] == "and") i++;
-        var (tail, u2) = Two(toks[i..]);
+        var (tail, u2) = ParseUnderHundred(toks[i..]);
         if (tail is not null) return ((hundred ?? 0) + tail, i + u2);
         // A trailing "and" with nothing after it is given back, so it stays as a word.
         if (i > 0 && toks[i - 1] == "and") i--;

@@ -12,8 +12,8 @@ public sealed class OnnxPresetModel : IDisposable
     /// <summary>
     /// Each step reruns the full window, so capping it bounds CPU cost per token.
     /// </summary>
-    private const int ContextLimit = 448;
-    private const int EndToken = 97;
+    private const int ContextLimit = GptTokenizer.MaxContext;
+    private const int EndToken = GptTokenizer.NewlineId;
     public PresetModelKind Kind { get; }
 
     private OnnxPresetModel(InferenceSession session, PresetModelKind kind, string inputName)

@@ -99,18 +99,18 @@ public static class DiffLib
             int la = _a.Length, lb = _b.Length;
             // A stack replaces recursion. The order does not matter because the blocks are sorted
             // afterwards.
-            var queue = new Stack<(int, int, int, int)>();
-            queue.Push((0, la, 0, lb));
+            var stack = new Stack<(int, int, int, int)>();
+            stack.Push((0, la, 0, lb));
             var matches = new List<(int, int, int)>();
-            while (queue.Count > 0)
+            while (stack.Count > 0)
             {
-                var (alo, ahi, blo, bhi) = queue.Pop();
+                var (alo, ahi, blo, bhi) = stack.Pop();
                 var (i, j, k) = FindLongestMatch(alo, ahi, blo, bhi);
                 if (k != 0)
                 {
                     matches.Add((i, j, k));
-                    if (alo < i && blo < j) queue.Push((alo, i, blo, j));
-                    if (i + k < ahi && j + k < bhi) queue.Push((i + k, ahi, j + k, bhi));
+                    if (alo < i && blo < j) stack.Push((alo, i, blo, j));
+                    if (i + k < ahi && j + k < bhi) stack.Push((i + k, ahi, j + k, bhi));
                 }
             }
             matches.Sort((x, y) => x.Item1 != y.Item1 ? x.Item1.CompareTo(y.Item1) : x.Item2.CompareTo(y.Item2));
@@ -265,8 +265,7 @@ public static partial class FeatureExtractor
             foreach (string tok in names(it))
             {
                 string tl = Norm(tok);
-                var rx = WordBoundary(tl);
-                var m = rx.Match(t);
+                var m = WordBoundary(tl).Match(t);
                 // The comparison uses the normalized name length, which is also the span length
                 // because the match is a literal.
                 if (m.Success && (best == null || tl.Length > best.End - best.Start))

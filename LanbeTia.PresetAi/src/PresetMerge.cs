@@ -8,13 +8,13 @@ public static class PresetMerge
     /// <summary>
     /// Lowercased keys; when two entries share a key, the last one in the knowledge base wins.
     /// </summary>
-    private static readonly Dictionary<string, GameEntry> Gby = KnowledgeBase.Games
+    private static readonly Dictionary<string, GameEntry> GameByExe = KnowledgeBase.Games
         .GroupBy(g => g.Exe.ToLowerInvariant(), StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Last(), StringComparer.Ordinal);
-    private static readonly Dictionary<string, GpuEntry> Pby = KnowledgeBase.Gpus
+    private static readonly Dictionary<string, GpuEntry> GpuByName = KnowledgeBase.Gpus
         .GroupBy(g => g.Name.ToLowerInvariant(), StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Last(), StringComparer.Ordinal);
 
-    public static GameEntry? SnapGame(string? v) => Snap(v, Gby);
-    public static GpuEntry? SnapGpu(string? v) => Snap(v, Pby);
+    public static GameEntry? SnapGame(string? v) => Snap(v, GameByExe);
+    public static GpuEntry? SnapGpu(string? v) => Snap(v, GpuByName);
 
     private static T? Snap<T>(string? v, Dictionary<string, T> tab) where T : struct
     {
@@ -29,7 +29,7 @@ public static class PresetMerge
     }
 
     // The model may only add asks the user's own words support.
-    public static readonly Dictionary<string, string> AskEvid = new()
+    public static readonly Dictionary<string, string> AskEvidence = new()
     {
         ["fsr1"] = "fsr", ["fsr2"] = "fsr", ["fsr3"] = "fsr", ["fsr4"] = "fsr",
         ["fsr3fg"] = @"fsr|amd", ["xess"] = "xess", ["ssgi"] = "ssgi",
@@ -47,7 +47,7 @@ public static class PresetMerge
             // that text, e.g. "rt" needs "ray" or the word "rt".
             f.Asks.Clear();
             foreach (var a in mf.Asks)
-                if (AskEvid.TryGetValue(a, out var pat) &&
+                if (AskEvidence.TryGetValue(a, out var pat) &&
                     Regex.IsMatch(lower, pat, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                     f.Asks.Add(a);
         }

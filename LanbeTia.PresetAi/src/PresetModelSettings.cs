@@ -20,6 +20,6 @@ public enum PresetModelKind
 public static class PresetModelSettings
 {
     public static PresetModelKind DefaultKind { get; set; } = PresetModelKind.V1;
-    // Fill-only, as 001 does: explicit text always wins over the model.
+    // Fill-only, as the program's PresetAssistant does: explicit text always wins over the model.
     public static PresetPolicyKind DefaultPolicy { get; set; } = PresetPolicyKind.Hybrid;
 }

@@ -106,7 +106,7 @@ public class PresetAiTests
     [Fact]
     public void Model_line_is_parsed_then_checked_against_the_players_words()
     {
-        var mf = ModelFeatureParser.Mfeats("g=eldenring.exe;gpu=rtx 4070 supr;lap=1;res=1440;fps=45;tgt=30;pref=blur,bogus;ask=rt,ssgi,fsr4,nope");
+        var mf = ModelFeatureParser.Parse("g=eldenring.exe;gpu=rtx 4070 supr;lap=1;res=1440;fps=45;tgt=30;pref=blur,bogus;ask=rt,ssgi,fsr4,nope");
         Assert.Equal("Elden Ring", mf.Game!.Value.Name);
         Assert.Equal("RTX 4070 Super", mf.Gpu!.Value.Name);   // fuzzy snap
         Assert.Equal(new[] { "blur" }, mf.Prefs);
@@ -122,7 +122,7 @@ public class PresetAiTests
         Assert.Equal(new[] { "rt" }, PresetMerge.ModelFirst(new SessionFeatures(), mf, "elden ring on my 4070 laptop, ray tracing please").Asks);
 
         // Names snap whatever their case.
-        var upper = ModelFeatureParser.Mfeats("g=EldenRing.exe;gpu=RTX 4090");
+        var upper = ModelFeatureParser.Parse("g=EldenRing.exe;gpu=RTX 4090");
         Assert.Equal("Elden Ring", upper.Game!.Value.Name);
         Assert.Equal("RTX 4090", upper.Gpu!.Value.Name);
     }
