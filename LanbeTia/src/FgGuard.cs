@@ -51,13 +51,13 @@ public sealed class FgGuard
         { // frame gen just came on — fresh baseline window
             // This first call only opens a window; no fps is computed until a full window has
             // passed.
-            State = Phase.Measuring; _w0 = now; _a0 = arrived; Note = "";
+            State = Phase.Measuring; _windowStart = now; _windowStartArrived = arrived; Note = "";
             return;
         }
-        if (now - _w0 < Window) return;
+        if (now - _windowStart < Window) return;
         // For example, 130 frames over 2.0 s gives fps 65.
-        var fps = (arrived - _a0) / (now - _w0);
-        _w0 = now; _a0 = arrived;
+        var fps = (arrived - _windowStartArrived) / (now - _windowStart);
+        _windowStart = now; _windowStartArrived = arrived;
         LastFps = fps;
         // A window is unfit when it is below MinFps or when the caller marked it to be ignored.
         var fit = fps >= MinFps && !ignore;
@@ -68,17 +68,17 @@ public sealed class FgGuard
             Baseline = fps; State = Phase.Active; Cap = MaxCap; return;
         }
         // Active: fail if fps < Baseline*(1-MaxDrop) for 2 consecutive windows.
-        if (!fit) { _bad = 0; return; }
+        if (!fit) { _badWindows = 0; return; }
         if (running < 2)
         { // running==1 is a (re)probe — its fps IS the candidate baseline
-            Baseline = fps; _bad = 0;
+            Baseline = fps; _badWindows = 0;
         }
         else
         {
             // With baseline 60 and MaxDrop 0.05, a window fails below 57.
             if (fps < Baseline * (1 - MaxDrop))
             {
-                if (++_bad >= 2)
+                if (++_badWindows >= 2)
                 {
                     // The step down starts from the lower of the cap and the multiplier actually
                     // running.
@@ -86,13 +86,13 @@ public sealed class FgGuard
                     Cap = MaxCap > 8 ? FgMul.DownV2(before) : FgMul.Down(before);
                     // a failed probe backs off harder than a plain retry
                     if (_probeWindows >= 0) _retryDelay = Math.Min(_retryDelay * 2, RetryMax);
-                    _probeWindows = -1; _bad = 0;
+                    _probeWindows = -1; _badWindows = 0;
                     Note = $"×{running} → {(Cap < 2 ? "off" : $"×{Cap}")}: base fps fell {(1 - fps / Baseline) * 100:0}% ({Baseline:0.0} → {fps:0.0})";
                     RetryAt = now + _retryDelay;
                 }
                 return; // require two consecutive bad windows
             }
-            _bad = 0;
+            _badWindows = 0;
             if (_probeWindows >= 0 && ++_probeWindows >= 3)
             { // hold proven at N windows
                 _probeWindows = -1; _retryDelay = RetryBase;
@@ -110,10 +110,10 @@ public sealed class FgGuard
     public void Reset()
     {
         State = Phase.Off; Cap = MaxCap; Baseline = 0; LastFps = 0; Note = "";
-        _bad = 0; _probeWindows = -1; _retryDelay = RetryBase; RetryAt = 0;
+        _badWindows = 0; _probeWindows = -1; _retryDelay = RetryBase; RetryAt = 0;
     }
-    int _bad;
-    double _w0; long _a0;
+    int _badWindows;
+    double _windowStart; long _windowStartArrived;
 
     public enum Phase
     {

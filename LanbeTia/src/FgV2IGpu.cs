@@ -8,7 +8,7 @@ using static Vortice.Direct3D11.D3D11;
 namespace LanbeTia;
 
 // ---------------------------------------------------------------------------
-// FG2 Phase 4 — the P8 search runs on the integrated GPU. One 3-DEEP staging
+// FG2 — the P8 search runs on the integrated GPU. One 3-DEEP staging
 // ring on the main device:
 //   per frame, the MAIN context copies prev/curr/history into ring[slot] and
 //   fires a NON-BLOCKING map on ring[slot+1] — the one whose GPU copy was
