@@ -1054,12 +1054,10 @@ public sealed class FgV2 : IDisposable
         FgV2Params p = Base(0f, 0f, t);
         p.OutW = dest.Width;
         p.OutH = dest.Height;
-        // padFg2a = mask A, padFg2b = mask B, padFg2c = logistic activation flag,
-        // padFg2d = net B output kind.
-        p.PadFg2a = maskA;
-        p.PadFg2b = maskB;
-        p.PadFg2c = lpSigmoid ? 1f : 0f;
-        p.PadFg2d = netBOut;
+        p.MaskA = maskA;
+        p.MaskB = maskB;
+        p.LpSigmoid = lpSigmoid ? 1f : 0f;
+        p.NetBOut = netBOut;
         SetParams(in p);
         SetGlobal(in _glob);
         Dispatch("CSRAIFG_Compose", dest.Width, dest.Height,

@@ -131,7 +131,7 @@ public sealed class FgV2Async : IDisposable
     public Tex Process(ID3D11ShaderResourceView input, int inW, int inH, int outW, int outH, float jx, float jy)
     {
         if (_fail != null) throw _fail;
-        using var res = ((ID3D11View)input).Resource;
+        using var res = input.Resource;
         using var col2D = res.QueryInterface<ID3D11Texture2D>();
         EnsureShared(inW, inH, outW, outH, col2D.Description.Format);
 

@@ -28,7 +28,7 @@ namespace LanbeTia
         private Tex _lockA, _lockB, _histA, _histB, _color, _spatialMid;
         private Tex _hwSeed, _fwd, _count, _hud, _tiles, _l8A, _l8B;
         private Tex _mvLo, _tileCnt, _tileRef;
-        private int _fRing;
+        private int _fastRing;
         private int _forceFrames;
         private int _fgForce;
         private bool _lastFast;
@@ -889,11 +889,11 @@ namespace LanbeTia
             Tex output, mid;
             if (fastTemporal)
             {
-                output = _outputs[_fRing];
-                mid = _mids[_fRing];
+                output = _outputs[_fastRing];
+                mid = _mids[_fastRing];
                 // Fast temporal output alternates between two slots only; other backends cycle all
                 // four.
-                _fRing ^= 1;
+                _fastRing ^= 1;
             }
             else
             {
@@ -1371,12 +1371,12 @@ namespace LanbeTia
             // Readback is three frames deep: each frame copies the change result into one of three
             // staging textures and maps the oldest one, so the GPU is not stalled waiting for this
             // frame's result.
-            ctx.CopyResource(_chgStage[_chgFrame % 3], _chgOut.Texture);
+            ctx.CopyResource(_chgStage[_chgFrame % _chgStage.Length], _chgOut.Texture);
             _chgFrame++;
             // The first two frames have no finished copy to read, so the unchanged run stays at
             // zero until the third frame.
-            if (_chgFrame < 3) return;
-            ID3D11Texture2D stage = _chgStage[_chgFrame % 3];
+            if (_chgFrame < _chgStage.Length) return;
+            ID3D11Texture2D stage = _chgStage[_chgFrame % _chgStage.Length];
             // DoNotWait makes Map fail instead of block when the copy is still in flight; that
             // frame then leaves the unchanged run as it was.
             if (ctx.Map(stage, 0, MapMode.Read, MapFlags.DoNotWait, out MappedSubresource mapped).Success)
@@ -1419,18 +1419,18 @@ namespace LanbeTia
             if (!FgMvMedian || FgLegacy || motion.Format != Format.R16G16B16A16_Float) return motion;
             if (_mvMed == null || _mvMed.Width != motion.Width || _mvMed.Height != motion.Height)
             { _mvMed?.Dispose(); _mvMed = new Tex(Dev, motion.Width, motion.Height, Format.R16G16B16A16_Float, true, false); }
-            bool pkny = PickVectors && PickEnv;
-            bool pknyLean = pkny || (PickLite && PickEnv);
-            if (pknyLean || ((MvBorderEnv || MvHudEnv) && prev != null))
+            bool pick = PickVectors && PickEnv;
+            bool pickOrLite = pick || (PickLite && PickEnv);
+            if (pickOrLite || ((MvBorderEnv || MvHudEnv) && prev != null))
             { if (_mvCln == null || _mvCln.Width != motion.Width || _mvCln.Height != motion.Height)
                 { _mvCln?.Dispose(); _mvCln = new Tex(Dev, motion.Width, motion.Height, Format.R16G16B16A16_Float, true, false); } }
             Tex pixMv, motionPx;
-            if (prev != null && pkny && MvCleanEnv)
+            if (prev != null && pick && MvCleanEnv)
             { _g.SetParams(Base(0f, 0f)); _g.Dispatch("FX_MvClean", _mvCln.Width, _mvCln.Height,
                     new[] { (0, prev.Srv), (9, curr.Srv), (4, motion.Srv) }, new[] { (3, _mvCln.Uav) }); motion = _mvCln; }
             _g.Dispatch("FX_MvMedian", _mvMed.Width, _mvMed.Height, new[] { (4, motion.Srv) }, new[] { (3, _mvMed.Uav) });
             pixMv = _mvMed; motionPx = _mvCln;
-            if (pknyLean)
+            if (pickOrLite)
             { _g.Dispatch("FX_MvMedian", _mvCln.Width, _mvCln.Height, new[] { (4, _mvMed.Srv) }, new[] { (3, _mvCln.Uav) });
                 pixMv = _mvCln; motionPx = _mvMed; }
             if (MvBorderEnv && !Lean && prev != null)

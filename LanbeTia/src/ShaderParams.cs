@@ -19,7 +19,7 @@ public struct FgV2Params
     public int BidirOn;
     public float Fallback, MvGapN;
     public int WideSearch, ClassicCand, EdgeSmooth, AmbiguityGate, TemporalExtrap, History2Valid, BicubicOn, SharpBlendOn;
-    public float PadFg2a, PadFg2b, PadFg2c, PadFg2d;
+    public float MaskA, MaskB, LpSigmoid, NetBOut;
 }
 
 /// <summary>Per-frame globals of FgV2.hlsl (b1): the affine camera model and the knob thresholds, 64 bytes.</summary>

@@ -19,7 +19,7 @@ cbuffer FgV2Params : register(b0)
     int BidirOn;
     float Fallback, MvGapN;
     int WideSearch, ClassicCand, EdgeSmooth, AmbiguityGate, TemporalExtrap, History2Valid, BicubicOn, SharpBlendOn;
-    float PadFg2a, PadFg2b, PadFg2c, PadFg2d;
+    float MaskA, MaskB, LpSigmoid, NetBOut;
 };
 
 cbuffer FgV2Global : register(b1)
@@ -824,7 +824,7 @@ void CSRAIFG_PackB(uint3 id : SV_DispatchThreadID)
     uArr0[uint3(id.xy, 11)] = PackAt(uv, 4);
 }
 
-// PadFg2a/b = mask biases A and B, PadFg2c = logistic blend (v3 weights), PadFg2d = net B
+// MaskA/MaskB = mask biases A and B, LpSigmoid = logistic blend (v3 weights), NetBOut = net B
 // channels (3 or 5).
 [numthreads(8, 8, 1)]
 void CSRAIFG_Compose(uint3 id : SV_DispatchThreadID)
@@ -852,13 +852,13 @@ void CSRAIFG_Compose(uint3 id : SV_DispatchThreadID)
     vB = PickVector(uv, t, cand, 6);
     vP = vB + extra;
     float2 uvP = uv + t * vP, uvC = uv - (1 - t) * vB;
-    float logit = NetAAt(uv, 4) + PadFg2a + NetBAt(uv, 2) + PadFg2b;
+    float logit = NetAAt(uv, 4) + MaskA + NetBAt(uv, 2) + MaskB;
     // Zero logits leave the previous frame its plain 1−t share.
-    float wPrev = PadFg2c > 0.5 ? 1 / (1 + exp(-(log((1 - t) / t) + logit))) : saturate(1 - t + logit);
+    float wPrev = LpSigmoid > 0.5 ? 1 / (1 + exp(-(log((1 - t) / t) + logit))) : saturate(1 - t + logit);
     float occ = saturate(PackAt(uvC, 4) + NetAAt(uvC, 5));
     float4 cP, cC;
     float4 c = McBlend(uvP, uvC, wPrev, occ, length(vB * InSize()), cP, cC);
-    if (PadFg2d > 4.5)
+    if (NetBOut > 4.5)
     {
         c.rgb += NetBAt(uv, 3);
         c = lerp(c, lerp(tColA.SampleLevel(sLin, uv, 0), tColB.SampleLevel(sLin, uv, 0), t), saturate(NetBAt(uv, 4)));
