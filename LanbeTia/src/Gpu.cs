@@ -44,7 +44,7 @@ public sealed class Gpu : IDisposable
     private ID3D11Query? _profDisjoint;
     private readonly List<ID3D11Query> _profPool = new();
     private readonly List<(string Label, int Slot)> _prof = new();
-    private ulong FirstStamp;
+    private ulong _firstStamp;
     private ID3D11Query? _syncQ;
 
     /// <summary>Block (for at most about 5 s) until the GPU has finished every command submitted so far.</summary>
@@ -105,8 +105,8 @@ public sealed class Gpu : IDisposable
             if (i > 0 && _prof[i].Label != "end")
                 res[_prof[i].Label] = res.GetValueOrDefault(_prof[i].Label) + (t - prev) * 1000.0 / dj.Frequency;
             if (_prof[i].Label == "end")
-                res["total"] = (t - FirstStamp) * 1000.0 / dj.Frequency;
-            if (i == 0) FirstStamp = t;
+                res["total"] = (t - _firstStamp) * 1000.0 / dj.Frequency;
+            if (i == 0) _firstStamp = t;
             prev = t;
         }
         return res;
@@ -227,8 +227,7 @@ public sealed class Gpu : IDisposable
         var ov = (Environment.GetEnvironmentVariable("UFX_GPU") ?? "").Trim().ToLowerInvariant();
         // The environment variable takes priority over Choice; "default" and any unknown value
         // keep Choice as the selection, but "default" also skips forced adapter selection below.
-        GpuChoice sel = ov switch { "power" => GpuChoice.Integrated, "high" => GpuChoice.Dedicated, _ => Choice };
-        ActiveChoice = sel;
+        ActiveChoice = ov switch { "power" => GpuChoice.Integrated, "high" => GpuChoice.Dedicated, _ => Choice };
 
         if (ov != "default")
         {
@@ -737,7 +736,7 @@ public sealed class Gpu : IDisposable
             {
                 int off = s * h * w * 2;
                 for (int y = 0; y < h; y++)
-                    System.Runtime.InteropServices.Marshal.Copy(m.DataPointer + (nint)((long)y * (long)m.RowPitch), outp, off + y * w * 2, w * 2);
+                    System.Runtime.InteropServices.Marshal.Copy(m.DataPointer + (nint)((long)y * m.RowPitch), outp, off + y * w * 2, w * 2);
             }
             finally { Context.Unmap(staging, (uint)s); }
         }

@@ -218,10 +218,10 @@ internal static class OfflineFg
                 var proc = fg.Process(real.Srv, w, h, w, h, backend, 0f, 0f,
                                       frameGen: true, multiplier: n);
                 var rReal = gpu.ProfileEnd();
-                var real2x = proc.Item1;
+                var realOut = proc.Out;
                 if (dumpFlowDir != null)
                 {
-                    gpu.SavePng(real2x, Path.Combine(dumpFlowDir, $"out_{start:D6}.png"));
+                    gpu.SavePng(realOut, Path.Combine(dumpFlowDir, $"out_{start:D6}.png"));
                 }
                 lastV2 = fg.V2;
                 if (!string.IsNullOrEmpty(fg.FlowEstimatorName))
@@ -276,8 +276,8 @@ internal static class OfflineFg
                             // At a scene cut, flow is not used. Frames with t<0.5 repeat the
                             // earlier real frame and the rest repeat the later one.
                             var og = cut
-                                ? fg.V2Blit(t < 0.5f ? prevReal : real2x)
-                                : fg.V2GenerateOracle(prevReal, real2x, cachedMvb, cachedMvf, t);
+                                ? fg.V2Blit(t < 0.5f ? prevReal : realOut)
+                                : fg.V2GenerateOracle(prevReal, realOut, cachedMvb, cachedMvf, t);
                             var r = gpu.ProfileEnd();
                             EmitGen(gpu, files, outDir, csv, scoreCsv, scores, GTFrame, ci, k, t, times,
                                     prevIdx, start, record, saveEvery, ref genSeq, score, og, ProfileTotal(r),
@@ -289,9 +289,9 @@ internal static class OfflineFg
                         if (dumpFlowDir != null && fg.V2 != null)
                         {
                             dumpFg ??= new CsrAiFg(gpu, packOnly: true);
-                            dumpFg.PackA(fg.V2, prevReal, real2x);
+                            dumpFg.PackA(fg.V2, prevReal, realOut);
                             WriteDumpFlow(gpu, fg.V2, dumpFg, dumpFlowDir, prevIdx, start, n,
-                                          real2x.Width, real2x.Height);
+                                          realOut.Width, realOut.Height);
                             dumpPairs.Add(start);
                         }
                         // CsrAiFgBeginPair runs once per pair, before the per-t loop, so
@@ -305,8 +305,8 @@ internal static class OfflineFg
                             float t = (float)k / n;
                             gpu.Sync(); gpu.ProfileBegin();
                             var og = mode == "csrai"
-                                ? fg.CsrAiFgGenerateAt(prevReal, real2x, t)
-                                : (fast ? fg.V2GenerateFastAt(prevReal, real2x, t) : fg.V2GenerateAt(prevReal, real2x, t));
+                                ? fg.CsrAiFgGenerateAt(prevReal, realOut, t)
+                                : (fast ? fg.V2GenerateFastAt(prevReal, realOut, t) : fg.V2GenerateAt(prevReal, realOut, t));
                             var r = gpu.ProfileEnd();
                             // The index matches either a generated frame index or the pair's later
                             // real frame index. The files are written under fixed names, so later
@@ -316,7 +316,7 @@ internal static class OfflineFg
                             {
                                 if (fg.CsrAiFg != null && og != null)
                                     WriteFluxDebug(gpu, fg.CsrAiFg, fluxDebugDir, og, prevIdx, start, t,
-                                                   real2x.Width, real2x.Height);
+                                                   realOut.Width, realOut.Height);
                             }
                             EmitGen(gpu, files, outDir, csv, scoreCsv, scores, GTFrame, ci, k, t, times,
                                     prevIdx, start, record, saveEvery, ref genSeq, score, og, ProfileTotal(r),
@@ -349,11 +349,11 @@ internal static class OfflineFg
                     }
                 }
 
-                prevReal = real2x;
+                prevReal = realOut;
                 prevIdx = start;
                 // Keeps the last 3*n loaded textures and ground-truth buffers and frees older
                 // ones, so memory stays bounded on long sequences. It never frees prevReal, which
-                // is real2x from the pipeline, not an entry of loaded.
+                // is realOut from the pipeline, not an entry of loaded.
                 for (int old = Math.Max(0, start - (n * 3)); old < start; old++)
                 {
                     loaded[old]?.Dispose();
@@ -422,7 +422,7 @@ internal static class OfflineFg
         File.WriteAllBytes(Path.Combine(dir, $"hud_{curr:D6}.u8"), hudU);
         var chg = gpu.ReadR32(v2.ChgTex);
         // A cut is reported when the second ChgTex value exceeds 0.6 * 4096 = 2457.6.
-        bool cut = chg.Length > 1 && chg[1] > (float)(1 << 12) * 0.6f;
+        bool cut = chg.Length > 1 && chg[1] > (1 << 12) * 0.6f;
         File.WriteAllText(Path.Combine(dir, $"meta_{curr:D6}.json"),
             FormattableString.Invariant($"{{\"prev\":{prev},\"curr\":{curr},\"k\":{k},\"w\":{w},\"h\":{h},\"qw\":{qw},\"qh\":{qh},\"cut\":{(cut ? "true" : "false")}}}"));
     }

@@ -102,7 +102,7 @@ internal static class OfflineUpscale
                 // Sync comes before ProfileBegin so GPU work queued by LoadPng is not counted in
                 // this frame's time.
                 gpu.Sync(); gpu.ProfileBegin();
-                Tex result = pipe.Process(source.Srv, source.Width, source.Height, outW, outH, backend, 0f, 0f, false, 2).Item1;
+                Tex result = pipe.Process(source.Srv, source.Width, source.Height, outW, outH, backend, 0f, 0f, false, 2).Out;
                 // If the profile has no "total" entry, the frame is logged as 0 ms.
                 double ms = gpu.ProfileEnd().TryGetValue("total", out var t) ? t : 0;
                 gpu.SavePng(result, Path.Combine(outDir, file));

@@ -161,12 +161,12 @@ public static class SelfTest
 					log($"  {label,-44} {string.Join(" ", outs)}");
 				}
 				var p1 = new List<string>(); var p6 = new List<string>();
-				var svm = new Dictionary<string, Dictionary<string, double>>();
+				var stagesByCol = new Dictionary<string, Dictionary<string, double>>();
 				foreach (var col in cols)
 				{
-					(double p1ms, double p6ms, var svms) = Bench(gpu, pipe, low, col.B, col.Fast, inW, inH, outW, outH, false, FgKind.SolreLix, true);
+					(double p1ms, double p6ms, var stages) = Bench(gpu, pipe, low, col.B, col.Fast, inW, inH, outW, outH, false, FgKind.SolreLix, true);
 					p1.Add($"{p1ms,9:0.00}"); p6.Add($"{p6ms,9:0.00}");
-					svm[col.Name] = svms;
+					stagesByCol[col.Name] = stages;
 				}
 				log($"  {"GPU ms/frame, all tiles changing (median)",-44} {string.Join(" ", p1)}");
 				log($"  {"  throughput ms/frame (60 frames, wall)",-44} {string.Join(" ", p6)}");
@@ -175,7 +175,7 @@ public static class SelfTest
 					.Select(c => (c.Name, ms: Bench(gpu, pipe, low, c.B, false, inW, inH, outW, outH, false, FgKind.SolreLix, true).p50));
 				log("  vendor options with the Quality motion path, GPU ms: " + string.Join(", ", vendors.Select(v => $"{v.Name} {v.ms:0.00}")));
 				foreach (var col in cols.Where(c => Backends.IsVendor(c.B)))
-					if (svm[col.Name].TryGetValue("vendor", out double vm))
+					if (stagesByCol[col.Name].TryGetValue("vendor", out double vm))
 						log($"    {col.Name} vendor runtime (D3D12 timestamps) {vm:0.00} ms of that");
 				// Early-out path: a still desktop skips unchanged tiles.
 				(double p1s, _, _) = Bench(gpu, pipe, low, Backend.Temporal, true, inW, inH, outW, outH, false, FgKind.SolreLix, false);
@@ -268,8 +268,8 @@ public static class SelfTest
 				}
 				// The Performance breakdown lists every key, while Quality keeps only the top 10.
 				// Both exclude "total" so the parts are not counted twice.
-				log($"  breakdown, Performance (ms): " + string.Join(", ", svm["CSR1.3-P"].Where(kv => kv.Key != "total").OrderByDescending(kv => kv.Value).Select(kv => $"{kv.Key} {kv.Value:0.000}")));
-				log($"  breakdown, Quality (ms): " + string.Join(", ", svm["CSR1.3-Q"].Where(kv => kv.Key != "total").OrderByDescending(kv => kv.Value).Take(10).Select(kv => $"{kv.Key} {kv.Value:0.000}")));
+				log($"  breakdown, Performance (ms): " + string.Join(", ", stagesByCol["CSR1.3-P"].Where(kv => kv.Key != "total").OrderByDescending(kv => kv.Value).Select(kv => $"{kv.Key} {kv.Value:0.000}")));
+				log($"  breakdown, Quality (ms): " + string.Join(", ", stagesByCol["CSR1.3-Q"].Where(kv => kv.Key != "total").OrderByDescending(kv => kv.Value).Take(10).Select(kv => $"{kv.Key} {kv.Value:0.000}")));
 				// Report which preset actually ran each column, so vendor fallbacks are visible.
 				log("  ran as: " + string.Join("; ", cols.Select(c => c.Name + " = " + names.GetValueOrDefault(c.Name, "?"))));
 			}
@@ -306,10 +306,10 @@ public static class SelfTest
 					for (int i = 0; i < 8; i++)
 					{
 						pipe.EncodeTestScene(low, 3f, 0, 0, i * pxX / 1280f, i * pxY / 720f);
-						// Item2 is the generated frame. After 8 frames it sits between source
+						// Gen is the generated frame. After 8 frames it sits between source
 						// frames 6 and 7, which is why the truth below is taken at 6.5 times the
 						// per-frame pan.
-						final = pipe.Process(low.Srv, 1280, 720, 2560, 1440, Backend.Temporal, 0, 0, true, 2).Item2;
+						final = pipe.Process(low.Srv, 1280, 720, 2560, 1440, Backend.Temporal, 0, 0, true, 2).Gen;
 					}
 					pipe.EncodeTestSceneTruth(t, 3f, 6.5f * pxX / 1280f, 6.5f * pxY / 720f);
 					// A missing frame or a vendor note is reported as "none". Only NaN counts as a
@@ -447,21 +447,21 @@ public static class SelfTest
 		// These frames are encoded with no processing, to measure scene encoding cost on its own.
 		// That cost is subtracted from the throughput loop below.
 		for (int i = 42; i < 102; i++) Scene(i);
-		gpu.Sync(); double del = sw.Elapsed.TotalMilliseconds;
+		gpu.Sync(); double sceneOnlyMs = sw.Elapsed.TotalMilliseconds;
 		sw.Restart();
 		for (int i = 102; i < 162; i++) { Scene(i); Proc(i); }
 		gpu.Sync();
 		// Wall time per frame over 60 processed frames, without the scene encoding. It can come
 		// out near zero or negative when timing is noisy.
-		double p6 = (sw.Elapsed.TotalMilliseconds - del) / 60;
+		double p6 = (sw.Elapsed.TotalMilliseconds - sceneOnlyMs) / 60;
 		// TestHud and FrameGenKind are put back to their defaults after the bench. Fast is left as
 		// set, so callers set it again.
 		pipe.TestHud = false; pipe.FrameGenKind = FgKind.SolreLix;
 		var times = kernels.ToDictionary(kv => kv.Key, kv => Median(kv.Value));
-		bool isVendor = pipe.VendorNote != null && Backends.IsVendor(b);
+		bool vendorFailed = pipe.VendorNote != null && Backends.IsVendor(b);
 		// A vendor failure returns NaN for both times so it cannot pass as a real timing. Per-key
 		// times are returned either way.
-		return (isVendor ? double.NaN : Median(ms), isVendor ? double.NaN : p6, times);
+		return (vendorFailed ? double.NaN : Median(ms), vendorFailed ? double.NaN : p6, times);
 	}
 
 	// Maps a timer key to its pipeline stage.
@@ -595,8 +595,7 @@ public static class SelfTest
 			// variants run the fast path with their overrides.
 			foreach (string variant in ("Q;" + spec).Split(';'))
 			{
-				var (bc,bm,bs,ba,bf) = savedB;
-				FramePipeline.FastConfK = bc; FramePipeline.FastMinW = bm; FramePipeline.FastStatMargin = bs; FramePipeline.FastAccumMax = ba; FramePipeline.FastSharpBase = bf;
+				(FramePipeline.FastConfK, FramePipeline.FastMinW, FramePipeline.FastStatMargin, FramePipeline.FastAccumMax, FramePipeline.FastSharpBase) = savedB;
 				(FramePipeline.FastFgK, FramePipeline.FastFgMvW, FramePipeline.FastFgGate) = savedG;
 				foreach (string kv in variant.Split(',', StringSplitOptions.RemoveEmptyEntries))
 				{
@@ -662,7 +661,7 @@ public static class SelfTest
 					pipe.EncodeTestSceneTruth(out2, 3f, 7 * 3f / 1280f, 7 * 2f / 720f);
 					// up is never null after 8 Process calls, which is why the null-forgiving
 					// operator is used here.
-					double fgL3 = Psnr(gpu.ReadRgb(up!), gpu.ReadRgb(out2));
+					double basePsnr = Psnr(gpu.ReadRgb(up!), gpu.ReadRgb(out2));
 					string l3note = "";
 					if (pipe.LastMotion is { } lm3)
 					{
@@ -691,7 +690,7 @@ public static class SelfTest
 						for (int i = 0; i < l.Length; i++) { diff += Math.Abs(l[i] - c[i]); mean += l[i]; }
 						l3note += $" | L3 luma mean {mean / l.Length:0.000} |prev-curr| {diff / l.Length:0.0000}";
 					}
-					row.Add($"fg {fg:0.00} base {fgL3:0.00}" + l3note);
+					row.Add($"fg {fg:0.00} base {basePsnr:0.00}" + l3note);
 				}
 				log($"  {variant,-40} " + string.Join(" ", row));
 			}
@@ -735,12 +734,12 @@ public static class SelfTest
 				catch (Exception ex) { diag.Add(ex.Message); }
 				// An engine counts only if it is the requested kind. Create may fall back to
 				// another engine, which must not be listed as that hardware source.
-				bool made_pref = e != null && (pref == MotionPreference.Nvof
+				bool madePref = e != null && (pref == MotionPreference.Nvof
 					? e is NvofEngine : e is D3D12MeEngine);
-				if (made_pref) log("  " + MotionEngines.PrefName(pref) + ": available - " + e!.Name);
+				if (madePref) log("  " + MotionEngines.PrefName(pref) + ": available - " + e!.Name);
 				else log("  " + MotionEngines.PrefName(pref) + ": not available - " + string.Join("; ", diag.Where(w => w.StartsWith(pref == MotionPreference.Nvof ? "NVIDIA" : "D3D12")).DefaultIfEmpty("unsupported")));
-				if (made_pref && best == null) best = e!.Name;
-				if (made_pref) cfgs.Add(new Cfg(pref == MotionPreference.Nvof ? "1.2 nvof" : "1.2 d3d12", pref, true, true));
+				if (madePref && best == null) best = e!.Name;
+				if (madePref) cfgs.Add(new Cfg(pref == MotionPreference.Nvof ? "1.2 nvof" : "1.2 d3d12", pref, true, true));
 				e?.Dispose();
 			}
 		}

@@ -1265,7 +1265,7 @@ void FX_MotionFail(uint gi : SV_GroupIndex, uint3 gt : SV_GroupThreadID)
     GroupMemoryBarrierWithGroupSync();
     if (gi != 0) return;
     for (uint i = 1; i < 64; i++) fails += gsBig[i];
-    if (fails > 0.6 * 4096.0) U0f[int2(1, 0)] = max(U0f[int2(1, 0)], fails);
+    if (fails > CutLevel) U0f[int2(1, 0)] = max(U0f[int2(1, 0)], fails);
 }
 
 // ---------------------------------------------------------------------------------------------
