@@ -277,17 +277,17 @@ public sealed class CsrAiFg : IDisposable
         EnsureB(hw, hh);
         // Pack B depends on t, so it and net B rerun for every step while net A output is reused.
         v2.PackAiB(prev, curr, _pack!.Srv, _netA!.Srv, _packB!.Uav, hw, hh, t);
-        var z0 = _packB!;
-        CsrAiFeat z1 = _b0!;
+        var bSrc = _packB!;
+        CsrAiFeat bDst = _b0!;
         for (int i = 0; i < _weights.NetB.Length; i++)
         {
-            RunConv(_weights.NetB[i], _wOffB[i], _bOffB[i], hw, hh, z0, z1);
-            z0 = z1;
-            // The loop starts from _packB, then alternates _b0 and _b1; z0 ends on the last
+            RunConv(_weights.NetB[i], _wOffB[i], _bOffB[i], hw, hh, bSrc, bDst);
+            bSrc = bDst;
+            // The loop starts from _packB, then alternates _b0 and _b1; bSrc ends on the last
             // layer's output.
-            z1 = (ReferenceEquals(z0, _b0) ? _b1 : _b0)!;
+            bDst = (ReferenceEquals(bSrc, _b0) ? _b1 : _b0)!;
         }
-        _netB = z0;
+        _netB = bSrc;
         v2.ComposeAi(prev, curr, _pack!.Srv, _netA!.Srv, _netB!.Srv, dest, t, _weights.MaskA, _weights.MaskB, _weights.LpSigmoid, _weights.NetBOut);
     }
 

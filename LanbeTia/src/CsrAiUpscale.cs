@@ -260,18 +260,18 @@ public sealed class CsrAiUpscale : IDisposable {
                 for (int x = 0; x < inW; x++) {
                     // Each pixel is 4 bytes. The first and third bytes swap roles when the format
                     // is B8G8R8A8, so rgb always holds R, G, B in that order.
-                    byte a = row[x * 4], bch = row[x * 4 + 1], d = row[x * 4 + 2];
-                    rgb[ro + x*3] = (bgra ? d : a) / 255f;
-                    rgb[ro + x*3 + 1] = bch / 255f;
-                    rgb[ro + x*3 + 2] = (bgra ? a : d) / 255f;
+                    byte byte0 = row[x * 4], byte1 = row[x * 4 + 1], byte2 = row[x * 4 + 2];
+                    rgb[ro + x*3] = (bgra ? byte2 : byte0) / 255f;
+                    rgb[ro + x*3 + 1] = byte1 / 255f;
+                    rgb[ro + x*3 + 2] = (bgra ? byte0 : byte2) / 255f;
                 }
             });
         } finally { c.Unmap(_stageRead, 0); }
         // Rec. 709 luma weights. The network sees luma only.
-        var lr = _lr; float lr_ = 0.2126f, lg = 0.7152f, lb = 0.0722f;
+        var lr = _lr; float lumaR = 0.2126f, lumaG = 0.7152f, lumaB = 0.0722f;
         Parallel.For(0, inH, y => {
             int ro = y * inW * 3;
-            for (int x = 0; x < inW; x++) lr[0,0,y,x] = rgb[ro+x*3]*lr_ + rgb[ro+x*3+1]*lg + rgb[ro+x*3+2]*lb;
+            for (int x = 0; x < inW; x++) lr[0,0,y,x] = rgb[ro+x*3]*lumaR + rgb[ro+x*3+1]*lumaG + rgb[ro+x*3+2]*lumaB;
         });
         using var outs = _session.Run(new[] { NamedOnnxValue.CreateFromTensor("lr", lr) });
         var hr = outs[0].AsTensor<float>(); int netW = inW * 2, netH = inH * 2;
@@ -284,7 +284,7 @@ public sealed class CsrAiUpscale : IDisposable {
                 float r0 = SampleBilin(rgb,inW,inH,3,0,sx,sy), g0 = SampleBilin(rgb,inW,inH,3,1,sx,sy), b0 = SampleBilin(rgb,inW,inH,3,2,sx,sy);
                 // The network outputs luma. Its difference from the bilinear luma is added to each
                 // channel of the bilinear colour, which keeps the hue from plain upsampling.
-                float bl = r0*lr_ + g0*lg + b0*lb, dy = hr[0,0,y,x] - bl;
+                float bl = r0*lumaR + g0*lumaG + b0*lumaB, dy = hr[0,0,y,x] - bl;
                 int idx = (y * netW + x) * 4;
                 outRgba[idx] = ToByte(r0 + dy); outRgba[idx+1] = ToByte(g0 + dy); outRgba[idx+2] = ToByte(b0 + dy); outRgba[idx+3] = 255;
             }
@@ -295,7 +295,7 @@ public sealed class CsrAiUpscale : IDisposable {
         try { for (int y = 0; y < netH; y++) Marshal.Copy(outRgba, y * netW * 4, IntPtr.Add(map.DataPointer, y * (int)map.RowPitch), netW * 4); }
         finally { c.Unmap(_stageWrite, 0); }
         c.CopyResource(_netOut.Texture, _stageWrite);
-        var cp = new CsrAiParams { LumaR = lr_, LumaG = lg, LumaB = lb };
+        var cp = new CsrAiParams { LumaR = lumaR, LumaG = lumaG, LumaB = lumaB };
         FinishResizeSharpen(_netOut, output, sharpness, cp);
         // This path measures CPU wall time, including readback, inference and upload, whereas the
         // shader path measures GPU time with queries.
@@ -313,8 +313,8 @@ public sealed class CsrAiUpscale : IDisposable {
         int x0 = (int)MathF.Floor(x), y0 = (int)MathF.Floor(y), x1 = Math.Min(x0 + 1, w - 1), y1 = Math.Min(y0 + 1, h - 1);
         float fx = x - x0, fy = y - y0;
         float a = pix[(y0 * w + x0) * nch + ch], b = pix[(y0 * w + x1) * nch + ch];
-        float cq = pix[(y1 * w + x0) * nch + ch], d2 = pix[(y1 * w + x1) * nch + ch];
-        return (a * (1 - fx) + b * fx) * (1 - fy) + (cq * (1 - fx) + d2 * fx) * fy;
+        float c = pix[(y1 * w + x0) * nch + ch], d = pix[(y1 * w + x1) * nch + ch];
+        return (a * (1 - fx) + b * fx) * (1 - fy) + (c * (1 - fx) + d * fx) * fy;
     }
     void EnsureDml(int w, int h, Format fmt) {
         // All staging textures and the tensor are rebuilt together when the size or source format

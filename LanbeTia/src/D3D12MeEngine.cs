@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using SharpGen.Runtime;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.Direct3D12;
@@ -41,7 +40,7 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
     private readonly uint _pitch;      // row pitch of the luma staging buffer, 256-byte aligned
     private string _step = "";
 
-    private readonly ID3D12Resource _nvPrev, _nvCurr, _stage;
+    private readonly ID3D12Resource _nv12Prev, _nv12Curr, _stage;
 
     // D3D11 handles of the same memory, for the side D3D11 owns
     private readonly ID3D11Texture2D _l8Prev11, _l8Curr11, _mvB11, _mvF11;
@@ -49,7 +48,7 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
     private readonly ID3D11Fence _f11;
     private readonly ID3D12Fence _f12;
     private readonly ID3D11DeviceContext4 _ctx4;
-    private ulong _v;
+    private ulong _fenceValue;
 
     [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(nint h);
@@ -65,7 +64,7 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         // Step() prefixes a failure with the name of the call that raised it.
         _dev = Step("D3D12CreateDevice", () => D3D12.D3D12CreateDevice<ID3D12Device>(g.Adapter, FeatureLevel.Level_11_0))
             ?? throw new NotSupportedException("no Direct3D 12 device on this adapter");
-        _vdev = ((ComObject)_dev).QueryInterfaceOrNull<ID3D12VideoDevice1>()
+        _vdev = _dev.QueryInterfaceOrNull<ID3D12VideoDevice1>()
             ?? throw new NotSupportedException("driver has no ID3D12VideoDevice1");
 
         // Not every GPU has the hardware. Probe first so an unsupported GPU fails here rather than on its first frame.
@@ -124,8 +123,8 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
 
         // NV12 frames the hardware reads
         var nvDesc = ResourceDescription.Texture2D(Format.NV12, (uint)_aw, (uint)_ah, 1, 1);
-        _nvPrev = Step("NV12 texture", () => _dev.CreateCommittedResource(HeapProperties.DefaultHeapProperties, HeapFlags.None, nvDesc, ResourceStates.Common));
-        _nvCurr = _dev.CreateCommittedResource(HeapProperties.DefaultHeapProperties, HeapFlags.None, nvDesc, ResourceStates.Common);
+        _nv12Prev = Step("NV12 texture", () => _dev.CreateCommittedResource(HeapProperties.DefaultHeapProperties, HeapFlags.None, nvDesc, ResourceStates.Common));
+        _nv12Curr = _dev.CreateCommittedResource(HeapProperties.DefaultHeapProperties, HeapFlags.None, nvDesc, ResourceStates.Common);
 
         // staging buffer the luma planes pass through
         _pitch = (uint)((_aw + 255) & ~255);
@@ -142,7 +141,7 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         (_mvF11, _mvF12) = Shared(bw, bh, Format.R16G16_SInt);
 
         // The fence is created on D3D11 and opened on D3D12 through a shared handle, so both devices signal and wait on the same fence.
-        using (var d5 = ((ComObject)_g.Device).QueryInterface<ID3D11Device5>())
+        using (var d5 = _g.Device.QueryInterface<ID3D11Device5>())
         {
             _f11 = Step("shared fence", () => d5.CreateFence(0, FenceFlags.Shared));
             // The handle is closed right after opening, because the D3D12 fence holds its own
@@ -153,7 +152,7 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         }
 
         // ID3D11DeviceContext4 signals and waits on the shared fence from the D3D11 side.
-        _ctx4 = ((ComObject)_g.Context).QueryInterface<ID3D11DeviceContext4>();
+        _ctx4 = _g.Context.QueryInterface<ID3D11DeviceContext4>();
 
         // Bwd and Fwd are separate textures that callers own. The shared vector textures are
         // copied into them at the end of each frame, so callers never touch the shared memory
@@ -164,8 +163,8 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         // The chroma fill submits work and waits on the fence, so it runs once the fence exists.
         Step("chroma init", () =>
         {
-            InitChroma(_nvPrev);
-            InitChroma(_nvCurr);
+            InitChroma(_nv12Prev);
+            InitChroma(_nv12Curr);
             return 0;
         });
         Name = $"D3D12 Video Motion Estimation ({_block}x{_block} blocks)";
@@ -211,7 +210,7 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
             BindFlags = BindFlags.ShaderResource,
             MiscFlags = ResourceOptionFlags.Shared | ResourceOptionFlags.SharedNTHandle,
         });
-        var dxgi = ((ComObject)t11).QueryInterface<IDXGIResource1>();
+        var dxgi = t11.QueryInterface<IDXGIResource1>();
         try
         {
             // Both Read and Write access are requested because D3D12 writes to the vector textures
@@ -267,9 +266,9 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
             _qDirect.ExecuteCommandList(_clDirect);
             // Every submission takes a new, higher fence value, so a wait on any value also covers
             // all the work submitted before it.
-            _v++;
-            _qDirect.Signal(_f12 ?? throw new InvalidOperationException(), _v);
-            WaitCpu(_v);
+            _fenceValue++;
+            _qDirect.Signal(_f12 ?? throw new InvalidOperationException(), _fenceValue);
+            WaitCpu(_fenceValue);
         }
         finally { st.Dispose(); }
     }
@@ -296,14 +295,14 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
 
         _step = "wait previous";
         // Wait for the previous frame before copying, so the shared textures are not overwritten while the encode still reads them.
-        WaitCpu(_v);
+        WaitCpu(_fenceValue);
         // These copies go to the D3D11 handles of the shared luma textures. D3D12 reads the same
         // memory through _l8Prev12 and _l8Curr12.
         ctx.CopyResource(_l8Prev11, prevL8.Texture);
         ctx.CopyResource(_l8Curr11, currL8.Texture);
 
-        _v++;
-        ulong v = _v;
+        _fenceValue++;
+        ulong v = _fenceValue;
 
         // Signal the shared fence once D3D11's copies are queued, then flush so they reach the GPU.
         _ctx4.Signal(_f11, v);
@@ -328,7 +327,7 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         // _stage is reused for the previous frame and then the current one. The barriers return it
         // to Common between the two passes, which puts the second pass's writes in order after the
         // first pass's reads.
-        foreach (var (t12, nv) in new[] { (_l8Prev12, _nvPrev), (_l8Curr12, _nvCurr) })
+        foreach (var (t12, nv) in new[] { (_l8Prev12, _nv12Prev), (_l8Curr12, _nv12Curr) })
         {
             _clDirect.ResourceBarrierTransition(t12, ResourceStates.Common, ResourceStates.CopySource, 0);
             _clDirect.ResourceBarrierTransition(_stage, ResourceStates.Common, ResourceStates.CopyDest, 0);
@@ -353,8 +352,8 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         // This is a GPU-side wait, so the CPU does not block while D3D11's copies finish.
         _qDirect.Wait(_f12, v);
         _qDirect.ExecuteCommandList(_clDirect);
-        _v++;
-        ulong vCopy = _v;
+        _fenceValue++;
+        ulong vCopy = _fenceValue;
         _qDirect.Signal(_f12, vCopy);
 
         // EstimateMotion and ResolveVideoMotionVectorHeap must live in a video encode command list, not a direct one.
@@ -366,8 +365,8 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         _step = "record motion estimation";
         // uint.MaxValue transitions every subresource, so both the luma and chroma planes become
         // readable by the estimator.
-        _clEnc.ResourceBarrierTransition(_nvPrev, ResourceStates.Common, ResourceStates.VideoEncodeRead, uint.MaxValue);
-        _clEnc.ResourceBarrierTransition(_nvCurr, ResourceStates.Common, ResourceStates.VideoEncodeRead, uint.MaxValue);
+        _clEnc.ResourceBarrierTransition(_nv12Prev, ResourceStates.Common, ResourceStates.VideoEncodeRead, uint.MaxValue);
+        _clEnc.ResourceBarrierTransition(_nv12Curr, ResourceStates.Common, ResourceStates.VideoEncodeRead, uint.MaxValue);
         _clEnc.ResourceBarrierTransition(_mvB12, ResourceStates.Common, ResourceStates.VideoEncodeWrite, uint.MaxValue);
         _clEnc.ResourceBarrierTransition(_mvF12, ResourceStates.Common, ResourceStates.VideoEncodeWrite, uint.MaxValue);
 
@@ -376,9 +375,9 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         var mo = new VideoMotionEstimatorOutput { MotionVectorHeap = _heapB };
         var mi = new VideoMotionEstimatorInput
         {
-            InputTexture2D = _nvCurr,
+            InputTexture2D = _nv12Curr,
             InputSubresourceIndex = 0,
-            ReferenceTexture2D = _nvPrev,
+            ReferenceTexture2D = _nv12Prev,
             ReferenceSubresourceIndex = 0
         };
         _step = "estimate backward";
@@ -389,9 +388,9 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         var mo2 = new VideoMotionEstimatorOutput { MotionVectorHeap = _heapF };
         var mi2 = new VideoMotionEstimatorInput
         {
-            InputTexture2D = _nvPrev,
+            InputTexture2D = _nv12Prev,
             InputSubresourceIndex = 0,
-            ReferenceTexture2D = _nvCurr,
+            ReferenceTexture2D = _nv12Curr,
             ReferenceSubresourceIndex = 0
         };
         _step = "estimate forward";
@@ -418,8 +417,8 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         _clEnc.ResolveMotionVectorHeap(ref ro2, ref ri2);
 
         _step = "barriers out";
-        _clEnc.ResourceBarrierTransition(_nvPrev, ResourceStates.VideoEncodeRead, ResourceStates.Common, uint.MaxValue);
-        _clEnc.ResourceBarrierTransition(_nvCurr, ResourceStates.VideoEncodeRead, ResourceStates.Common, uint.MaxValue);
+        _clEnc.ResourceBarrierTransition(_nv12Prev, ResourceStates.VideoEncodeRead, ResourceStates.Common, uint.MaxValue);
+        _clEnc.ResourceBarrierTransition(_nv12Curr, ResourceStates.VideoEncodeRead, ResourceStates.Common, uint.MaxValue);
         _clEnc.ResourceBarrierTransition(_mvB12, ResourceStates.VideoEncodeWrite, ResourceStates.Common, uint.MaxValue);
         _clEnc.ResourceBarrierTransition(_mvF12, ResourceStates.VideoEncodeWrite, ResourceStates.Common, uint.MaxValue);
         _step = "close encode list";
@@ -427,8 +426,8 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
         _step = "submit motion estimation";
         _qEnc.Wait(_f12, vCopy);
         _qEnc.ExecuteCommandList(_clEnc);
-        _v++;
-        ulong vEnc = _v;
+        _fenceValue++;
+        ulong vEnc = _fenceValue;
         _qEnc.Signal(_f12, vEnc);
 
         // The D3D11 context waits on the GPU for the encode to finish, so the following copies
@@ -445,13 +444,13 @@ public sealed class D3D12MeEngine : IMotionEngine, IDisposable
     {
         // Dispose waits for any in-flight GPU work before releasing resources it may still use. A
         // timeout or other failure is swallowed so that disposal still runs.
-        try { WaitCpu(_v); } catch { }
+        try { WaitCpu(_fenceValue); } catch { }
         Bwd.Dispose();
         Fwd.Dispose();
         foreach (IDisposable? d in new IDisposable?[]
         {
             _mvB11, _mvF11, _l8Prev11, _l8Curr11, _mvB12, _mvF12, _l8Prev12, _l8Curr12,
-            _nvPrev, _nvCurr, _stage, _heapB, _heapF, _me, _clEnc, _clDirect, _aEnc, _aDirect,
+            _nv12Prev, _nv12Curr, _stage, _heapB, _heapF, _me, _clEnc, _clDirect, _aEnc, _aDirect,
             _qEnc, _qDirect, _f12, _f11, _ctx4, _vdev, _dev, _evt
         })
             d?.Dispose();

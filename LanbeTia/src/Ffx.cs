@@ -24,7 +24,7 @@ public static class Ffx
 		var t = new FfxRes();
 		unsafe { t.Resource = r.NativePointer; }
 		t.Type = Tex2D; t.Format = fmt; t.Width = (uint)w; t.Height = (uint)h; t.Depth = 1; t.Mips = 1;
-		t.Flags = 0; t.Usage = (uint)(uav ? 2 : 0); t.State = (uint)(uav ? 2 : 4);   // UAV or compute read
+		t.Flags = 0; t.Usage = (uint)(uav ? 2 : 0); t.State = uav ? StateUav : StateComputeRead;   // UAV or compute read
 		return t;
 	}
 }

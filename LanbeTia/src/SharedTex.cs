@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using SharpGen.Runtime;
 using Vortice.Direct3D11;
 using Vortice.Direct3D12;
 using Vortice.DXGI;
@@ -32,7 +31,7 @@ public sealed class SharedTex : IDisposable
             BindFlags = BindFlags.ShaderResource | (uav ? BindFlags.UnorderedAccess : BindFlags.None),
             MiscFlags = ResourceOptionFlags.Shared | ResourceOptionFlags.SharedNTHandle,
         });
-        using (var dxgi = ((ComObject)T11).QueryInterface<IDXGIResource1>())
+        using (var dxgi = T11.QueryInterface<IDXGIResource1>())
         {
             // The D3D12 resource holds its own reference to the shared memory, so the handle is
             // closed as soon as it is opened.

@@ -52,11 +52,11 @@ public sealed class Ssgi : IDisposable
     public static readonly string[] PresetNames = { "Auto", "GTX 1050 Ti (1080p)", "GTX 980 Ti (1440p)" };
 
     private readonly Gpu _gpu;
-    private IntPtr _h;
+    private IntPtr _handle;
     private ID3D11Texture2D? _out;
     private ID3D11RenderTargetView? _rtv;
     private ID3D11ShaderResourceView? _srv;
-    private int _w, _h2;
+    private int _w, _h;
     private Format _fmt;
     private uint _div;             // light divisor the native pipeline was built for
     private bool _failed;
@@ -91,13 +91,13 @@ public sealed class Ssgi : IDisposable
             // and forces a native resize below.
             uint resolved = Resolve(preset, (int)d.Height);
             uint div = resolved == 2 ? 3u : 4u; // preset's light divisor: 980 Ti 1/3, 1050 Ti 1/4
-            // A failed Create sets _failed and leaves _h zero, so the next check returns null this
+            // A failed Create sets _failed and leaves _handle zero, so the next check returns null this
             // frame and the guard above does so afterwards.
-            if (_h == IntPtr.Zero) Create((int)d.Width, (int)d.Height, div); // textures borrowed, created on demand
-            if (_h == IntPtr.Zero) return null;
+            if (_handle == IntPtr.Zero) Create((int)d.Width, (int)d.Height, div); // textures borrowed, created on demand
+            if (_handle == IntPtr.Zero) return null;
             // A format change alone only rebuilds the output texture; Resize skips the native call
             // unless size or divisor changed.
-            if (_w != (int)d.Width || _h2 != (int)d.Height || _fmt != d.Format || _div != div)
+            if (_w != (int)d.Width || _h != (int)d.Height || _fmt != d.Format || _div != div)
                 Resize((int)d.Width, (int)d.Height, d.Format, div);
             if (_out == null) MakeOut((int)d.Width, (int)d.Height, d.Format);
             // The pan view is passed only in temporal mode. Otherwise the native side receives a
@@ -143,7 +143,7 @@ public sealed class Ssgi : IDisposable
             // Field order must match the names array above. The index passed to B for each field
             // is the binding between the two.
             var s = new Shaders { Down = B(0), March = B(1), Filter = B(2), Shift = B(3), Vs = B(4), Ps = B(5), Pan = B(6) };
-            _h = ufx_ssgi_create(_gpu.Device.NativePointer, ref s, (uint)w, (uint)h, div);
+            _handle = ufx_ssgi_create(_gpu.Device.NativePointer, ref s, (uint)w, (uint)h, div);
         }
         finally
         {
@@ -152,8 +152,8 @@ public sealed class Ssgi : IDisposable
         }
         // The size and divisor are recorded only on success, so a later Apply never resizes a null
         // handle.
-        if (_h == IntPtr.Zero) { Fail("SSGI init failed"); return; }
-        _w = w; _h2 = h; _div = div;
+        if (_handle == IntPtr.Zero) { Fail("SSGI init failed"); return; }
+        _w = w; _h = h; _div = div;
     }
 
     /// <summary>
@@ -164,10 +164,10 @@ public sealed class Ssgi : IDisposable
     {
         if (!_noPreset2)
         {
-            try { return ufx_ssgi_execute_preset2(_h, _gpu.Context.NativePointer, src, _rtv!.NativePointer, preset, pan, temporal ? 1 : 0); }
+            try { return ufx_ssgi_execute_preset2(_handle, _gpu.Context.NativePointer, src, _rtv!.NativePointer, preset, pan, temporal ? 1 : 0); }
             catch (EntryPointNotFoundException) { _noPreset2 = true; /* swap-core predates preset2 */ }
         }
-        return ufx_ssgi_execute_preset(_h, _gpu.Context.NativePointer, src, _rtv!.NativePointer, preset);
+        return ufx_ssgi_execute_preset(_handle, _gpu.Context.NativePointer, src, _rtv!.NativePointer, preset);
     }
 
     /// <summary>
@@ -176,14 +176,14 @@ public sealed class Ssgi : IDisposable
     /// </summary>
     private void Resize(int w, int h, Format f, uint div)
     {
-        if (_w != w || _h2 != h || _div != div)
+        if (_w != w || _h != h || _div != div)
         {
-            int r = ufx_ssgi_resize(_h, (uint)w, (uint)h, div);
+            int r = ufx_ssgi_resize(_handle, (uint)w, (uint)h, div);
             // On failure the fields stay stale and the output is not recreated; _failed stops
             // later use.
             if (r < 0) { Fail("SSGI resize failed"); return; }
         }
-        _w = w; _h2 = h; _div = div;
+        _w = w; _h = h; _div = div;
         DropOut();
         MakeOut(w, h, f);
     }
@@ -217,6 +217,6 @@ public sealed class Ssgi : IDisposable
         DropOut();
         // The native handle is freed after the views are dropped. Exceptions from the destroy call
         // are swallowed.
-        if (_h != IntPtr.Zero) { try { ufx_ssgi_destroy(_h); } catch { } _h = IntPtr.Zero; }
+        if (_handle != IntPtr.Zero) { try { ufx_ssgi_destroy(_handle); } catch { } _handle = IntPtr.Zero; }
     }
 }

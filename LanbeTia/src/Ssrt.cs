@@ -91,11 +91,11 @@ public sealed class Ssrt : IDisposable
     private const uint AllFeatures = 15u;
 
     private readonly Gpu _gpu;
-    private IntPtr _h;
+    private IntPtr _handle;
     private ID3D11Texture2D? _out;
     private ID3D11RenderTargetView? _rtv;
     private ID3D11ShaderResourceView? _srv;
-    private int _w, _h2;
+    private int _w, _h;
     private Format _fmt;
     private uint _div;
     private bool _failed;
@@ -116,15 +116,15 @@ public sealed class Ssrt : IDisposable
             int resolved = Resolve(preset, outW, outH, _gpu.AdapterName);
             // Light divisor: 980 Ti preset 1/3, 1050 Ti preset 1/5.
             uint div = resolved == 2 ? 3u : 5u;
-            if (_h == IntPtr.Zero) Create((int)d.Width, (int)d.Height, div); // textures borrowed, created on demand
-            // Create may fail after setting _h, so _failed is checked as well.
-            if (_failed || _h == IntPtr.Zero) return null;
-            if (_w != (int)d.Width || _h2 != (int)d.Height || _fmt != d.Format || _div != div)
+            if (_handle == IntPtr.Zero) Create((int)d.Width, (int)d.Height, div); // textures borrowed, created on demand
+            // Create may fail after setting _handle, so _failed is checked as well.
+            if (_failed || _handle == IntPtr.Zero) return null;
+            if (_w != (int)d.Width || _h != (int)d.Height || _fmt != d.Format || _div != div)
                 Resize((int)d.Width, (int)d.Height, d.Format, div);
             if (_failed || _out == null) return null;
             // Motion and pan views are forwarded only in temporal mode, together with the temporal
             // flag.
-            int r = ufx_ssrt_execute(_h, _gpu.Context.NativePointer, src.NativePointer, _rtv!.NativePointer, (uint)resolved, AllFeatures,
+            int r = ufx_ssrt_execute(_handle, _gpu.Context.NativePointer, src.NativePointer, _rtv!.NativePointer, (uint)resolved, AllFeatures,
                                      temporal ? (motion?.NativePointer ?? IntPtr.Zero) : IntPtr.Zero,
                                      temporal ? (pan?.NativePointer ?? IntPtr.Zero) : IntPtr.Zero,
                                      temporal ? 1 : 0);
@@ -153,22 +153,22 @@ public sealed class Ssrt : IDisposable
         Bytecode B(byte[][] blobs, GCHandle[] pins, int p) => new Bytecode { Data = pins[p].AddrOfPinnedObject(), Size = (nuint)blobs[p].Length };
         if (!Load(dir, ssgiNames, out var ssgi, out var ssgiPins)) return;
         // The first set is already pinned when the second load fails, so it must be freed here.
-        if (!Load(dir, ssrtNames, out var rt, out var ssrtPins)) { Free(ssgiPins); return; }
+        if (!Load(dir, ssrtNames, out var ssrt, out var ssrtPins)) { Free(ssgiPins); return; }
         try
         {
             var s = new SsgiShaders { Down = B(ssgi, ssgiPins, 0), March = B(ssgi, ssgiPins, 1), Filter = B(ssgi, ssgiPins, 2),
                                       Shift = B(ssgi, ssgiPins, 3), Vs = B(ssgi, ssgiPins, 4), Ps = B(ssgi, ssgiPins, 5), Pan = B(ssgi, ssgiPins, 6) };
-            _h = ufx_ssgi_create(_gpu.Device.NativePointer, ref s, (uint)w, (uint)h, div);
-            if (_h == IntPtr.Zero) { Fail("unavailable"); return; }
-            var r = new SsrtShaders { Depth = B(rt, ssrtPins, 0), DepthBlur = B(rt, ssrtPins, 1), March = B(rt, ssrtPins, 2),
-                                      LightDir = B(rt, ssrtPins, 3), Reflect = B(rt, ssrtPins, 4), Contact = B(rt, ssrtPins, 5),
-                                      Pack = B(rt, ssrtPins, 6), Ps = B(rt, ssrtPins, 7), Cut = B(rt, ssrtPins, 8), Accum = B(rt, ssrtPins, 9) };
-            if (ufx_ssrt_init(_h, ref r) < 0) { Fail("unavailable"); return; }
+            _handle = ufx_ssgi_create(_gpu.Device.NativePointer, ref s, (uint)w, (uint)h, div);
+            if (_handle == IntPtr.Zero) { Fail("unavailable"); return; }
+            var r = new SsrtShaders { Depth = B(ssrt, ssrtPins, 0), DepthBlur = B(ssrt, ssrtPins, 1), March = B(ssrt, ssrtPins, 2),
+                                      LightDir = B(ssrt, ssrtPins, 3), Reflect = B(ssrt, ssrtPins, 4), Contact = B(ssrt, ssrtPins, 5),
+                                      Pack = B(ssrt, ssrtPins, 6), Ps = B(ssrt, ssrtPins, 7), Cut = B(ssrt, ssrtPins, 8), Accum = B(ssrt, ssrtPins, 9) };
+            if (ufx_ssrt_init(_handle, ref r) < 0) { Fail("unavailable"); return; }
         }
         catch (EntryPointNotFoundException) { Fail("unavailable"); return; }
         finally { Free(ssgiPins); Free(ssrtPins); }
         // The size and divisor are recorded only when both native calls succeeded.
-        _w = w; _h2 = h; _div = div;
+        _w = w; _h = h; _div = div;
     }
 
     /// <summary>
@@ -196,11 +196,11 @@ public sealed class Ssrt : IDisposable
 
     private void Resize(int w, int h, Format f, uint div)
     {
-        if (_w != w || _h2 != h || _div != div)
+        if (_w != w || _h != h || _div != div)
         {
-            if (ufx_ssgi_resize(_h, (uint)w, (uint)h, div) < 0) { Fail("unavailable"); return; }
+            if (ufx_ssgi_resize(_handle, (uint)w, (uint)h, div) < 0) { Fail("unavailable"); return; }
         }
-        _w = w; _h2 = h; _div = div;
+        _w = w; _h = h; _div = div;
         DropOut();
         MakeOut(w, h, f);
     }
@@ -227,12 +227,12 @@ public sealed class Ssrt : IDisposable
     {
         _failed = true;
         Status = why;
-        if (_h != IntPtr.Zero) { try { ufx_ssgi_destroy(_h); } catch { } _h = IntPtr.Zero; }
+        if (_handle != IntPtr.Zero) { try { ufx_ssgi_destroy(_handle); } catch { } _handle = IntPtr.Zero; }
     }
 
     public void Dispose()
     {
         DropOut();
-        if (_h != IntPtr.Zero) { try { ufx_ssgi_destroy(_h); } catch { } _h = IntPtr.Zero; }
+        if (_handle != IntPtr.Zero) { try { ufx_ssgi_destroy(_handle); } catch { } _handle = IntPtr.Zero; }
     }
 }

@@ -19,7 +19,7 @@ public sealed class VendorBridge : IDisposable
 	private readonly ulong[] _allocFence = new ulong[Ring];			// value last signaled when the allocator was submitted
 	private readonly bool[]  _tsValid    = new bool[Ring];			// the per-slot query was used at least once
 	private int _ai;												// current allocator slot
-	// Cross-device sync uses a <b>single monotonic sequence</b> (_v) written to both surfaces.
+	// Cross-device sync uses a <b>single monotonic sequence</b> (_fenceValue) written to both surfaces.
 	// A fence's CompletedValue is global &mdash; once a value is reached it is <i>always</i> complete &mdash;
 	// so an allocator slot is safe to reuse only after CompletedValue reaches the value last
 	// signaled there.
@@ -27,7 +27,7 @@ public sealed class VendorBridge : IDisposable
 	private readonly ID3D11DeviceContext4 _ctx4;
 	private readonly ID3D12Fence  _f12;
 	private readonly System.Threading.AutoResetEvent _evt = new(false);
-	private ulong _v;												// the monotonic sequence; bumped on every signal
+	private ulong _fenceValue;												// the monotonic sequence; bumped on every signal
 	// GPU timing: one pair of timestamps per allocator slot, resolved into a readback buffer.
 	private readonly ID3D12QueryHeap _qh;
 	private readonly ID3D12Resource  _qrb;
@@ -77,7 +77,7 @@ public sealed class VendorBridge : IDisposable
 	}
 
 	/// <summary>Waits until all work signaled so far has completed; a timeout is ignored.</summary>
-	public void Flush() { try { WaitCpu(_v); } catch {} }
+	public void Flush() { try { WaitCpu(_fenceValue); } catch {} }
 
 	/// <summary>Signals our Direct3D 11 work, moves to the next allocator once the GPU is done
 	/// with it, picks up that slot's last GPU time, and returns the reset list for the caller
@@ -85,7 +85,7 @@ public sealed class VendorBridge : IDisposable
 	/// <see cref="End"/> for that.</summary>
 	public ID3D12GraphicsCommandList Begin()
 	{
-		_ctx4.Signal(_f11, ++_v); _g.Context.Flush();   // our compute is complete; GPU may start
+		_ctx4.Signal(_f11, ++_fenceValue); _g.Context.Flush();   // our compute is complete; GPU may start
 		_ai = (_ai + 1) % Ring;
 		WaitCpu(_allocFence[_ai]);
 		// Only read the slot's timestamps once the slot has been submitted at least once.
@@ -100,7 +100,7 @@ public sealed class VendorBridge : IDisposable
 			}
 		}
 		_alloc[_ai].Reset(); List.Reset(_alloc[_ai], null);
-		Queue.Wait(_f12, _v);                                // object's submission waits for ours
+		Queue.Wait(_f12, _fenceValue);                                // object's submission waits for ours
 		List.EndQuery(_qh, Vortice.Direct3D12.QueryType.Timestamp, _ai * 2);
 		return List;
 	}
@@ -113,9 +113,9 @@ public sealed class VendorBridge : IDisposable
 		List.ResolveQueryData(_qh, Vortice.Direct3D12.QueryType.Timestamp, _ai * 2, 2, _qrb, _ai * 16);
 		List.Close();
 		Queue.ExecuteCommandList(List);
-		Queue.Signal(_f12, ++_v);
-		_allocFence[_ai] = _v; _tsValid[_ai] = true;
-		_ctx4.Wait(_f11, _v);                                // our post waits for the object's output
+		Queue.Signal(_f12, ++_fenceValue);
+		_allocFence[_ai] = _fenceValue; _tsValid[_ai] = true;
+		_ctx4.Wait(_f11, _fenceValue);                                // our post waits for the object's output
 	}
 
 	public void Barrier(ID3D12Resource r, ResourceStates a, ResourceStates b)

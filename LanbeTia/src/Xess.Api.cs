@@ -68,7 +68,7 @@ public sealed unsafe partial class XessUpscaler
 
     public XessUpscaler(XessLib x, ID3D12Device dev, int inW, int inH, int outW, int outH)
     {
-        _x = x;
+        _lib = x;
         IntPtr ctx;
         XessLib.Check(x.CreateContext(dev.NativePointer, &ctx), "xessD3D12CreateContext");
         _ctx = ctx;
@@ -106,12 +106,12 @@ public sealed unsafe partial class XessUpscaler
             JitterX = jx * JitterSign, JitterY = jy * JitterSign, ExposureScale = 1f,
             ResetHistory = reset ? 1u : 0u, InputWidth = (uint)inW, InputHeight = (uint)inH,
         };
-        XessLib.Check(_x.Execute(_ctx, q.List.NativePointer, &e), "xessD3D12Execute");
+        XessLib.Check(_lib.Execute(_ctx, q.List.NativePointer, &e), "xessD3D12Execute");
     }
 
     public void Dispose()
     {
-        if (_ctx != 0) _x.DestroyContext(_ctx);
+        if (_ctx != 0) _lib.DestroyContext(_ctx);
         _ctx = 0;
     }
 }

@@ -44,7 +44,7 @@ public sealed partial class XessLib
 /// <summary>XeSS upscaler.</summary>
 public sealed partial class XessUpscaler : IVendorUpscaler, IDisposable
 {
-	private readonly XessLib _x;
+	private readonly XessLib _lib;
 	private IntPtr _ctx;
 	public string Name { get; }
 	/// <summary>Name of the quality mode in use.</summary>
