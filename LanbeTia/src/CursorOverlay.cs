@@ -23,7 +23,7 @@ sealed class CursorOverlay : IDisposable
     int _w, _h, _hotX, _hotY;
     nint _lastCursor;
     int _lastX, _lastY;
-    bool _have;
+    bool _hasShape;
     public bool Visible { get; private set; }
     public (int X, int Y, int W, int H) LastRect { get; private set; }
 
@@ -94,11 +94,11 @@ sealed class CursorOverlay : IDisposable
         int px = ci.ScreenPos.X, py = ci.ScreenPos.Y;
         // A new shape is uploaded only when the cursor handle changes or no texture exists yet;
         // movement alone never re-uploads.
-        bool moved = ci.Cursor != _lastCursor || _tex is null;
+        bool shapeChanged = ci.Cursor != _lastCursor || _tex is null;
         // The position is stored before the early return so Draw always uses the latest sample,
         // even when the shape is reused.
         _lastX = px; _lastY = py;
-        if (!moved) return true; // shape unchanged; position used at draw time
+        if (!shapeChanged) return true; // shape unchanged; position used at draw time
 
         // On failure _lastCursor stays unchanged, so the next call retries the upload and the
         // previous texture is kept meanwhile.
@@ -123,7 +123,7 @@ sealed class CursorOverlay : IDisposable
             // The handle is recorded only after a successful upload, so a failed upload is retried
             // on the next call.
             _lastCursor = ci.Cursor; _w = w; _h = h;
-            _have = true;
+            _hasShape = true;
             return true;
         }
         finally
@@ -223,7 +223,7 @@ sealed class CursorOverlay : IDisposable
                             float sx, float sy, float ox, float oy)
     {
         // Nothing is drawn before the first successful upload or while the cursor is hidden.
-        if (!_have || !Visible || _srv is null) return;
+        if (!_hasShape || !Visible || _srv is null) return;
         // Subtracting the hotspot puts the cursor's active point, not its top-left corner, on the
         // mouse. Mouse (500,300), origin (100,50) and hotspot (4,2) give (396,248).
         int cx = _lastX - capOriginX - _hotX;

@@ -14,7 +14,7 @@ public sealed class FrameSlot
     /// timeout.
     /// </summary>
     public readonly AutoResetEvent Wake = new(false);
-    private readonly object _l = new();
+    private readonly object _lock = new();
     private readonly Queue<(Tex tex, double due, bool generated, float t, double capS)> _queue = new();
     private Tex? _current;
     private double _lastArrival;
@@ -64,9 +64,9 @@ public sealed class FrameSlot
                 mult--;                                            // output fps cap: fit fewer frames
         return mult;
     }
-    public double SourceInterval { get { lock (_l) return _interval; } }
-    public bool HasPending { get { lock (_l) return _queue.Count > 0; } }
-    public double NextDueIn { get { lock (_l) return _queue.Count > 0 ? Math.Max(0, _queue.Peek().due - Now) : -1; } }
+    public double SourceInterval { get { lock (_lock) return _interval; } }
+    public bool HasPending { get { lock (_lock) return _queue.Count > 0; } }
+    public double NextDueIn { get { lock (_lock) return _queue.Count > 0 ? Math.Max(0, _queue.Peek().due - Now) : -1; } }
     private static double Now => Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
 
     public void Push(Tex real, Tex interp)
@@ -77,7 +77,7 @@ public sealed class FrameSlot
     public void Push(Tex real, IReadOnlyList<Tex>? generated, double captureTimeS = double.NaN)
     {
         double now = Now;
-        lock (_l)
+        lock (_lock)
         {
             if (_lastArrival > 0)
             {
@@ -127,7 +127,7 @@ public sealed class FrameSlot
     // v2: capture-time cadence when provided, host clock as fallback
     public void PushReal(Tex real, double captureTimeS)
     {
-        lock (_l)
+        lock (_lock)
         {
             if (_currReal is not null)
             {
@@ -158,12 +158,12 @@ public sealed class FrameSlot
         Wake.Set();
     }
     public (Tex? prev, Tex? curr, double prevCapS, double currCapS, bool have2) SnapshotReal()
-    { lock (_l) return (_prevReal, _currReal, _prevCapS, _currCapS, _haveTwoReal); }
+    { lock (_lock) return (_prevReal, _currReal, _prevCapS, _currCapS, _haveTwoReal); }
 
     /// <summary>The frame that should be on screen right now; releases future frames when their time comes.</summary>
     public Tex? Take()
     {
-        lock (_l)
+        lock (_lock)
         {
             double now = Now;
             // All overdue entries are drained and only the latest is kept, so late frames are
@@ -181,7 +181,7 @@ public sealed class FrameSlot
     /// Resetting _lastArrival makes FgBypass false and EffectiveMultiplier treat the slot as
     /// unmeasured again. _interval keeps its last estimate.
     /// </summary>
-    public void Clear() { lock (_l) { SetCurrent(null, false, 1f, double.NaN); _queue.Clear(); _lastArrival = 0; _prevReal = _currReal = null; _haveTwoReal = false; } }
+    public void Clear() { lock (_lock) { SetCurrent(null, false, 1f, double.NaN); _queue.Clear(); _lastArrival = 0; _prevReal = _currReal = null; _haveTwoReal = false; } }
 
     // environment override: UFX_FG_V2_PACING=fixed forces refresh-aligned pacing
     private static readonly bool FixedPacingEnv = Environment.GetEnvironmentVariable("UFX_FG_V2_PACING") == "fixed";

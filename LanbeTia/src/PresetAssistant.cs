@@ -32,18 +32,18 @@ public static class PresetAssistant
         ["cpu"] = new() { "0", "1" },
     };
 
-    static readonly char[] Ch = Enumerable.Range(32, 95).Select(i => (char)i)
+    static readonly char[] Chars = Enumerable.Range(32, 95).Select(i => (char)i)
         .Concat(new[] { '\t', '\n' }).ToArray();
     /// <summary>
     /// Ids start at 1 so that 0 stays free for padding and unknown; a character outside the set is
     /// encoded as the id of '?'.
     /// </summary>
-    static readonly Dictionary<char, int> Stoi = Ch.Select((c, i) => (c, i + 1))
+    static readonly Dictionary<char, int> Stoi = Chars.Select((c, i) => (c, i + 1))
         .ToDictionary(x => x.Item1, x => x.Item2);
     static readonly Dictionary<int, char> Itos = Stoi.ToDictionary(kv => kv.Value, kv => kv.Key);
     static readonly int UnkId = Stoi['?'];
 
-    static readonly string[] Back = { "CSR 1.3", "CSR 1.2", "Bilinear", "FSR 1", "FSR 2", "FSR 3", "FSR 4", "XeSS", "CSR 2.0", "CSR AI" };
+    static readonly string[] BackendLabels = { "CSR 1.3", "CSR 1.2", "Bilinear", "FSR 1", "FSR 2", "FSR 3", "FSR 4", "XeSS", "CSR 2.0", "CSR AI" };
     static readonly Dictionary<string, string> WhyText = new()
     {
         ["quality"] = "Quality preset because you asked for the best look.",
@@ -513,14 +513,14 @@ public static class PresetAssistant
     }
 
     // Slot value helpers: missing, empty or '-' means unknown.
-    internal static HashSet<string> JSet(string? v) => v is null or "" or "-"
+    internal static HashSet<string> SlotSet(string? v) => v is null or "" or "-"
         ? new HashSet<string>()
         : v.Split(',').ToHashSet(StringComparer.Ordinal);
 
     /// <summary>
     /// Non-numeric text yields null instead of throwing.
     /// </summary>
-    internal static int? JInt(string? v) => v is null or "" or "-" ? null : int.TryParse(v, out var n) ? n : null;
+    internal static int? SlotInt(string? v) => v is null or "" or "-" ? null : int.TryParse(v, out var n) ? n : null;
 
     static ExtractFeatures EmptyModelFeatures() => new();
 
@@ -534,10 +534,10 @@ public static class PresetAssistant
             Gpu = m.TryGetValue("gpu", out var gpu) ? GpuByName.GetValueOrDefault(gpu.ToLowerInvariant()) : null,
             Laptop = m.GetValueOrDefault("lap") == "1",
             Res = m.GetValueOrDefault("res") is "1080" or "1440" or "4k" ? m["res"] : null,
-            Fps = JInt(m.GetValueOrDefault("fps")),
-            Target = JInt(m.GetValueOrDefault("tgt")),
-            Prefs = new HashSet<string>(JSet(m.GetValueOrDefault("pref")).Where(x => x is "blur" or "latency" or "quality" or "battery")),
-            Asks = new HashSet<string>(JSet(m.GetValueOrDefault("ask")).Where(
+            Fps = SlotInt(m.GetValueOrDefault("fps")),
+            Target = SlotInt(m.GetValueOrDefault("tgt")),
+            Prefs = new HashSet<string>(SlotSet(m.GetValueOrDefault("pref")).Where(x => x is "blur" or "latency" or "quality" or "battery")),
+            Asks = new HashSet<string>(SlotSet(m.GetValueOrDefault("ask")).Where(
                 x => x is "fsr1" or "fsr2" or "fsr3" or "xess" or "fsr4" or "ssgi" or "fsr3fg" or "rt" or "cpu" or "csr12")),
         };
     }
@@ -548,7 +548,7 @@ public static class PresetAssistant
     {
         Game = kw.Game ?? mf.Game,
         Gpu = kw.Gpu ?? mf.Gpu,
-        Res = kw.Res ?? (mf.Res is not null ? mf.Res : null),
+        Res = kw.Res ?? mf.Res,
         Fps = kw.Fps ?? mf.Fps,
         Target = kw.Target ?? mf.Target,
         Laptop = kw.Laptop || mf.Laptop,
@@ -607,7 +607,7 @@ public static class PresetAssistant
         var fg = int.Parse(d["fg"]);
         // fg indexes opts directly, so the value must be in 0..4 and b in 0..9, as Legal enforces
         // for model slots.
-        var lines = new List<string> { $"Frame generation: {opts[fg]}{(d["fg"] != "0" ? $" {d["m"]}x" : "")} · Upscaler: {Back[int.Parse(d["b"])]}" };
+        var lines = new List<string> { $"Frame generation: {opts[fg]}{(d["fg"] != "0" ? $" {d["m"]}x" : "")} · Upscaler: {BackendLabels[int.Parse(d["b"])]}" };
         foreach (var w in d["why"].Split(','))
         {
             if (w == "anticheat")

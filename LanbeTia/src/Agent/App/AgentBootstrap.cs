@@ -36,11 +36,11 @@ public static class AgentBootstrap
         {
             var best = DxgiVramProbe.Best();
             _host ??= new LlamaServerHost(paths);
-            // KV cache scales with context: ~3 GiB for 128K, but far less when SolreLix isn't rendering.
-            long kvBudget = form.AgentIsRunning ? 3L << 30 : 900L << 20;
-            // The host outlives chat windows. Once Plan is set, the device choice and KV budget
+            // The VRAM left free: room for the game while SolreLix renders, far less when it isn't.
+            long reserveBytes = form.AgentIsRunning ? ContextSizer.GamingReserveBytes : ContextSizer.DefaultReserveBytes;
+            // The host outlives chat windows. Once Plan is set, the device choice and reserve
             // from the first start stay in effect.
-            var plan = _host.Plan ?? await _host.StartAsync(best.Item1, 131_072, kvBudget);
+            var plan = _host.Plan ?? await _host.StartAsync(best.Bytes, 131_072, reserveBytes);
 
             var prompts = new WinFormsPrompts(chat!);
             // The 20 s timeout covers both the search provider and the tools that receive this
@@ -137,9 +137,7 @@ public sealed class PresetAiEngine : IPresetEngine
     private readonly ChatSession _session;
     public PresetAiEngine()
     {
-        var kind = PresetModelSettings.DefaultKind;
-        OnnxPresetModel? onnx = OnnxPresetModel.TryLoad(kind);
-        _session = new ChatSession(onnx);
+        _session = new ChatSession(OnnxPresetModel.TryLoad(PresetModelSettings.DefaultKind));
     }
     public void Reset() => _session.Reset();
     public PresetProposal Turn(string request)
