@@ -40,14 +40,14 @@ public sealed class AgentChatForm : Form
                 MessageBox.Show(this, detail, "Tool details");
         };
 
-        var input = new Panel { Dock = DockStyle.Bottom, Height = 56 };
-        input.Controls.Add(_input);
-        input.Controls.Add(_new);
-        input.Controls.Add(_stop);
-        input.Controls.Add(_send);
+        var inputRow = new Panel { Dock = DockStyle.Bottom, Height = 56 };
+        inputRow.Controls.Add(_input);
+        inputRow.Controls.Add(_new);
+        inputRow.Controls.Add(_stop);
+        inputRow.Controls.Add(_send);
         Controls.Add(_log);
         Controls.Add(_toolsView);
-        Controls.Add(input);
+        Controls.Add(inputRow);
         Controls.Add(_status);
 
         _send.Click += async (_, _) => await SendAsync();

@@ -28,7 +28,7 @@ public static class DxgiVramProbe
             {
                 var d = adapter.Description1;
                 // Skip software adapters such as the Microsoft Basic Render Driver.
-                if (((AdapterFlags)d.Flags & AdapterFlags.Software) != 0) continue;
+                if ((d.Flags & AdapterFlags.Software) != 0) continue;
                 // Adapters are compared by the combined figure from ContextSizer rather than
                 // dedicated memory alone. The sizes go through ulong: a cast straight to long picks
                 // PointerUSize's uint conversion, which overflows above 4 GiB.
