@@ -158,12 +158,11 @@ public static class ContextSizer
 
     private static ContextPlan Make(ModelSpec m, int ctx, KvCacheType kv, int ngl, long need, string why)
     {
-        // This flag is true when the context is beyond the trained context. Its name says the
-        // opposite.
-        bool native = ctx > m.NativeContext;
+        // True when the context is beyond the trained context, so YaRN scaling is needed.
+        bool useYarn = ctx > m.NativeContext;
         // The rope factor is 1 within the native context, 2 up to twice native (65,536 at
         // defaults), and 4 beyond that.
-        double rope = !native ? 1 : ctx <= 2 * m.NativeContext ? 2 : 4;
-        return new ContextPlan(ctx, kv, ngl, native, rope, need, why);
+        double rope = !useYarn ? 1 : ctx <= 2 * m.NativeContext ? 2 : 4;
+        return new ContextPlan(ctx, kv, ngl, useYarn, rope, need, why);
     }
 }

@@ -24,7 +24,7 @@ public sealed class LlamaBackend(LlamaChatClient client) : IChatBackend
     /// Passes every argument straight through; the defaults repeat the interface's so direct calls
     /// on this class behave the same.
     /// </summary>
-    public Task<AssistantTurn> CompleteAsync(IEnumerable<ChatMessage> m, JsonArray? t,
-        Action<string>? o, CancellationToken ct, double temperature = 0.4, int maxTokens = 1024)
-        => client.CompleteAsync(m, t, o, ct, temperature, maxTokens);
+    public Task<AssistantTurn> CompleteAsync(IEnumerable<ChatMessage> messages, JsonArray? tools,
+        Action<string>? onDelta, CancellationToken ct, double temperature = 0.4, int maxTokens = 1024)
+        => client.CompleteAsync(messages, tools, onDelta, ct, temperature, maxTokens);
 }
