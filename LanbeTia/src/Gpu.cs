@@ -766,7 +766,7 @@ public sealed class Gpu : IDisposable
         return outp;
     }
 
-    public unsafe float[] ReadHalf4Any(Tex t)
+    public unsafe float[] ReadHalfChannel0(Tex t)
     {
         using var staging = Device.CreateTexture2D(new Texture2DDescription
         {

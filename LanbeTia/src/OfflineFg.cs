@@ -414,7 +414,7 @@ internal static class OfflineFg
     {
         int qw = (w + 3) / 4, qh = (h + 3) / 4;
         File.WriteAllBytes(Path.Combine(dir, $"pack_{curr:D6}.f16"), dumpFg.ReadPackF16());
-        var hudF = gpu.ReadHalf4Any(v2.HudTex);
+        var hudF = gpu.ReadHalfChannel0(v2.HudTex);
         var hudU = new byte[hudF.Length];
         // HUD mask values are thresholded at 0.5 into 0 or 255 bytes.
         for (int i = 0; i < hudF.Length; i++)

@@ -896,7 +896,7 @@ public static class SelfTest
 					pipe.Ensure(640, 360, 1280, 720); pipe.Reset();
 					float t0 = 3;
 					for (int i = 0; i < 5; i++) { pipe.EncodeTestScene(low, t0 + i * step, 0, 0, i * pxX / 640f, i * pxY / 360f); pipe.EncodeMotion(low.Srv, 0, 0); }
-					if (DumpDir != null && gi == 1) { var pl = gpu.ReadRgb(low); pipe.EncodeTestScene(srcA, t0 + 3 * step, 0, 0, 3 * pxX / 640f, 3 * pxY / 360f); var pc = gpu.ReadRgb(srcA); int stat = 0; for (int i = 0; i < pl.Length / 3; i++) if (Math.Abs(pl[3*i+1] - pc[3*i+1]) < 0.002f) stat++; var hm = gpu.ReadHalf4Any(pipe.HudMask); log($"    [diag] {name}: identical input pixels last pair {100.0 * stat / (pl.Length / 3):0.0}%, HUD mask {100.0 * hm.Count(v => v > 0.5f) / hm.Length:0.0}%"); }
+					if (DumpDir != null && gi == 1) { var pl = gpu.ReadRgb(low); pipe.EncodeTestScene(srcA, t0 + 3 * step, 0, 0, 3 * pxX / 640f, 3 * pxY / 360f); var pc = gpu.ReadRgb(srcA); int stat = 0; for (int i = 0; i < pl.Length / 3; i++) if (Math.Abs(pl[3*i+1] - pc[3*i+1]) < 0.002f) stat++; var hm = gpu.ReadHalfChannel0(pipe.HudMask); log($"    [diag] {name}: identical input pixels last pair {100.0 * stat / (pl.Length / 3):0.0}%, HUD mask {100.0 * hm.Count(v => v > 0.5f) / hm.Length:0.0}%"); }
 					// Interpolation runs between truth frames 3 and 4. Using truth inputs
 					// separates motion quality from upscale error.
 					int L = 3, R = 4;
