@@ -39,8 +39,6 @@ public sealed partial class ChatSession
     public SessionFeatures Features => _features;
     public bool FgOff => _fgOff;
 
-    private const string OffTopic = PresetAssistantTexts.OffTopic;
-
     /// Process one user message and return the assistant's reply.
     public string Turn(string text)
     {
@@ -174,7 +172,7 @@ public sealed partial class ChatSession
             return _features.Game != null
                 ? "I didn't catch a change there. You can say things like \"what about 4K\", " +
                   "\"make it quieter\", \"turn frame gen off\" or \"actually I have a 4070\"."
-                : OffTopic;
+                : PresetAssistantTexts.OffTopic;
 
         if (_features.Game is null)
             return "Got it. Which game is this for?" + (_features.Gpu is null ? " And what GPU do you have?" : "");
@@ -186,7 +184,7 @@ public sealed partial class ChatSession
         if (assumed) eff.Gpu = KnowledgeBase.DefaultGpu;
         var settled = RulesEngine.Settle(eff);
         // Settle returning null is answered with the off-topic text and leaves _last unchanged.
-        if (settled is null) return OffTopic;
+        if (settled is null) return PresetAssistantTexts.OffTopic;
 
         var decision = RulesEngine.Decide(settled);
         // M is zeroed with Fg because the multiplier is shown only when Fg is not "0".
